@@ -1,0 +1,3 @@
+namespace GalbeRa.Backup.Infrastructure.Persistence;
+
+public sealed record DatabaseOptions(bool UseMigrations);

@@ -1,0 +1,28 @@
+using System.IO;
+
+using CommunityToolkit.Mvvm.ComponentModel;
+using GalbeRa.Deploy.Updates;
+
+namespace GalbeRa.Deploy.Modules.Publishing;
+
+public sealed record IconFolder(string Name, string Path);
+public sealed record IconSourceViewModel(string Name, string Folder, string Detail);
+
+public sealed partial class IconCandidateViewModel : ObservableObject
+{
+    public IconCandidateViewModel(string name, string path)
+    {
+        Name = name;
+        Path = path;
+    }
+
+    public string Name { get; }
+
+    public string Path { get; }
+
+    [ObservableProperty] private byte[]? _preview;
+    [ObservableProperty] private string _meta = "";
+    [ObservableProperty] private string _note = "";
+    [ObservableProperty] private bool _isWarning;
+    [ObservableProperty] private bool _isUsable;
+}

@@ -1,0 +1,13 @@
+using GalbeRa.Deploy.Contracts;
+
+namespace GalbeRa.Deploy.Desktop;
+
+/// <summary>
+/// Les statistiques d'une plage de jours.
+/// </summary>
+public interface ISiteStatistics
+{
+    Task<StatisticsReport> GetAsync(
+        Site site, DateOnly firstDay, DateOnly lastDay,
+        string product, CancellationToken cancellation = default);
+}

@@ -1,0 +1,3 @@
+namespace GalbeRa.Deploy.Publishing;
+
+public enum PublishMethod { Api, Ssh }

@@ -1,0 +1,6 @@
+namespace GalbeRa.Backup.Modules.Notifications.Contracts;
+
+public static class NotificationsModuleInfo
+{
+    public const string Name = "notifications";
+}

@@ -1,0 +1,13 @@
+namespace GalbeRa.Backup.Domain.Jobs;
+
+public enum SnapshotMode { Vss, Direct }
+
+public enum JobRunState
+{
+    Queued,
+    Running,
+    Succeeded,
+    Warning,
+    Failed,
+    Cancelled,
+}

@@ -1,0 +1,6 @@
+namespace GalbeRa.Backup.Domain.Jobs;
+
+public sealed record RetiredKey(
+    Guid KeyId,
+    DateTimeOffset RetiredUtc,
+    DateTimeOffset? ReinstatedUtc = null);

@@ -1,0 +1,18 @@
+namespace GalbeRa.Backup.Domain.Security;
+
+public static class RolePermissions
+{
+    private static readonly Permission[] OperatorPermissions =
+    [
+        Permission.ViewStatus,
+        Permission.RunBackup,
+        Permission.Restore
+    ];
+
+    public static bool Allows(AppRole role, Permission permission) => role switch
+    {
+        AppRole.Operator => OperatorPermissions.Contains(permission),
+        AppRole.Administrator => true,
+        _ => false
+    };
+}

@@ -1,0 +1,3 @@
+namespace GalbeRa.Backup.Domain.Targets;
+
+public enum TargetAuthMethod { ApiToken, Password }

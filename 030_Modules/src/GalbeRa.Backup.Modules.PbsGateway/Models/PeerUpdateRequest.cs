@@ -1,0 +1,7 @@
+namespace GalbeRa.Backup.Modules.PbsGateway.Models;
+
+public sealed record PeerUpdateRequest(
+    PeerRole? Role = null,
+    string? Comment = null,
+    string? Pubkey = null,
+    PeerSettableStatus? Status = null);

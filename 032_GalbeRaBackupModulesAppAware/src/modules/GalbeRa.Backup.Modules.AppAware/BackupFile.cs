@@ -1,0 +1,3 @@
+namespace GalbeRa.Backup.Modules.AppAware;
+
+internal sealed record BackupFile(string Logical, char Type);

@@ -1,0 +1,7 @@
+namespace GalbeRa.Backup.App.Services;
+
+/// Sélecteur de compte Windows.
+public interface IAccountPicker
+{
+    PickedAccount Pick();
+}

@@ -1,0 +1,7 @@
+namespace GalbeRa.Backup.App.Services;
+
+public interface ILocalFileSystem
+{
+    IReadOnlyList<LocalItem> Drives();
+    IReadOnlyList<LocalItem> Children(string path);
+}

@@ -1,0 +1,7 @@
+namespace GalbeRa.Backup.App.Services;
+
+public interface IServiceCommands
+{
+    Task<CommandResult<T>> SendAsync<T>(string command, object payload, CancellationToken cancellationToken);
+    Task<string> ExecuteAsync(string command, object payload, CancellationToken cancellationToken);
+}

@@ -1,0 +1,8 @@
+namespace GalbeRa.Backup.App.Theming;
+
+public enum ThemePreference { System, Light, Dark }
+
+public interface IThemeService
+{
+    void Apply(ThemePreference preference);
+}

@@ -1,0 +1,3 @@
+namespace GalbeRa.Backup.App.ViewModels;
+
+public enum ScheduleKind { Manual, OnceADay, SeveralTimesADay, Advanced }

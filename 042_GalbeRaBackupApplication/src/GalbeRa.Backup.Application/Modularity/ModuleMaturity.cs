@@ -1,0 +1,14 @@
+namespace GalbeRa.Backup.Application.Modularity;
+
+/// <summary>Maturité d'un module, affichée à l'interface.</summary>
+public enum ModuleMaturity
+{
+    /// <summary>Nommé dans la feuille de route, pas encore livré.</summary>
+    Planned,
+
+    /// <summary>Utilisable mais encore susceptible de changer.</summary>
+    Preview,
+
+    /// <summary>Stabilisé : les sauvegardes produites sont censées pouvoir être restaurées par les versions ultérieures.</summary>
+    Stable,
+}
