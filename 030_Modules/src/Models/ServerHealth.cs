@@ -7,6 +7,8 @@ namespace GalbeRa.Backup.Modules.PbsGateway.Models;
 /// PBS coarse health verdict as defined in live-state.md §9.4.
 /// </summary>
 public enum ServerHealthState {
+    Unknown = 0,
+    Ok,
     Healthy,
     Warning,
     Unreachable,

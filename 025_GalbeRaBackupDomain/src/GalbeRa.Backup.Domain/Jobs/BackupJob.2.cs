@@ -2,6 +2,7 @@ namespace GalbeRa.Backup.Domain.Jobs;
 
 public enum BackupMode
 {
+    Auto,
     Incremental,
     Full,
 }

@@ -1,6 +1,6 @@
 namespace GalbeRa.Backup.Domain.Jobs;
 
-public enum SnapshotMode { Vss, Direct }
+public enum SnapshotMode { Auto, Vss, Direct }
 
 public enum JobRunState
 {

@@ -11,6 +11,7 @@ public enum GatewayFailure
 {
     InvalidRequest,
     Unauthorized,
+    AuthenticationRejected,
     Forbidden,
     NotFound,
     Conflict,

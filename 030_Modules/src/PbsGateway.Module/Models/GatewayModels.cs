@@ -53,29 +53,6 @@ public enum FailureReportStatus
     PruneFailed,
 }
 
-/// <summary>Per-group state in the status rollup.</summary>
-public enum GroupBackupState
-{
-    Unknown = 0,
-    Ok,
-    Late,
-
-    /// <summary>The newest snapshot failed verification.</summary>
-    VerifyFailed,
-
-    /// <summary>An operator ignored the group.</summary>
-    Ignored,
-}
-
-/// <summary>Datastore-level state in the status rollup.</summary>
-public enum OverallBackupState
-{
-    Unknown = 0,
-    Ok,
-    Warning,
-    Late,
-}
-
 /// <summary>Whether <c>PUT /peers/me</c> created, replaced or left the key material untouched.</summary>
 public enum PeerChangeKind
 {
@@ -128,12 +105,4 @@ public enum PeerSettableStatus
     Unknown = 0,
     Active,
     Disabled,
-}
-
-/// <summary>Overall Proxmox Backup Server presence.</summary>
-public enum ServerHealthState
-{
-    Unknown = 0,
-    Ok,
-    Warning,
 }

@@ -10,21 +10,22 @@ namespace GalbeRa.Backup.Modules.PbsGateway.Models;
 /// <summary>Etat d'un backup (group) - etape 4 + signal verify.</summary>
 public enum GroupBackupState
 {
+    Unknown = 0,
     Ok,
     Late,
     VerifyFailed,
     /// <summary>Snapshot incomplet persistant (backup interrompu).</summary>
     Stuck,
     Ignored,
-    Unknown,
 }
 
 /// <summary>Etat global agrege - derive uniquement des groupes non ignores.</summary>
 public enum OverallBackupState
 {
     /// <summary>Aucune source / pas de donnees de backup.</summary>
-    Unknown,
+    Unknown = 0,
     Ok,
+    Warning,
     Late,
     Stuck,
     VerifyFailed,
