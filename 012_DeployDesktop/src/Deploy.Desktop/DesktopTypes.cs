@@ -1,12 +1,10 @@
 namespace GalbeRa.Deploy.Desktop;
 
-public enum IconChoice { Keep, Msi, Custom }
-
-public enum PublishMethod { Api, Ssh }
+public enum IconChoice { Unchanged, KeepFromMsi, Replace, Remove }
 
 public enum ServerOs { Linux, Windows }
 
-public enum ServerRuntime { SelfContained, Framework }
+public enum ServerRuntime { Native, Framework, Container }
 
 public enum SiteProblem
 {
@@ -20,6 +18,6 @@ public enum SiteProblem
 
 public enum SiteReachability { Unknown, Reachable, Unreachable }
 
-public enum TokenState { Unknown, Missing, Accepted, Refused }
+public enum TokenState { Unknown, Missing, Accepted, Refused, Unverified }
 
-public enum WebServer { Nginx, Apache, Iis, Kestrel }
+public enum WebServer { Nginx, Apache, Iis, Kestrel, Caddy }

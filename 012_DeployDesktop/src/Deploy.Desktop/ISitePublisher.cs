@@ -8,7 +8,7 @@ namespace GalbeRa.Deploy.Desktop;
 public interface ISitePublisher
 {
     Task<PackageInspection> InspectAsync(
-        string msi, Site site, bool replace, CancellationToken cancellation = default);
+        string msi, Site? site, bool replace, CancellationToken cancellation = default);
 
     Task<Site> FindHomeAsync(
         string product, IReadOnlyList<Site> sites, CancellationToken cancellation = default);

@@ -9,5 +9,5 @@ public interface ISiteStatistics
 {
     Task<StatisticsReport> GetAsync(
         Site site, DateOnly firstDay, DateOnly lastDay,
-        string product, CancellationToken cancellation = default);
+        string? productId = null, CancellationToken cancellation = default);
 }

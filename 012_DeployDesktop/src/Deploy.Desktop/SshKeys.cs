@@ -30,6 +30,6 @@ public interface ISshKeys
     void Remove(string id);
 }
 
-public enum SshKeyKind { Ed25519, Rsa4096, SecurityKey }
+public enum SshKeyKind { Ed25519, Rsa, SecurityKey }
 
-public enum SshKeyStorage { File, SecurityKey }
+public enum SshKeyStorage { Local, SecurityKey }

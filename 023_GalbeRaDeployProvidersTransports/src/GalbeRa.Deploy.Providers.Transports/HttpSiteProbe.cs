@@ -31,7 +31,7 @@ public sealed class HttpSiteProbe : ISiteProbe
         int count;
         try
         {
-            count = (await api.GetProductsAsync(anonymous: true, cancellation)).Products.Count;
+            count = (await api.GetProductsAsync(includePending: true, cancellation)).Products.Count;
         }
         catch (Exception ex) when (ex is (HttpRequestException or DeployApiException or JsonException or NotSupportedException or TaskCanceledException) && !cancellation.IsCancellationRequested)
         {
@@ -39,22 +39,22 @@ public sealed class HttpSiteProbe : ISiteProbe
         }
 
         string? token = _tokens.Read(site.Id);
-        if (token is null) return new SiteProbeResult(SiteReachability.Ok, TokenState.Missing, count, null);
+        if (token is null) return new SiteProbeResult(SiteReachability.Reachable, TokenState.Missing, count, null);
         try
         {
             HttpStatusCode status = await api.ProbeTokenAsync(token, cancellation);
             TokenState state = status switch
             {
                 /* 400 = le jeton a passé l'authentification, seule la demande est refusée. */
-                HttpStatusCode.BadRequest => TokenState.Ok,
-                HttpStatusCode.Unauthorized => TokenState.Rejected,
+                HttpStatusCode.BadRequest => TokenState.Accepted,
+                HttpStatusCode.Unauthorized => TokenState.Refused,
                 _ => TokenState.Unverified,
             };
-            return new SiteProbeResult(SiteReachability.Ok, state, count, state is TokenState.Unverified ? $"HTTP {(int)status}" : null);
+            return new SiteProbeResult(SiteReachability.Reachable, state, count, state is TokenState.Unverified ? $"HTTP {(int)status}" : null);
         }
         catch (Exception ex) when (ex is (HttpRequestException or TaskCanceledException) && !cancellation.IsCancellationRequested)
         {
-            return new SiteProbeResult(SiteReachability.Ok, TokenState.Unverified, count, ex.Message);
+            return new SiteProbeResult(SiteReachability.Reachable, TokenState.Unverified, count, ex.Message);
         }
     }
 }

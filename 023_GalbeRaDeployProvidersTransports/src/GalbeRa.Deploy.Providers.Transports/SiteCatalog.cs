@@ -26,7 +26,7 @@ public sealed class SiteCatalog : ISiteCatalog
     {
         using HttpClient http = _createClient!();
         using DeployApiClient api = Api(http, site);
-        return (await api.GetProductsAsync(anonymous: true, cancellation)).Products;
+        return (await api.GetProductsAsync(includePending: true, cancellation)).Products;
     }
 
     public async Task<ProductInfo> GetAsync(Site site, string product, CancellationToken cancellation = default)

@@ -75,7 +75,7 @@ public sealed class SiteContent : ISiteSheets, ISiteStatistics, ISiteDatabase
         if (upload.Notes is not null)
             await api.SaveReleaseNotesAsync(upload.Product, upload.Version, upload.Notes, token, cancellation);
 
-        switch (upload.Icon.Choice)
+        switch (upload.Icon?.Choice)
         {
             case IconChoice.Remove:
                 await api.RemoveIconAsync(upload.Product, token, cancellation);

@@ -12,5 +12,8 @@ public enum InstallMode
     Passive = 1,
 
     /// <summary>Aucune fenêtre.</summary>
-    Quiet = 2
+    Quiet = 2,
+
+    /// <summary>Progression visible, une fois le programme appelant fermé.</summary>
+    AfterClose = 3
 }

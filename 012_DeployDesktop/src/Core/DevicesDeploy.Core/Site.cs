@@ -1,3 +1,5 @@
+using GalbeRa.Deploy.Publishing;
+
 namespace GalbeRa.Deploy.Desktop;
 
 /// <summary>

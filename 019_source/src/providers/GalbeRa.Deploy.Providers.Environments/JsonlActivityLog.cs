@@ -179,6 +179,17 @@ public sealed partial class JsonlActivityLog : IActivityLog, IActivityArchive
     }
 
     /// <inheritdoc />
+    public void RemoveRange(IReadOnlyCollection<Guid> ids)
+    {
+        ArgumentNullException.ThrowIfNull(ids);
+        lock (_gate)
+        {
+            var cutoff = Cutoff;
+            Rewrite(ReadAll().Where(e => !ids.Contains(e.Id) && e.At >= cutoff).ToList());
+        }
+    }
+
+    /// <inheritdoc />
     public void Clear()
     {
         lock (_gate)

@@ -1,5 +1,6 @@
 using GalbeRa.Deploy.Api;
 using GalbeRa.Deploy.Desktop;
+using GalbeRa.Deploy.Publishing;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
@@ -30,11 +31,11 @@ public sealed class JsonSiteStore : ISiteStore
     /// <summary>The site that is known from the start, used while there is no stored list.</summary>
     public static Site HistoricalSite() => new()
     {
-        Id = "deploy-galbera",
+        Id = Site.HistoricalId,
         Name = "Production",
         Address = "https://app-host.example",
         Environment = new ServerEnvironment(),
-        Method = PublishMethod.Git,
+        Method = PublishMethod.Api,
         Ssh = new SshEndpoint
         {
             Host = "app-host.example",

@@ -45,7 +45,7 @@ public sealed partial class SiteOperations : ISiteOperations
         var token = _tokens?.Read(site.Id)
             ?? throw new InvalidOperationException("No API token is saved for this site: add it in the window of the site.");
         var environment = ServerInstaller.Arguments(
-            TokenStore.Hash(token), Holder(), interactive: false);
+            TokenStore.Hash(token), Holder(), disableModSecurityForApi: false);
         using var key = OpenKey(site);
         using var ssh = new OpenSsh(Server(site), key.PrivateKeyFile, KnownHosts(site), site.Ssh.Port);
         return await ServerInstaller.InstallWithSudoAsync(ssh, site.Ssh.User, environment, log, cancellation);

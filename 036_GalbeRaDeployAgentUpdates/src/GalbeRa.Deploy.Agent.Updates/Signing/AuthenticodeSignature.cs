@@ -59,6 +59,8 @@ public sealed record AuthenticodeSignature
 
     public DateTimeOffset? Timestamp { get; init; }
 
+    public bool IsTimestamped => Timestamp is not null;
+
     public string? SignerName => Signer?.GetNameInfo(X509NameType.SimpleName, forIssuer: false);
 
     public string? SignerIssuer => Signer?.GetNameInfo(X509NameType.SimpleName, forIssuer: true);

@@ -1,6 +1,7 @@
 namespace GalbeRa.Deploy.Desktop;
 
 using System.Text;
+using GalbeRa.Deploy.Publishing;
 
 /** The dimensions of an image — reported without judging its size. */
 public sealed record ImageProbe(string Format, int Width, int Height);
