@@ -290,7 +290,8 @@ public sealed class PbsStandIn : IAsyncDisposable
         int cut = ticket.LastIndexOf( "::", StringComparison.Ordinal );
         string[] parts = cut < 0 ? [] : ticket[..cut].Split( ':' );
         if (parts is not ["PBS", var user, var time] || !SameText( Sign( ticket[..cut] ), ticket[(cut + 2)..] )
-            || Math.Abs( DateTimeOffset.UtcNow.ToUnixTimeSeconds() - Convert.ToInt64( time, 16 ) ) > 7200)
+            || !long.TryParse( time, System.Globalization.NumberStyles.AllowHexSpecifier, null, out long issued )
+            || Math.Abs( DateTimeOffset.UtcNow.ToUnixTimeSeconds() - issued ) > 7200)
         {
             throw new PbsError( "authentication failed - invalid ticket.", 401 );
         }
@@ -410,12 +411,13 @@ public sealed class PbsStandIn : IAsyncDisposable
             session = OpenSession( q, isReader );
             _options.Log?.Invoke( $"{user}: {(isReader ? "reader" : "backup")} session {session.Name} opened" );
         }
-        catch (PbsError error)
+        catch (Exception error) when (error is not OperationCanceledException)
         {
-            _options.Log?.Invoke( $"upgrade {path}: {error.Status} {error.Message}" );
+            int status = error is PbsError pbs ? pbs.Status : 400;
+            _options.Log?.Invoke( $"upgrade {path}: {status} {error.Message}" );
             byte[] body = Encoding.UTF8.GetBytes( error.Message );
             await output.WriteAsync( Encoding.ASCII.GetBytes(
-                $"HTTP/1.1 {error.Status} {ReasonPhrases.GetReasonPhrase( error.Status )}\r\n"
+                $"HTTP/1.1 {status} {ReasonPhrases.GetReasonPhrase( status )}\r\n"
                 + $"Content-Type: text/plain; charset=utf-8\r\nContent-Length: {body.Length}\r\nConnection: close\r\n\r\n" ) );
             await output.WriteAsync( body );
             return;

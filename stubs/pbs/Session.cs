@@ -335,7 +335,7 @@ internal sealed class Session( Datastore store, string type, string id, long tim
         byte[] file = File.Exists( path ) ? File.ReadAllBytes( path ) : throw new PbsError( $"manifest names missing file '{name}'" );
         bool blob = name!.EndsWith( ".blob", StringComparison.Ordinal );
         string actual = Convert.ToHexStringLower( blob ? SHA256.HashData( file ) : file.AsSpan( 32, 32 ) );
-        if (actual != csum || blob && file.Length.ToString( CultureInfo.InvariantCulture ) != size)
+        if (!string.Equals( actual, csum, StringComparison.OrdinalIgnoreCase ) || blob && file.Length.ToString( CultureInfo.InvariantCulture ) != size)
         {
             throw new PbsError( $"manifest does not match file '{name}'" );
         }
