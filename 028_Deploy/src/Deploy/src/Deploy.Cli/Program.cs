@@ -493,8 +493,8 @@ static Command SignCommand()
 
         Output.Warning(parse.GetValue(method) switch
         {
-            SigningMethod.Yubikey => "Saisissez votre PIN, puis touchez la YubiKey quand elle clignote.",
-            _ when parse.GetValue(signIn) == AzureSignIn.Browser
+            SigningMethod.YubiKey => "Saisissez votre PIN, puis touchez la YubiKey quand elle clignote.",
+            _ when parse.GetValue(signIn) == AzureSignIn.Navigateur
                 => "Connectez-vous à Microsoft dans la fenêtre du navigateur (rôle Artifact Signing Certificate Profile Signer).",
             _ => "Connexion Microsoft conservée ; le navigateur ne s'ouvre que si elle a expiré."
         });
@@ -920,7 +920,7 @@ Command CatalogCommand()
 
             if (name == null)
             {
-                ProductList list = await api.GetProductsAsync(detail: true, cancellation);
+                ProductList list = await api.GetProductsAsync(includePending: true, cancellation);
 
                 foreach (ProductInfo entry in list.Products)
                 {
