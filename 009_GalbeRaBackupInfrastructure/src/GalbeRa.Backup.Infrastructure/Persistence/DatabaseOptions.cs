@@ -1,3 +1,6 @@
 namespace GalbeRa.Backup.Infrastructure.Persistence;
 
-public sealed record DatabaseOptions(bool UseMigrations);
+public sealed record DatabaseOptions(bool ApplyMigrations)
+{
+    public bool UseMigrations => ApplyMigrations;
+}

@@ -5,6 +5,7 @@ public enum BackupMode
     Auto,
     Incremental,
     Full,
+    Accelerated = Incremental,
 }
 
 public enum BackupSourceKind
@@ -15,7 +16,7 @@ public enum BackupSourceKind
     Application,
 }
 
-public enum EncryptionMode { None, ClientSide }
+public enum EncryptionMode { None, ClientSide, Client = ClientSide, Gcm = ClientSide, ContentAndContext = ClientSide }
 
 public sealed record RetentionPolicy
 {

@@ -1,6 +1,6 @@
 namespace GalbeRa.Backup.Domain.Jobs;
 
-public enum SnapshotMode { Auto, Vss, Direct }
+public enum SnapshotMode { Auto, Vss, Direct, VolumeShadow = Vss }
 
 public enum JobRunState
 {
@@ -10,4 +10,8 @@ public enum JobRunState
     Warning,
     Failed,
     Cancelled,
+    Interrupted,
+    Planned = Queued,
+    CompletedWithWarnings = Warning,
+    SucceededWithWarnings = Warning,
 }

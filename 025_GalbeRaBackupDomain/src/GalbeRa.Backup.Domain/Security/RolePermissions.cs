@@ -11,6 +11,7 @@ public static class RolePermissions
 
     public static bool Allows(AppRole role, Permission permission) => role switch
     {
+        _ when permission == Permission.None => role != AppRole.None,
         AppRole.Operator => OperatorPermissions.Contains(permission),
         AppRole.Administrator => true,
         _ => false

@@ -1,3 +1,3 @@
 namespace GalbeRa.Backup.Domain.Targets;
 
-public enum TargetAuthMethod { ApiToken, Password }
+public enum TargetAuthMethod { ApiToken, Password, Token = ApiToken }

@@ -21,5 +21,7 @@ public enum IpcStatus
     Denied,
     UnknownCommand,
     Invalid,
-    Failed
+    Failed,
+    Unsupported = UnknownCommand,
+    InternalError = Failed
 }

@@ -51,7 +51,7 @@ public sealed record ServiceKeyMasterCopy(string MasterFingerprint, string Wrapp
 }
 
 /// <summary>État de la clé du coffre : `Readable` est le signal déclencheur (RG 8.2).</summary>
-public sealed record ServiceKeyStatusDto(bool Readable, bool RecoveryPending, string MasterFingerprint);
+public sealed record ServiceKeyStatusDto(bool Readable, bool RecoveryPending, string? MasterFingerprint);
 
 /// <summary>
 /// Le code de reprise imprimable (RG 8.2) : la clé du coffre elle‑même (32 octets), en Base32‑Crockford

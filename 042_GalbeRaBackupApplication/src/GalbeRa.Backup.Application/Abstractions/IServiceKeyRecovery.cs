@@ -25,7 +25,7 @@ public interface IServiceKeyRecovery
     void ConfirmRecoverySaved();
 
     /// <summary>En-tête à placer sur chaque sauvegarde du produit, quelle qu'en soit la nature.</summary>
-    ServiceKeyMasterCopy MasterCopy();
+    ServiceKeyMasterCopy? MasterCopy();
 
     /// <summary>Appelé juste après la création de la clé : l'en-tête porte ce fichier, permettant d'y reprendre la main sans le code.</summary>
     void WriteMasterCopy(byte[] subjectPublicKeyInfo, string fingerprint);

@@ -11,4 +11,10 @@ public enum ModuleMaturity
 
     /// <summary>Stabilisé : les sauvegardes produites sont censées pouvoir être restaurées par les versions ultérieures.</summary>
     Stable,
+
+    /// <summary>Socle dont les autres modules dépendent, livré pour ce qu'ils en utilisent.</summary>
+    Foundation,
+
+    /// <summary>Livré en partie : une part des fonctions annoncées manque encore.</summary>
+    Partial,
 }

@@ -93,6 +93,7 @@ public static class DependencyInjection
         // Le compte du service traverse l'interface admin : c'est lui qui doit accéder aux fichiers
         // qu'il manipule (déclarer un dossier source sous un compte qui ne peut pas le lire ferait
         // échouer chaque copie). Les administrateurs pourront de toute façon le retirer.
+        if (OperatingSystem.IsWindows())
         using (var identity = WindowsIdentity.GetCurrent())
         {
             if (identity.User?.Value is { } serviceAccount)

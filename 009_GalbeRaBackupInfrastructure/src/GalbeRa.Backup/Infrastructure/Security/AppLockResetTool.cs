@@ -26,7 +26,8 @@ public static class AppLockResetTool
         ArgumentNullException.ThrowIfNull(paths);
         ArgumentNullException.ThrowIfNull(output);
 
-        string account;
+        string account = Environment.UserName;
+        if (OperatingSystem.IsWindows())
         using (var identity = WindowsIdentity.GetCurrent()) account = identity.Name;
 
         // Le réglage est chiffré avec la clé du service : c'est précisément ce qui empêche un
