@@ -125,7 +125,7 @@ public static class Formats
         return new DatabaseStatus
         {
             Engine = settings.Engine, Available = problem is null, Problem = problem, Source = DatabaseSources.Api,
-            Servers = servers?.Split(',')[0].Trim() is { } first && settings.Engine == DatabaseEngines.SqlServer ? first : servers,
+            Servers = settings.Engine == DatabaseEngines.SqlServer ? host : servers,
             Port = port, Database = Part("Database", "Initial Catalog"), User = Part("Username", "User ID", "User Id", "Uid", "User")
         };
     }
