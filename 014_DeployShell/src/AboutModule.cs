@@ -11,7 +11,7 @@ public sealed class AboutModule(ToolUpdateViewModel update) : IModule
     public string Title => Strings.About_Title;
     public string Glyph => "\uE946";
     public int Order => 100;
-    public RailPlacement Placement => RailPlacement.Footer;
+    public RailPlacement Placement => RailPlacement.Bottom;
     public Uri Views { get; } = new("/GalbeRa.Deploy.Shell;component/Views/Templates.xaml", UriKind.Relative);
 
     public object CreatePage() => new AboutPage(update);

@@ -142,7 +142,7 @@ public sealed partial class ShellViewModel : ObservableObject, INavigator
             var result = await _probe.ProbeAsync(site);
             IsConnected = result is not null
                 && result.Reachability == SiteReachability.Reachable
-                && result.Token == TokenState.Valid;
+                && result.Token == TokenState.Accepted;
             ConnectionText = string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
                 IsConnected ? Strings.Presence_Connected : Strings.Presence_NotConnected,
