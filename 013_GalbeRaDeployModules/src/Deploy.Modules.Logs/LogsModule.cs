@@ -18,7 +18,7 @@ public sealed class LogsModule(LogsServices services) : IModule
 
 	public Uri Views { get; } = new("/GalbeRa.Deploy.Modules.Logs;component/Views/Templates.xaml", UriKind.Relative);
 
-	public RailPlacement Placement => RailPlacement.Nav;
+	public RailPlacement Placement => RailPlacement.Top;
 
 	public object CreatePage() => new LogsViewModel(services);
 }

@@ -1,7 +1,4 @@
 using System.Windows;
-using GalbeRa.Deploy.Core;
-using GalbeRa.Deploy.Core.Logs;
-using GalbeRa.Deploy.UI.Themes;
 
 namespace GalbeRa.Deploy.Modules.Logs;
 
