@@ -347,8 +347,8 @@ public sealed partial class SettingsViewModel : ObservableObject
             Error = null;
             _services.Log.Write(new ActivityEntry
             {
-                Level = ActivityLevel.Info,
-                Kind = ActivityKind.SettingsChanged,
+                Level = ActivityLevel.Information,
+                Kind = ActivityKind.Settings,
                 Message = string.Format(CultureInfo.CurrentCulture, ChangedFormat, setting, value),
             });
         }
