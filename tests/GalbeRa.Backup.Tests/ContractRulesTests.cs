@@ -42,7 +42,8 @@ public sealed class ContractRulesTests
         Assert.Null(RecoveryCode.Parse(code + "U"));
     }
 
-    // Which role may do what: operators view, back up and restore; only administrators manage; no role, nothing.
+    // Which role may do what: operators view, back up and restore; only administrators manage; a command open to
+    // every role (Permission.None) is open to operators too; no role, nothing.
     [Fact]
     public void RolePermissions_grant_each_role_its_share()
     {
@@ -55,5 +56,8 @@ public sealed class ContractRulesTests
         Assert.True(RolePermissions.Allows(AppRole.Operator, Permission.Restore));
         Assert.False(RolePermissions.Allows(AppRole.Operator, Permission.ManageKeys));
         Assert.False(RolePermissions.Allows(AppRole.Operator, Permission.ManageSettings));
+        Assert.True(RolePermissions.Allows(AppRole.Operator, Permission.None));
+        Assert.True(RolePermissions.Allows(AppRole.Operator, Permission.ServiceView));
+        Assert.False(RolePermissions.Allows(AppRole.Operator, Permission.ServerAdmin));
     }
 }

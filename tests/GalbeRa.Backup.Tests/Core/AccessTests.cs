@@ -1,0 +1,62 @@
+using GalbeRa.Backup.Contracts;
+using GalbeRa.Backup.Contracts.Ipc;
+
+namespace GalbeRa.Backup.Tests.Core;
+
+// B5: administrators list, add and remove the groups that may use the service; the service keeps them from locking
+// everyone, or themselves, out.
+public sealed class AccessTests
+{
+    [Fact]
+    public async Task Access_groups_are_listed_added_and_removed_over_the_pipe()
+    {
+        await using var host = await CoreHost.StartAsync();
+
+        var access = await host.OkAsync<AccessInfoDto>(IpcCommands.Access);
+        Assert.Contains(access.Administrators, g => g.Sid == CoreHost.MySid);
+        Assert.Contains(access.Operators, g => g.Sid == "S-1-5-32-551");
+
+        // A group is given by SID, as the console sends it, or by name.
+        access = await host.OkAsync<AccessInfoDto>(IpcCommands.AddAccessGroup, new AccessChangeRequest("Operator", "root"));
+        Assert.Contains(access.Operators, g => g.Sid == "S-1-22-2-0");
+        access = await host.OkAsync<AccessInfoDto>(IpcCommands.RemoveAccessGroup, new AccessChangeRequest("Operator", "S-1-22-2-0"));
+        Assert.DoesNotContain(access.Operators, g => g.Sid == "S-1-22-2-0");
+
+        // Kept across a restart of the service: the list lives in the sealed settings.
+        await host.OkAsync<AccessInfoDto>(IpcCommands.AddAccessGroup, new AccessChangeRequest("Administrator", "S-1-22-2-424242"));
+        await host.DisposeAsync();
+        await using var again = await CoreHost.StartAsync(host.Data);
+        Assert.Contains((await again.OkAsync<AccessInfoDto>(IpcCommands.Access)).Administrators, g => g.Sid == "S-1-22-2-424242");
+    }
+
+    [Fact]
+    public async Task Access_changes_that_would_lock_out_are_refused()
+    {
+        await using var host = await CoreHost.StartAsync();
+
+        foreach (var other in (await host.OkAsync<AccessInfoDto>(IpcCommands.Access)).Administrators.Where(g => g.Sid != CoreHost.MySid))
+        {
+            await host.OkAsync<AccessInfoDto>(IpcCommands.RemoveAccessGroup, new AccessChangeRequest("Administrator", other.Sid));
+        }
+        Assert.Equal("core.access.last-admin", await Refusal(host, IpcCommands.RemoveAccessGroup, new AccessChangeRequest("Administrator", CoreHost.MySid)));
+
+        await host.OkAsync<AccessInfoDto>(IpcCommands.AddAccessGroup, new AccessChangeRequest("Administrator", "S-1-22-2-424242"));
+        Assert.Equal("core.access.self-lockout", await Refusal(host, IpcCommands.RemoveAccessGroup, new AccessChangeRequest("Administrator", CoreHost.MySid)));
+
+        Assert.Equal("core.access.already", await Refusal(host, IpcCommands.AddAccessGroup, new AccessChangeRequest("Administrator", "S-1-22-2-424242")));
+        Assert.Equal("core.access.group-unknown", await Refusal(host, IpcCommands.AddAccessGroup, new AccessChangeRequest("Operator", "no-such-group-here")));
+        Assert.Equal("core.access.group-unknown", await Refusal(host, IpcCommands.RemoveAccessGroup, new AccessChangeRequest("Operator", "S-1-22-2-7")));
+        Assert.Equal("core.access.role-invalid", await Refusal(host, IpcCommands.AddAccessGroup, new AccessChangeRequest("Owner", "root")));
+
+        // The refused changes were not written.
+        var access = await host.OkAsync<AccessInfoDto>(IpcCommands.Access);
+        Assert.Equal([CoreHost.MySid, "S-1-22-2-424242"], access.Administrators.Select(g => g.Sid));
+    }
+
+    private static async Task<string?> Refusal(CoreHost host, string command, object payload)
+    {
+        var response = await host.SendAsync(command, payload);
+        Assert.Equal(IpcStatus.Invalid, response.Status);
+        return response.Error;
+    }
+}
