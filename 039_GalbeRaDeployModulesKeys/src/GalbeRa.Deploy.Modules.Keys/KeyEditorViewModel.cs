@@ -14,7 +14,7 @@ namespace GalbeRa.Deploy.Modules.Keys;
 /// does the work, and its error messages become the problem text.
 /// </summary>
 public sealed partial class KeyEditorViewModel(ISshKeys keys, KeyEditorMode mode, IReadOnlyList<string> existing)
-    : HostedDialog("")
+    : HostedDialog
 {
     public IReadOnlyList<Choice<KeyEditorMode>> Modes { get; } =
     [
@@ -26,7 +26,7 @@ public sealed partial class KeyEditorViewModel(ISshKeys keys, KeyEditorMode mode
     public IReadOnlyList<Choice<SshKeyKind>> Kinds { get; } =
     [
         new(SshKeyKind.Ed25519, Strings.Kind_Ed25519, ""),
-        new(SshKeyKind.Rsa4096, Strings.Kind_Rsa4096, "")
+        new(SshKeyKind.Rsa, Strings.Kind_Rsa4096, "")
     ];
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(Title), nameof(IsCreate), nameof(IsImport), nameof(IsSecurityKey), nameof(RunText))]

@@ -16,7 +16,7 @@ public sealed class KeysModule(KeysServices services) : IModule
     public string Title { get; } = Strings.Title;
     public string Glyph => "\uE8D7";          // Permissions
     public int Order => 40;
-    public RailPlacement Placement => RailPlacement.Full;
+    public RailPlacement Placement => RailPlacement.Top;
     public Uri Views { get; } = new("/GalbeRa.Deploy.Modules.Keys;component/Views/Templates.xaml", UriKind.Relative);
 
     public object CreatePage() => new KeysViewModel(services);

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using GalbeRa.Deploy.UI.Services;
 
 namespace GalbeRa.Deploy.Modules.Keys.Views;
 

@@ -130,7 +130,7 @@ public sealed partial class KeysViewModel : ObservableObject, INavigationAware
         {
             _services.Keys.Remove(row.Name);
             Error = null;
-            Write(ActivityLevel.Notice, RemovedFormat, row.Info, row.Fingerprint);
+            Write(ActivityLevel.Information, RemovedFormat, row.Info, row.Fingerprint);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
@@ -152,7 +152,7 @@ public sealed partial class KeysViewModel : ObservableObject, INavigationAware
         foreach (KeyRowViewModel row in Rows.Where(r => !before.Contains(r.Name)))
         {
             Write(
-                ActivityLevel.Info,
+                ActivityLevel.Information,
                 mode == KeyEditorMode.Import ? ImportedFormat : CreatedFormat,
                 row.Info,
                 row.Fingerprint + " · " + row.StorageText);
