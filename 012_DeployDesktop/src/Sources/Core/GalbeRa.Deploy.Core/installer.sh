@@ -49,8 +49,8 @@ restart() {
         if [ -f "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null; then
             for _ in $(seq 50); do kill -0 "$(cat "$pidfile")" 2>/dev/null || break; sleep 0.1; done
         fi
-        runuser -u "$ACCOUNT" -- setsid "$ROOT/app/GalbeRa.Deploy.Server" --urls "$URLS" \
-            >> "/var/log/$SERVICE.log" 2>&1 < /dev/null &
+        HOME="$(getent passwd "$ACCOUNT" | cut -d: -f6)" setsid setpriv --reuid="$ACCOUNT" --regid="$ACCOUNT" --init-groups \
+            "$ROOT/app/GalbeRa.Deploy.Server" --urls "$URLS" >> "/var/log/$SERVICE.log" 2>&1 < /dev/null &
         echo $! > "$pidfile"
     fi
     echo "Service $SERVICE (re)démarré : $URLS"
