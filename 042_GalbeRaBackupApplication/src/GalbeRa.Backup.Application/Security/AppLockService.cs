@@ -122,6 +122,10 @@ public sealed class AppLockService(IServiceSettingsStore store, TimeProvider tim
             return new AppLockSessionDto(session!, current.ExpiresUtc, newCode);
         }
 
+        foreach (var expired in _sessions.Where(s => s.Value.ExpiresUtc <= now))
+        {
+            _sessions.TryRemove(expired.Key, out _);
+        }
         var token = WebAuthnVerifier.Base64Url(RandomNumberGenerator.GetBytes(32));
         var opened = new Session(caller.Sid, now + SessionLifetime, now, request.StepUp ? now : null, enrolling);
         _sessions[token] = opened;

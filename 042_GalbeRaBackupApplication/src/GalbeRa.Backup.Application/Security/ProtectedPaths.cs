@@ -85,6 +85,12 @@ public static class ProtectedPaths
         }
     }
 
-    private static string Sddl(string inherit, SecurityIdentifier? reader, string read) =>
-        $"D:PAI(A;{inherit};FA;;;SY)(A;{inherit};FA;;;BA)" + (reader is null ? string.Empty : $"(A;{inherit};{read};;;{reader.Value})");
+    /// <summary>SYSTEM, les Administrateurs et le compte du service (s'il est un autre) : contrôle total.</summary>
+    [SupportedOSPlatform("windows")]
+    private static string Sddl(string inherit, SecurityIdentifier? reader, string read)
+    {
+        using var self = WindowsIdentity.GetCurrent();
+        return $"D:PAI(A;{inherit};FA;;;SY)(A;{inherit};FA;;;BA)(A;{inherit};FA;;;{self.User!.Value})"
+            + (reader is null ? string.Empty : $"(A;{inherit};{read};;;{reader.Value})");
+    }
 }

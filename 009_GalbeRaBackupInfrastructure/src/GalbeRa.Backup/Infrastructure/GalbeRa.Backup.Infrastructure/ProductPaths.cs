@@ -12,7 +12,7 @@ public sealed class ProductPaths : IProductFolders
     public ProductPaths(string? dataDirectory = null)
     {
         DataDirectory = string.IsNullOrWhiteSpace(dataDirectory)
-            ? Path.Combine(Environment.GetFolderPath(
+            ? !OperatingSystem.IsWindows() ? "/var/lib/galbera-backup" : Path.Combine(Environment.GetFolderPath(
                     Environment.SpecialFolder.CommonApplicationData),
                 "GalbeRa", "Backup")
             : Path.GetFullPath(Environment.ExpandEnvironmentVariables(dataDirectory));
