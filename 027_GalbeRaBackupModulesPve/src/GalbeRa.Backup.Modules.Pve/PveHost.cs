@@ -19,6 +19,8 @@ internal sealed record PveServer(
 {
     public const string Section = "pve";
 
+    public PveServerDto ToDto() => new(Id, Name, Host, Port, UserId, TokenName, Fingerprint, SecretId is not null);
+
     public static string SecretPurpose(Guid id) =>
         $"pve:{id:N}";
 
@@ -34,13 +36,13 @@ internal sealed class PveCommand(
     string command,
     Permission permission,
     IServiceScopeFactory scopes,
-    Func<IServiceProvider, IpcCommandContext, CancellationToken, Task<object>> run)
+    Func<IServiceProvider, IpcCommandContext, CancellationToken, Task<object?>> run)
     : IIpcCommandHandler
 {
     public string Command { get; } = command;
     public Permission RequiredPermission { get; } = permission;
 
-    public async Task<object> HandleAsync(
+    public async Task<object?> HandleAsync(
         IpcCommandContext context,
         CancellationToken cancellationToken)
     {

@@ -103,7 +103,8 @@ internal static class PveCommandHandlers
             dto.Port,
             userId,
             token,
-            CertificateFingerprint.TryParse(fingerprint, out CertificateFingerprint? pinned) ? pinned.ToString() : string.Empty);
+            CertificateFingerprint.TryParse(fingerprint, out CertificateFingerprint? pinned) ? pinned.ToString() : string.Empty,
+            SecretId: null);
     }
 
     private static void Register(
