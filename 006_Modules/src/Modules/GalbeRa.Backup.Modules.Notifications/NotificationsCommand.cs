@@ -185,10 +185,10 @@ internal static class NotificationCommands
             NotificationSeverity.Information,
             "Test",
             message,
-            ResourceKey: null,
-            JobId: null,
-            At: DateTimeOffset.UtcNow,
-            Source: "Test");
+            JobName: string.Empty,
+            RunId: null,
+            TimeUtc: DateTimeOffset.UtcNow,
+            TitleKey: "Test");
 
         // Each channel is attempted in a fixed order; the code and detail report whichever
         // broke first.

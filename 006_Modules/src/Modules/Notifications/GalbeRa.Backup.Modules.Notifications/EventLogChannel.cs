@@ -17,7 +17,7 @@ internal sealed class EventLogChannel(IServiceScopeFactory scopes) : INotificati
         ArgumentNullException.ThrowIfNull(notification);
 
         await using var scope = scopes.CreateAsyncScope();
-        var settings = await scope.ServiceProvider.GetRequiredService<IServiceSettingsStore>().ReadAsync<NotificationSettings>("notifications", cancellationToken) ?? new();
+        var settings = (await scope.ServiceProvider.GetRequiredService<IServiceSettingsStore>().ReadAsync<NotificationSettings>("notifications", cancellationToken) ?? new()).Migrated();
         if (settings.EventLog)
         {
             Write(notification, settings.ResolveCulture());

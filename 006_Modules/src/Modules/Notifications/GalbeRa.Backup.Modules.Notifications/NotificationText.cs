@@ -4,7 +4,7 @@ using GalbeRa.Backup.Application.Abstractions;
 
 namespace GalbeRa.Backup.Modules.Notifications;
 
-using Backup.Resources;
+using GalbeRa.Backup.Resources;
 
 /// <summary>Renders a notification. One rendering for every channel so they stay consistent.</summary>
 internal static class NotificationText
