@@ -18,6 +18,9 @@ public sealed class VssModule : IBackupModule
 
     public void AddServices(IServiceCollection services, IConfiguration configuration)
     {
-        services.AddSingleton<ISnapshotProvider, WmiSnapshotProvider>();
+        if (OperatingSystem.IsWindows())
+        {
+            services.AddSingleton<ISnapshotProvider, WmiSnapshotProvider>();
+        }
     }
 }

@@ -46,7 +46,7 @@ public sealed partial class WmiSnapshotProvider : ISnapshotProvider
 
     internal static string ShadowPath(string device, string relative)
     {
-        return relative.Length == 0 ? device + "\\\\" : device + "\\" + relative;
+        return relative.Length == 0 ? device + "\\" : device + "\\" + relative;
     }
 
     [System.Text.RegularExpressions.GeneratedRegex("^\\{[0-9A-Fa-f]{8}-([0-9A-Fa-f]{4}-){3}[0-9A-Fa-f]{12}\\}$")]
