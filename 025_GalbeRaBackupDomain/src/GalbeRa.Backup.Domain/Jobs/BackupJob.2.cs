@@ -14,6 +14,9 @@ public enum BackupSourceKind
     Volume,
     BareMetal,
     Application,
+    HyperVVm,
+    // Names the job commands and modules use: the wire value of JobDto.SourceKind is parsed by name.
+    Applications = Application, DrivesBitmap = Volume, SystemImage = BareMetal,
 }
 
 public enum EncryptionMode { None, ClientSide, Client = ClientSide, Gcm = ClientSide, ContentAndContext = ClientSide }

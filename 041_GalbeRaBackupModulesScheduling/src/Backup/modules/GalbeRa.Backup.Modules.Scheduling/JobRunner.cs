@@ -359,7 +359,7 @@ public sealed class JobRunner : IAsyncDisposable
         try
         {
             return await provider.CreateAsync(
-                volumes, deviceMode: job.SourceKind == BackupSourceKind.HyperVVm, cancellationToken);
+                volumes, includeWriters: job.SourceKind == BackupSourceKind.HyperVVm, cancellationToken);
         }
         catch (Exception e) when (e is not OperationCanceledException)
         {

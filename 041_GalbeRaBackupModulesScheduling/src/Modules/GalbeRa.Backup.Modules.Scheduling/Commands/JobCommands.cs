@@ -45,6 +45,22 @@ internal static class JobCommands
             currentItem);
     }
 
+    public static JobDto ToDto(BackupJob job)
+    {
+        ArgumentNullException.ThrowIfNull(job);
+        var options = job.Options;
+        return new JobDto(job.Id, job.Name, job.BackupId, job.SourceKind.ToString(), job.Sources, job.Exclusions,
+            job.TargetId, job.Schedule,
+            new RetentionDto(job.Retention.KeepLast, job.Retention.KeepHourly, job.Retention.KeepDaily,
+                job.Retention.KeepWeekly, job.Retention.KeepMonthly, job.Retention.KeepYearly),
+            new JobOptionsDto(options.Mode.ToString(), options.Snapshot.ToString(), options.Encryption.ToString(),
+                options.EncryptionKeyId, options.RateLimitBytesPerSecond,
+                options.AllowedWindow?.Start.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
+                options.AllowedWindow?.End.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty,
+                options.NetworkUser, options.NetworkSecretId is not null, options.ServerManagedRetention),
+            job.IsEnabled);
+    }
+
     // ---- validation ---------------------------------------------------------
 
     /// <summary>
