@@ -1,5 +1,8 @@
+using GalbeRa.Backup.Application.Abstractions;
+using GalbeRa.Backup.Application.Security;
 using GalbeRa.Backup.Contracts;
 using GalbeRa.Backup.Contracts.Ipc;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.Core;
 
@@ -51,6 +54,29 @@ public sealed class AccessTests
         // The refused changes were not written.
         var access = await host.OkAsync<AccessInfoDto>(IpcCommands.Access);
         Assert.Equal([CoreHost.MySid, "S-1-22-2-424242"], access.Administrators.Select(g => g.Sid));
+    }
+
+    // The role decides: an operator sees the status and the lock but is refused administration; no role, nothing.
+    [Fact]
+    public async Task Roles_decide_what_a_caller_may_do()
+    {
+        await using var host = await CoreHost.StartAsync();
+        var store = host.Services.GetRequiredService<IServiceSettingsStore>();
+        await store.WriteAsync(AccessRules.Section, new AccessOptions { AdministratorGroupSids = ["S-1-22-2-424242"], OperatorGroupSids = [CoreHost.MySid] }, default);
+
+        Assert.Equal("Operator", (await host.OkAsync<ServiceStatusDto>(IpcCommands.ServiceStatus)).CallerRole);
+        await host.OkAsync<AppLockStateDto>(AppLockCommands.State);
+        foreach (var command in new[] { IpcCommands.Access, IpcCommands.ServiceLogRead, IpcCommands.ServiceKeyStatus, AppLockCommands.Settings })
+        {
+            var response = await host.SendAsync(command);
+            Assert.Equal((IpcStatus.Denied, "core.access.denied"), (response.Status, response.Error));
+        }
+
+        await using var other = await CoreHost.StartAsync();
+        await other.Services.GetRequiredService<IServiceSettingsStore>().WriteAsync(
+            AccessRules.Section, new AccessOptions { AdministratorGroupSids = ["S-1-22-2-424242"], OperatorGroupSids = [] }, default);
+        Assert.Equal(IpcStatus.Denied, (await other.SendAsync(IpcCommands.ServiceStatus)).Status);
+        Assert.Equal(IpcStatus.Denied, (await other.SendAsync(AppLockCommands.State)).Status);
     }
 
     private static async Task<string?> Refusal(CoreHost host, string command, object payload)

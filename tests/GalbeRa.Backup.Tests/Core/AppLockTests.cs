@@ -71,6 +71,14 @@ public sealed class AppLockTests
 
         await host.OkAsync<AppLockSessionDto>(AppLockCommands.Unlock, new AppLockUnlockRequest(null, Password, null, null, null, true), session.Token);
         await host.OkAsync<AccessInfoDto>(IpcCommands.AddAccessGroup, add, session.Token);
+
+        // The recovery code opens the lock once and is replaced by a new one.
+        var code = await host.OkAsync<string>(AppLockCommands.RecoveryCode, session: session.Token);
+        var recovered = await host.OkAsync<AppLockSessionDto>(AppLockCommands.Unlock, new AppLockUnlockRequest(null, null, null, null, code, false));
+        Assert.NotNull(recovered.NewRecoveryCode);
+        Assert.NotEqual(code, recovered.NewRecoveryCode);
+        Assert.Equal((IpcStatus.Invalid, "app-lock.recovery-wrong"),
+            await StatusAsync(host, AppLockCommands.Unlock, new AppLockUnlockRequest(null, null, null, null, code, false)));
     }
 
     // --reset-app-lock: offline, the lock is turned off with its keys kept; the service then logs the reset once.
