@@ -5,7 +5,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Text;
 using GalbeRa.Deploy.Contracts;
-using GalbeRa.Deploy.Core;
 using GalbeRa.Deploy.Desktop;
 using GalbeRa.Deploy.Publishing;
 using GalbeRa.Deploy.UI;
@@ -175,7 +174,7 @@ public sealed partial class SheetEditorViewModel : ObservableObject
     {
         ArgumentNullException.ThrowIfNull(pick);
 
-        if (pick.FromMsi)
+        if (pick.Square)
         {
             _iconChoice = IconChoice.KeepFromMsi;
             _customIcon = null;
@@ -187,7 +186,7 @@ public sealed partial class SheetEditorViewModel : ObservableObject
             _iconChoice = IconChoice.Replace;
             _customIcon = pick.Png;
             IconPreview = pick.Png;
-            IconSource = string.Format(CultureInfo.CurrentCulture, ChosenFormat, pick.Name);
+            IconSource = string.Format(CultureInfo.CurrentCulture, ChosenFormat, pick.Source);
         }
     }
 

@@ -1,16 +1,15 @@
 using System.IO;
 
 using CommunityToolkit.Mvvm.ComponentModel;
-using GalbeRa.Deploy.Updates;
 
 namespace GalbeRa.Deploy.Modules.Publishing;
 
 public sealed record IconFolder(string Name, string Path);
-public sealed record IconSourceViewModel(string Name, string Folder, string Detail);
+public sealed record IconSourceViewModel(string Name, string? Folder, string? Detail);
 
 public sealed partial class IconCandidateViewModel : ObservableObject
 {
-    public IconCandidateViewModel(string name, string path)
+    public IconCandidateViewModel(string name, string? path = null)
     {
         Name = name;
         Path = path;
@@ -18,7 +17,7 @@ public sealed partial class IconCandidateViewModel : ObservableObject
 
     public string Name { get; }
 
-    public string Path { get; }
+    public string? Path { get; }
 
     [ObservableProperty] private byte[]? _preview;
     [ObservableProperty] private string _meta = "";

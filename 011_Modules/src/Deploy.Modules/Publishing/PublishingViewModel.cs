@@ -139,7 +139,7 @@ public sealed partial class PublishingViewModel : ObservableObject, INavigationA
         AddLog(opening);
         _services.Log.Write(new ActivityEntry
         {
-            Level = ActivityLevel.Info,
+            Level = ActivityLevel.Information,
             Kind = ActivityKind.Publish,
             Message = opening,
             Detail = $"{inspection.Product} {inspection.Version} · {Channel} · {MethodText} · SHA-256 {inspection.Sha256}",
@@ -191,7 +191,7 @@ public sealed partial class PublishingViewModel : ObservableObject, INavigationA
             });
             Message = line;
             MessageIsError = true;
-            item.State = item.Inspection?.Issues.Count > 0 ? MsiState.Warning : MsiState.Available;
+            item.State = item.Inspection?.Issues.Count > 0 ? MsiState.Warnings : MsiState.Ready;
         }
     }
 
@@ -306,8 +306,8 @@ public sealed partial class PublishingViewModel : ObservableObject, INavigationA
             }
 
             item.State = !inspection.CanPublish ? MsiState.Blocked
-                : inspection.Issues.Count > 0 ? MsiState.Warning
-                : MsiState.Available;
+                : inspection.Issues.Count > 0 ? MsiState.Warnings
+                : MsiState.Ready;
         }
         catch (Exception ex) when (ex is IOException or InvalidOperationException or UnauthorizedAccessException or Win32Exception or InvalidDataException)
         {

@@ -24,9 +24,3 @@ public sealed partial class ScreenshotItemViewModel : ObservableObject
     public byte[] Upload { get; }          // contenu à envoyer
     public string Name { get; }
 }
-
-/// <summary>
-/// Icône choisie pour l'en-tête de la carte : <see cref="FromMsi"/> vrai = extraite du MSI,
-/// faux = fichier fourni par l'utilisateur.
-/// </summary>
-public sealed record IconPick(bool FromMsi, byte[] Png, string Name);
