@@ -1,11 +1,14 @@
 using System.Diagnostics;
 using System.Net;
 using GalbeRa.Deploy.Api;
+using GalbeRa.Deploy.Msi;
+using GalbeRa.Deploy.Publishing;
 using GalbeRa.Deploy.Server;
+using GalbeRa.Deploy.Signing;
 
 namespace GalbeRa.Deploy.Tests;
 
-// `serveur installer` (C11) and `site deployer` (C10) over a real sshd, as the `deploy` account with its limited sudo.
+// `serveur installer` (C11), `site deployer` (C10) and publishing over SSH (C2) against a real sshd, as the `deploy` account with its limited sudo.
 [Collection("deploy")]
 public sealed class SshJobTests
 {
@@ -62,6 +65,16 @@ public sealed class SshJobTests
                     await Task.Delay(200);
                 }
             }
+
+            // Publishing over SSH: the package, its sheet and the server's own `ajouter`, then the online version read back.
+            var msi = Path.Combine(Directory.CreateTempSubdirectory("msi-").FullName, "Outil.Ssh-2.0.0.msi");
+            await File.WriteAllBytesAsync(msi, [0xD0, 0xCF, 0x11, 0xE0, 0xA1, 0xB1, 0x1A, 0xE1, 42]);
+            var inspection = PackageInspection.Inspect(msi,
+                new MsiPackage(new Dictionary<string, string> { ["ProductName"] = "Outil SSH", ["ProductVersion"] = "2.0.0", ["UpgradeCode"] = "{5B0F37B4-6F1D-4C57-9E0A-3C2B1E7A9D10}" }, "x64;1033", null),
+                new AuthenticodeSignature { Status = SignatureStatus.Valid, ErrorCode = 0, Timestamp = DateTimeOffset.UtcNow });
+            var published = await new Publisher(new PublishOptions { Method = PublishMethod.Ssh, BaseAddress = served, Validate = true }).PublishAsync(inspection);
+            Assert.True(published.FixedAddressUpdated);
+            Assert.Equal(inspection.Sha256, (await api.GetProductAsync("Outil.Ssh"))!.Versions!.Single().Sha256);
         }
         finally
         {

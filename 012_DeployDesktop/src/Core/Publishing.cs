@@ -33,8 +33,7 @@ public sealed record PublishOptions
     /// <summary>Fabrique le client HTTP utilisé pour l'API (facultatif).</summary>
     public Func<HttpClient>? CreateClient { get; init; }
     /// <summary>Publication SSH : comment ajouter un produit au serveur.</summary>
-    public string SshAddCommand { get; init; } =
-        "\"$(if [ -d '/var/www/updates.example' ]; then echo '/var/www/updates.example'; else echo '/var/www/updates-legacy.example'; fi)/app/GalbeRa.Deploy.Server\" ajouter";
+    public string SshAddCommand { get; init; } = Server.SiteDeployer.AddCommand;
 }
 /// <summary>Le résultat d'une publication.</summary>
 public sealed record PublishResult(

@@ -44,7 +44,7 @@ internal static partial class MsiNative
 [SupportedOSPlatform("windows")]
 public sealed class MsiPackage
 {
-    private MsiPackage(
+    internal MsiPackage(
         IReadOnlyDictionary<string, string> properties,
         string template,
         byte[]? icon)

@@ -45,6 +45,15 @@ public sealed class PackageInspection
         return inspection;
     }
 
+    /// <summary>Inspecte un MSI dont la table Property est déjà lue et la signature déjà vérifiée.</summary>
+    internal static PackageInspection Inspect(string path, MsiPackage package, AuthenticodeSignature signature) {
+        var file = new FileInfo(Path.GetFullPath(path));
+        using var stream = file.OpenRead();
+        var inspection = new PackageInspection(file) { Signature = signature, Sha256 = Convert.ToHexStringLower(SHA256.HashData(stream)), Package = package };
+        inspection.Check();
+        return inspection;
+    }
+
     private void Check() {
         if (PackageName.TryParse(File.Name, out var product, out var version)) {
             Product = product;
@@ -53,7 +62,7 @@ public sealed class PackageInspection
             + " (attendu <Produit>-X.Y.Z.msi ; produit : lettres, chiffres, point, souligné, sans trait d'union).");
 
         try {
-            Package = MsiPackage.Read(File.FullName);
+            Package ??= MsiPackage.Read(File.FullName);
         } catch (InvalidDataException ex) {
             Block(ex.Message);
         }
