@@ -15,7 +15,7 @@ public interface ISiteDatabase
 
     Task<GeolocationStatus> GetGeolocationAsync(Site site, CancellationToken cancellation = default);
 
-    Task<GeolocationStatus> SendGeolocationAsync(Site site, string path, CancellationToken cancellation = default);
+    Task<GeolocationStatus> SetGeolocationAsync(Site site, string path, CancellationToken cancellation = default);
 
     Task<GeolocationStatus> RemoveGeolocationAsync(Site site, CancellationToken cancellation = default);
 }

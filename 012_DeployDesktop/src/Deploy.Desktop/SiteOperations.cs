@@ -9,7 +9,7 @@ public interface ISiteOperations
 {
     Task<int> TestSshAsync(Site site, CancellationToken cancellation = default);
 
-    Task<bool> UpdateCodeAsync(Site site, Action<string> log, CancellationToken cancellation = default);
+    Task<bool> UpdateAsync(Site site, Action<string> log, CancellationToken cancellation = default);
 
     Task<ServerInstallStep> InstallServerAsync(Site site, Action<string> log, CancellationToken cancellation = default);
 

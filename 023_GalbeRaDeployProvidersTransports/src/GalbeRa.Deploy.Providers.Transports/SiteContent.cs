@@ -166,7 +166,7 @@ public sealed class SiteContent : ISiteSheets, ISiteStatistics, ISiteDatabase
     /// l'envoi. Tout autre fichier part tel quel.</para>
     /// <para>Le délai d'envoi est porté à un quart d'heure.</para>
     /// </summary>
-    public async Task<GeolocationStatus> SendGeolocationAsync(Site site, string path, CancellationToken cancellation = default)
+    public async Task<GeolocationStatus> SetGeolocationAsync(Site site, string path, CancellationToken cancellation = default)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(path);
         string token = Token(site);

@@ -30,6 +30,7 @@ public sealed class PackageInspection
     public bool CanPublish => !_issues.Any(issue => issue.Blocking);
 
     public static PackageInspection Inspect(string path) {
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException("Inspection d'un MSI : msi.dll et WinTrust, sous Windows seulement.");
         var file = new FileInfo(Path.GetFullPath(path));
         if (!file.Exists) throw new FileNotFoundException("MSI introuvable.", file.FullName);
 

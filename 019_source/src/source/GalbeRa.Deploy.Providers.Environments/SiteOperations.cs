@@ -29,7 +29,7 @@ public sealed partial class SiteOperations : ISiteOperations
         return await ssh.ExecuteAsync("true", cancellation);
     }
 
-    public async Task<bool> UpdateCodeAsync(Site site, Action<string>? log, CancellationToken cancellation = default)
+    public async Task<bool> UpdateAsync(Site site, Action<string>? log, CancellationToken cancellation = default)
     {
         ArgumentNullException.ThrowIfNull(site);
         if (!SiteDeployer.IsRepository(site.CodeUpdate.Repository))
