@@ -79,6 +79,25 @@ public sealed class AccessTests
         Assert.Equal(IpcStatus.Denied, (await other.SendAsync(AppLockCommands.State)).Status);
     }
 
+    // At start the groups of a managed deployment are added to those in force; nothing is taken away.
+    [Fact]
+    public async Task Deployment_groups_are_added_at_start()
+    {
+        var deployed = new DeploymentGroups(["S-1-22-2-5000"], ["S-1-22-2-5001", "S-1-5-32-551"]);
+        await using var host = await CoreHost.StartAsync([], s => s.AddSingleton<IDeploymentAccessSource>(new Deployed(deployed)));
+
+        await host.Services.GetRequiredService<DeploymentAccess>().ApplyAsync(default);
+
+        var access = await host.OkAsync<AccessInfoDto>(IpcCommands.Access);
+        Assert.Equal(new[] { "S-1-22-2-5000", "S-1-5-32-544", CoreHost.MySid }.Order(StringComparer.Ordinal), access.Administrators.Select(g => g.Sid).Order(StringComparer.Ordinal));
+        Assert.Equal(["S-1-22-2-5001", "S-1-5-32-551"], access.Operators.Select(g => g.Sid).Order(StringComparer.Ordinal));
+    }
+
+    private sealed class Deployed(DeploymentGroups groups) : IDeploymentAccessSource
+    {
+        public DeploymentGroups Read() => groups;
+    }
+
     private static async Task<string?> Refusal(CoreHost host, string command, object payload)
     {
         var response = await host.SendAsync(command, payload);

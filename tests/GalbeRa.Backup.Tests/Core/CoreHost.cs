@@ -1,6 +1,7 @@
 using System.Text.Json;
 using GalbeRa.Backup.Application;
 using GalbeRa.Backup.Application.Ipc;
+using GalbeRa.Backup.Application.Modularity;
 using GalbeRa.Backup.Contracts.Ipc;
 using GalbeRa.Backup.Infrastructure;
 using GalbeRa.Backup.Infrastructure.Ipc;
@@ -43,7 +44,10 @@ internal sealed class CoreHost : IAsyncDisposable
     /// <summary>The test's own account, made an administrator by configuration whatever uid runs the tests.</summary>
     public static string MySid => Application.Security.UnixAccounts.UserPrefix + Uid;
 
-    public static async Task<CoreHost> StartAsync(string? data = null, params string[] settings)
+    public static Task<CoreHost> StartAsync(string? data = null, params string[] settings) => StartAsync([], null, data, settings);
+
+    /// <summary>With modules, as Program loads them, and test replacements of their services.</summary>
+    public static async Task<CoreHost> StartAsync(IEnumerable<IBackupModule> modules, Action<IServiceCollection>? replace, string? data = null, params string[] settings)
     {
         data ??= NewDataFolder();
         var pipe = "galbera-test-" + Guid.NewGuid().ToString("N");
@@ -54,7 +58,8 @@ internal sealed class CoreHost : IAsyncDisposable
         });
         var paths = builder.Services.AddBackupInfrastructure(builder.Configuration);
         DataFolderGuard.Secure(paths);
-        builder.Services.AddBackupApplication(builder.Configuration, []);
+        builder.Services.AddBackupApplication(builder.Configuration, modules);
+        replace?.Invoke(builder.Services);
         builder.Services.AddSingleton(new ServiceHostInfo("1.0.0-test", Environment.MachineName, DateTimeOffset.UtcNow));
         // Key unreadable: only the pipe server stays, as in Program.
         if (!new ServiceKey(paths).IsReadable)
