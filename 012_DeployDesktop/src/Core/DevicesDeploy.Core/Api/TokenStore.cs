@@ -15,7 +15,7 @@ public static class TokenStore
 
     /// <summary>Le fichier du jeton, dans le dossier local de l'utilisateur (celui des sites, clés et journal).</summary>
     public static string DefaultPath =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GalbeRa", "Deploy", "jeton.xml");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "GalbeRa", "Deploy", "jeton.xml");
 
     public static bool Exists() => File.Exists(DefaultPath);
 
