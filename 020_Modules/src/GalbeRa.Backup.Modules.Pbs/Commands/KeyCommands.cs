@@ -182,7 +182,7 @@ internal static class KeyCommands
         jobs.Count(j => j.Options.EncryptionKeyId == key.Id
             || j.Options.PreviousKeyIds.Contains(key.Id)))
     {
-        Kdf = keyFile is null ? null : KeyFile.Protection(keyFile)?.Kind,
+        Kdf = keyFile is null ? null : KeyFile.Protection(keyFile)?.Scheme,
         KdfCost = keyFile is null ? 0 : KeyFile.Protection(keyFile)?.Cost ?? 0,
     };
 

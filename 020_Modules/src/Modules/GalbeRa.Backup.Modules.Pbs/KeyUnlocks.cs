@@ -29,6 +29,8 @@ public sealed class KeyUnlocks : IKeyUnlocks
         using (_lock.EnterScope()) return _unlocked.Where(u => Same(u.Key.Sid, callerSid) && u.Value > now).Select(u => u.Key.KeyId).ToHashSet();
     }
 
+    public bool IsUnlocked(string callerSid, Guid keyId) => ExpiresAt(callerSid, keyId) is not null;
+
     public DateTimeOffset? ExpiresAt(string callerSid, Guid keyId)
     {
         using (_lock.EnterScope()) return _unlocked.TryGetValue((Normalize(callerSid), keyId), out DateTimeOffset expires) && expires > _time.GetUtcNow() ? expires : null;

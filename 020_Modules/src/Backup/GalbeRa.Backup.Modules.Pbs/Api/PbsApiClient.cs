@@ -89,6 +89,10 @@ public sealed class PbsApiClient : IDisposable
         return string.Join( '&', pairs );
     }
 
+    /// <summary>The same, from <c>(key, value)</c> pairs; a null value is left out, a list repeats its key.</summary>
+    public static string Query( params (string Key, object? Value)[] parameters ) =>
+        Query( parameters.Select( p => new KeyValuePair<string, object?>( p.Key, p.Value ) ) );
+
     /// <summary>Both authentication forms: <c>Authorization</c> token of API or ticket + CSRF of Web.</summary>
     public async Task<IReadOnlyList<KeyValuePair<string, string>>> AuthenticationHeadersAsync(
         bool write, CancellationToken cancellationToken )

@@ -15,3 +15,10 @@ public sealed record PbsTokenCredential( string UserId, string TokenName, string
     /// <summary><c>"userid!tokenname"</c>.</summary>
     public override string ToString() => UserId + "!" + TokenName;
 }
+
+/// <summary>A user's password, traded for a ticket through <c>access/ticket</c>.</summary>
+public sealed record PbsPasswordCredential( string UserId, string Password ) : PbsCredential( UserId )
+{
+    /// <summary><c>"userid"</c>, without the password.</summary>
+    public override string ToString() => UserId;
+}

@@ -67,7 +67,7 @@ public static class MasterKey
             .Select(b => b.ToString("x2", CultureInfo.InvariantCulture)));
 
     /// <summary>Maps persisted key material to the read-only API contract.</summary>
-    public static MasterKeyDto? ToDto(MasterKeySettings? settings)
+    public static MasterKeyDto? ToDto(this MasterKeySettings? settings)
         => settings?.PublicKey is { } b64 &&
            settings.Fingerprint is { } fingerprint &&
            settings.SetUtc is { } setUtc
