@@ -81,6 +81,31 @@ public sealed class AppLockTests
             await StatusAsync(host, AppLockCommands.Unlock, new AppLockUnlockRequest(null, null, null, null, code, false)));
     }
 
+    // Two factors: the password alone opens only the enrolment of a first key; then password and key together open.
+    [Fact]
+    public async Task Two_factor_lock_forces_a_first_key_then_needs_both()
+    {
+        await using var host = await CoreHost.StartAsync();
+        await host.OkAsync<AppLockSettingsDto>(AppLockCommands.Save, new AppLockSaveRequest(Settings(enabled: true) with { Mode = "TwoFactors" }, Password));
+
+        var enrolling = await host.OkAsync<AppLockSessionDto>(AppLockCommands.Unlock, new AppLockUnlockRequest(null, Password, null, null, null, false));
+        Assert.True((await host.OkAsync<AppLockStateDto>(AppLockCommands.State, session: enrolling.Token)) is { NeedsEnrollment: true, Unlocked: false });
+        Assert.Equal((IpcStatus.Denied, AppLockService.Locked), await StatusAsync(host, IpcCommands.Access, session: enrolling.Token));
+
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var challenge = await host.OkAsync<AppLockChallengeDto>(AppLockCommands.Challenge);
+        var (attestation, created) = Registration(key, challenge.Challenge);
+        var credential = await host.OkAsync<AppLockCredentialDto>(AppLockCommands.Enroll,
+            new AppLockEnrollRequest("Fido2", "Desk key", challenge.Id, attestation, created, null, null), enrolling.Token);
+
+        Assert.Equal((IpcStatus.Invalid, "app-lock.factor-missing"),
+            await StatusAsync(host, AppLockCommands.Unlock, new AppLockUnlockRequest(null, Password, null, null, null, false)));
+        challenge = await host.OkAsync<AppLockChallengeDto>(AppLockCommands.Challenge);
+        var both = await host.OkAsync<AppLockSessionDto>(AppLockCommands.Unlock,
+            new AppLockUnlockRequest(challenge.Id, Password, Assertion(key, credential.CredentialId!, challenge.Challenge, 1), null, null, false));
+        await host.OkAsync<AccessInfoDto>(IpcCommands.Access, session: both.Token);
+    }
+
     // --reset-app-lock: offline, the lock is turned off with its keys kept; the service then logs the reset once.
     [Fact]
     public async Task Reset_tool_turns_the_lock_off_and_the_service_notes_it()
