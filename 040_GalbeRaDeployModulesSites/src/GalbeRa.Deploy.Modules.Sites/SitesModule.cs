@@ -23,7 +23,7 @@ public sealed class SitesModule(SitesServices services) : IModule
     public int Order => 30;
 
     /// <inheritdoc />
-    public RailPlacement Placement => RailPlacement.Main;
+    public RailPlacement Placement => RailPlacement.Top;
 
     /// <inheritdoc />
     public object CreatePage() => new SitesViewModel(_services);

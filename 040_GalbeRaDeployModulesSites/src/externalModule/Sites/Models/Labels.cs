@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text;
 using GalbeRa.Deploy.Desktop;
+using GalbeRa.Deploy.Publishing;
 
 namespace GalbeRa.Deploy.Modules.Sites;
 
@@ -51,9 +52,9 @@ public static class Labels
     /// <summary>The wording and the tone the saved token wears against the white.</summary>
     public static (string Text, Tone Tone) Of(TokenState token) => token switch
     {
-        TokenState.Set => (Strings.Token_Accepted, Tone.Success),
-        TokenState.Rejected => (Strings.Token_Refused, Tone.Danger),
-        TokenState.Empty => (Strings.Token_Missing, Tone.Warning),
+        TokenState.Accepted => (Strings.Token_Accepted, Tone.Success),
+        TokenState.Refused => (Strings.Token_Refused, Tone.Danger),
+        TokenState.Missing => (Strings.Token_Missing, Tone.Warning),
         _ => (Strings.Token_Unknown, Tone.Neutral),
     };
 

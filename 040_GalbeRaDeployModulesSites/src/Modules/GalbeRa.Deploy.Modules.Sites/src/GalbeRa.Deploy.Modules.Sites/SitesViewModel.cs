@@ -131,11 +131,11 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
 
             if (row.Probe.Reachability == SiteReachability.Unreachable)
             {
-                Write(ActivityLevel.Warning, ActivityKind.Health, ProbeFailedFormat, row.Site, row.Probe.Detail);
+                Write(ActivityLevel.Warning, ActivityKind.Connection, ProbeFailedFormat, row.Site, row.Probe.Detail);
             }
-            else if (row.Probe.Token == TokenState.Invalid)
+            else if (row.Probe.Token == TokenState.Refused)
             {
-                Write(ActivityLevel.Error, ActivityKind.Health, TokenRefusedFormat, row.Site, row.Probe.Detail);
+                Write(ActivityLevel.Error, ActivityKind.Connection, TokenRefusedFormat, row.Site, row.Probe.Detail);
             }
         }
         finally
@@ -154,7 +154,7 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
         if (await _services.Host.ShowAsync(editor) && editor.Result is { } site
             && await SaveAndShowAsync(SiteRules.Upsert(_sites, site), site.Id))
         {
-            Write(ActivityLevel.Information, ActivityKind.Sites, AddedFormat, site, null, site.Address);
+            Write(ActivityLevel.Information, ActivityKind.Site, AddedFormat, site, null, site.Address);
         }
     }
 
@@ -173,7 +173,7 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
         if (await _services.Host.ShowAsync(editor) && editor.Result is { } site
             && await SaveAndShowAsync(SiteRules.Upsert(_sites, site), site.Id))
         {
-            Write(ActivityLevel.Information, ActivityKind.Sites, ChangedFormat, site, site.Address);
+            Write(ActivityLevel.Information, ActivityKind.Site, ChangedFormat, site, site.Address);
         }
     }
 
@@ -185,7 +185,7 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
     {
         if (row is not null && row.CanSetDefault && await SaveAndShowAsync(SiteRules.SetDefault(_sites, row.Site.Id), null))
         {
-            Write(ActivityLevel.Information, ActivityKind.Sites, DefaultFormat, row.Site, null);
+            Write(ActivityLevel.Information, ActivityKind.Site, DefaultFormat, row.Site, null);
         }
     }
 
@@ -214,7 +214,7 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
         {
             Write(
                 disable ? ActivityLevel.Warning : ActivityLevel.Information,
-                ActivityKind.Sites,
+                ActivityKind.Site,
                 disable ? DisabledFormat : EnabledFormat,
                 row.Site,
                 null);
@@ -244,7 +244,7 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
         if (await SaveAndShowAsync(SiteRules.Remove(_sites, row.Site.Id), null))
         {
             _services.Tokens.Remove(row.Site.Id);
-            Write(ActivityLevel.Warning, ActivityKind.Sites, RemovedFormat, row.Site, row.Site.Address);
+            Write(ActivityLevel.Warning, ActivityKind.Site, RemovedFormat, row.Site, row.Site.Address);
         }
     }
 
@@ -279,7 +279,7 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
             {
                 Write(
                     operation.Succeeded ? ActivityLevel.Information : ActivityLevel.Error,
-                    ActivityKind.Operations,
+                    ActivityKind.Update,
                     operation.Succeeded ? UpdatedFormat : UpdateFailedFormat,
                     row.Site,
                     string.Join("\n", new[] { operation.Result }.Concat(operation.Log.TakeLast(ConsoleTailSize)).OfType<string>()));
@@ -307,7 +307,7 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
                 // console du site — même longueur.
                 Write(
                     window.Succeeded ? ActivityLevel.Information : ActivityLevel.Warning,
-                    ActivityKind.Operations,
+                    ActivityKind.Update,
                     window.Succeeded ? ServerUpdatedFormat : ServerFailedFormat,
                     row.Site,
                     string.Join("\n", new[] { window.Result }.Concat(window.Log.TakeLast(ConsoleTailSize))));
@@ -347,7 +347,7 @@ public sealed partial class SitesViewModel : ObservableObject, INavigationAware
         {
             Write(
                 window.Succeeded ? ActivityLevel.Information : ActivityLevel.Warning,
-                ActivityKind.Sites,
+                ActivityKind.Site,
                 DatabaseFormat,
                 row.Site,
                 window.Result,

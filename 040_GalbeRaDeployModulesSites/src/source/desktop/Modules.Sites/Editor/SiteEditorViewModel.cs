@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using GalbeRa.Deploy.Desktop;
+using GalbeRa.Deploy.Publishing;
 using GalbeRa.Deploy.UI.Dialogs;
 
 using System.Collections.ObjectModel;
@@ -57,7 +58,7 @@ public sealed partial class SiteEditorViewModel : HostedDialog
             .ToList();
 
         Keys = new(services.Keys.List()
-            .Select(k => new Choice<string?>(k.Id, k.Id + " — " + k.Type + (k.Storage == SshKeyStorage.YubiKey ? " · YubiKey" : ""), k.Fingerprint))
+            .Select(k => new Choice<string?>(k.Id, k.Id + " — " + k.Type + (k.Storage == SshKeyStorage.SecurityKey ? " · YubiKey" : ""), k.Fingerprint))
             .Prepend(new Choice<string?>(null, Strings.Key_None, "")));
 
         _name = start.Name;
