@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
 using GalbeRa.Deploy.Contracts;
-using GalbeRa.Deploy.Core;
 using GalbeRa.Deploy.Desktop;
 using GalbeRa.Deploy.UI.Controls;
 

@@ -376,13 +376,13 @@ public sealed partial class HomeViewModel : ObservableObject, INavigationAware
                         Subtitle(report.Downloads),
                         true,
                         report.Days.Select(d => (double)d.Downloads).ToList(),
-                        labels),
+                        labels, []),
                     "checks" => new HomeStatCard(
                         chart.Label,
                         Subtitle(report.UpdateChecks),
                         true,
                         report.Days.Select(d => (double)d.UpdateChecks).ToList(),
-                        labels),
+                        labels, []),
                     "regions" => new HomeStatCard(chart.Label, SelectedPeriod.Label, false, [], [], StatFormat.Bars(report.Regions.Select(r => (r.Name, r.Count)), 6)),
                     _ => new HomeStatCard(chart.Label, SelectedPeriod.Label, false, [], [], StatFormat.Bars(report.Products.Select(p => (_names.GetValueOrDefault(p.Product) ?? p.Product, p.Downloads)), 6))
                 });
