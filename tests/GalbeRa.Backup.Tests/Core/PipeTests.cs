@@ -40,6 +40,22 @@ public sealed class PipeTests
         }
     }
 
+    // A caller has the time-out to send its request; one account holds at most MaxPendingPerAccount connections.
+    [Fact]
+    public async Task Pipe_limits_the_time_of_a_request_and_the_connections_of_an_account()
+    {
+        await using var host = await CoreHost.StartAsync(null, "--Backup:Pipe:RequestTimeout=00:00:00.3", "--Backup:Pipe:MaxPendingPerAccount=1");
+
+        await using var first = await IpcFraming.ConnectAsync(host.Pipe, TimeSpan.FromSeconds(5), CancellationToken.None);
+        Assert.Equal(IpcStatus.Ok, (await IpcFraming.SendAsync(first, new IpcRequest(IpcCommands.ServiceStatus, null, "1"), CancellationToken.None)).Status);
+        var busy = await host.SendAsync(IpcCommands.ServiceStatus);
+        Assert.Equal((IpcStatus.Denied, "service.busy"), (busy.Status, busy.Error));
+
+        // Silent past the time-out: the service closes the connection, and the account may connect again.
+        Assert.Null(await IpcFraming.ReadAsync<IpcResponse>(first, CancellationToken.None));
+        Assert.Equal(IpcStatus.Ok, (await host.SendAsync(IpcCommands.ServiceStatus)).Status);
+    }
+
     private static byte[] Frame(int length, byte[] body)
     {
         var frame = new byte[4 + body.Length];
