@@ -347,12 +347,12 @@ public sealed partial class CatalogViewModel : ObservableObject, INavigationAwar
         StatsSeries = report.Days.Select(d => (double)d.Downloads).ToList();
         StatsLabels = StatFormat.DayLabels(report.Days.Select(d => d.Date));
 
-        foreach (var bar in StatFormat.Bars(report.Regions.Select(r => (r.Name, r.Count)), limit: 6))
+        foreach (var bar in StatFormat.Bars(report.Regions.Select(r => (r.Name, r.Count)), maximum: 6))
         {
             StatsRegions.Add(bar);
         }
         foreach (var bar in StatFormat.Bars(report.InstalledVersions.Select(v
-            => (v.Version == "autre" ? Strings.Stats_OtherVersion : v.Version, v.Count)), limit: 6, order: true))
+            => (v.Version == "autre" ? Strings.Stats_OtherVersion : v.Version, v.Count)), maximum: 6))
         {
             StatsVersions.Add(bar);
         }
@@ -483,7 +483,7 @@ public sealed partial class CatalogViewModel : ObservableObject, INavigationAwar
             return;
         }
 
-        await ActAsync(row, target, ActivityKind.Uninstall, ActivityLevel.Warning, async () =>
+        await ActAsync(row, target, ActivityKind.Withdrawal, ActivityLevel.Warning, async () =>
         {
             var result = await _services.Catalog.WithdrawAsync(row.Site, row.ProductId, target.Version, reason);
             return (string.Format(CultureInfo.CurrentCulture, WithdrawnFormat, row.Name, target.Version, row.SiteName),
@@ -524,7 +524,7 @@ public sealed partial class CatalogViewModel : ObservableObject, INavigationAwar
             return;
         }
 
-        await ActAsync(row, null, ActivityKind.Config, ActivityLevel.Success, async () =>
+        await ActAsync(row, null, ActivityKind.Update, ActivityLevel.Success, async () =>
         {
             await _services.Catalog.SetMinimumVersionAsync(row.Site, row.ProductId, minimum, reason);
             return (
