@@ -5,7 +5,6 @@ public enum BackupMode
     Auto,
     Incremental,
     Full,
-    Accelerated = Incremental,
 }
 
 public enum BackupSourceKind

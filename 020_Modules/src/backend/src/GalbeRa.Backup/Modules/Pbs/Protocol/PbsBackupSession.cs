@@ -53,7 +53,7 @@ public sealed class PbsBackupSession : IBackupWriter
       query, cancellationToken);
 
     BackupManifest? previous = null;
-    if (options.Mode == BackupMode.Accelerated)
+    if (options.Mode != BackupMode.Full)
     {
       const int maximumIndexSize = 4 * 1024 * 1024 + 64 * 1024;
       var bytes = await session.DownloadAsync("previous", PbsApiClient.Query(("archive-name", "index.json.blob")),
