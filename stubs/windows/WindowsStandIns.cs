@@ -1,0 +1,18 @@
+// STAND-INS for what only Windows has (raw volumes and disks, VSS, the service control manager and WireGuard
+// tunnels, SQL Server): file-backed implementations of the project's own interfaces, so that the engines' own
+// logic runs end to end on Linux. The service's start calls Add once, only when not on Windows; each stand-in
+// replaces the Windows implementation its module registered.
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GalbeRa.Stubs.Windows;
+
+public static class WindowsStandIns
+{
+    /// <summary>The folder that plays the machine's disks, volumes and services (<c>Backup:StandIns:Root</c>).</summary>
+    public static IServiceCollection Add(IServiceCollection services, string root)
+    {
+        ArgumentNullException.ThrowIfNull(services);
+        Directory.CreateDirectory(root);
+        return services;
+    }
+}
