@@ -14,11 +14,17 @@ internal sealed class LocalSshd : IDisposable
     private readonly Process _sshd;
     private readonly DirectoryInfo _folder;
 
-    private LocalSshd(Process sshd, DirectoryInfo folder)
+    private LocalSshd(Process sshd, DirectoryInfo folder, int port)
     {
         _sshd = sshd;
         _folder = folder;
+        Port = port;
     }
+
+    public int Port { get; }
+
+    /// <summary>The host key's public file.</summary>
+    public string HostKey => Path.Combine(_folder.FullName, "hote.pub");
 
     public static int FreePort()
     {
@@ -93,7 +99,7 @@ internal sealed class LocalSshd : IDisposable
         }
         Environment.SetEnvironmentVariable("DEPLOY_SSH_CONFIG", F("ssh_config"));
         Environment.SetEnvironmentVariable("DEPLOY_SSH_CLE_HOTE", (await File.ReadAllTextAsync(F("hote.pub"))).Trim());
-        return new LocalSshd(sshd, folder);
+        return new LocalSshd(sshd, folder, port);
     }
 
     public void Dispose()

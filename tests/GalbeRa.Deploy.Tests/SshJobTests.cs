@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using GalbeRa.Deploy.Api;
 using GalbeRa.Deploy.Msi;
+using GalbeRa.Deploy.Providers.KeyStores;
 using GalbeRa.Deploy.Publishing;
 using GalbeRa.Deploy.Server;
 using GalbeRa.Deploy.Signing;
@@ -19,6 +20,12 @@ public sealed class SshJobTests
     public async Task The_server_is_installed_as_root_once_then_through_sudo_and_its_code_deployed()
     {
         using var sshd = await LocalSshd.StartAsync();
+        // The host key as the site editor pins it: scanned, ed25519, with ssh-keygen's fingerprint.
+        var scan = await new SshHostKeys().ScanAsync("127.0.0.1", sshd.Port);
+        Assert.Equal("ssh-ed25519", scan.Type);
+        Assert.Contains(scan.Fingerprint, await LocalSshd.RunAsync("ssh-keygen", "-lf", sshd.HostKey));
+        Assert.Equal(scan.Fingerprint, new SshHostKeys().FingerprintOf(await File.ReadAllTextAsync(sshd.HostKey)));
+
         var served = $"http://127.0.0.1:{LocalSshd.FreePort()}";
         await LocalSshd.RunAsync("bash", "-c", $"rm -f {Installed}; echo URLS={served} > /etc/default/galbera-deploy");
         DeployProgram.ForgetToken();
@@ -82,10 +89,6 @@ public sealed class SshJobTests
         }
     }
 
-    private static string Repository()
-    {
-        var folder = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(folder.FullName, "GalbeRa.slnx"))) folder = folder.Parent!;
-        return folder.FullName;
-    }
+    private static string Repository([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
+        Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
 }

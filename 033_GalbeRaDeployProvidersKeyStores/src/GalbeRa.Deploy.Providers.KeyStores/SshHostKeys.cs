@@ -42,13 +42,15 @@ public sealed class SshHostKeys : ISshHostKeys
         return new HostKeyScan(line, FingerprintOf(line), best[1]);
     }
 
-    /// <summary>L'empreinte SHA256: d'une ligne « hôte type clé » (ou « type clé »).</summary>
+    /// <summary>L'empreinte SHA256: d'une ligne « [hôte] type clé [commentaire] ».</summary>
     public string FingerprintOf(string line)
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(line);
         var parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var key = parts.Length >= 3 ? parts[2] : parts.Length == 2 ? parts[1] : throw new FormatException("Not a host key line.");
-        return SshKeyVault.Fingerprint(Convert.FromBase64String(key));
+        var type = Array.FindIndex(parts, part => part.StartsWith("ssh-", StringComparison.Ordinal)
+            || part.StartsWith("ecdsa-", StringComparison.Ordinal) || part.StartsWith("sk-", StringComparison.Ordinal));
+        if (type < 0 || type + 1 >= parts.Length) throw new FormatException("Not a host key line.");
+        return SshKeyVault.Fingerprint(Convert.FromBase64String(parts[type + 1]));
     }
 
     private static string Program()
