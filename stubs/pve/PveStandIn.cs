@@ -52,7 +52,7 @@ public static class PveStandIn
         var taskFile = Path.Combine(data, "tasks.json");
 
         JsonObject Cluster() => File.Exists(cluster) ? JsonNode.Parse(File.ReadAllText(cluster))!.AsObject() : [];
-        JsonArray List(string name) => Cluster()[name]?.AsArray() ?? [];
+        JsonArray List(string name) => Cluster()[name]?.DeepClone().AsArray() ?? [];
         JsonArray Tasks() => File.Exists(taskFile) ? JsonNode.Parse(File.ReadAllText(taskFile))!.AsArray() : [];
         static IResult Data(JsonNode? data) => Results.Json(new JsonObject { ["data"] = data });
         static IResult Error(int status, string message) => Results.Json(new JsonObject { ["data"] = null, ["message"] = message }, statusCode: status);

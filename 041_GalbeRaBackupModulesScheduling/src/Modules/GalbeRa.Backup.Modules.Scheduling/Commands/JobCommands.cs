@@ -206,7 +206,7 @@ internal static class JobCommands
 
     private static bool IsLocalPath(string path)
         => path.Length >= 3 && char.IsAsciiLetter(path[0]) && path[1] == ':'
-           && path[2] == '\\' && Path.IsPathFullyQualified(path)
+           && path[2] == '\\' && (!OperatingSystem.IsWindows() || Path.IsPathFullyQualified(path))
            && path.IndexOfAny(Path.GetInvalidPathChars()) < 0;
 
     private static int? NullIfZero(int? value) => value is > 0 ? value : null;
