@@ -6,7 +6,7 @@ using GalbeRa.Deploy.Providers.Transports;
 namespace GalbeRa.Deploy.Tests;
 
 // The desktop app's site operations over the API client against the stand-in: probe, catalog, sheets and media,
-// statistics, database and geolocation.
+// statistics, database and geolocation; the updater's check and download.
 public sealed class SiteProviderTests
 {
     // A 1 x 1 PNG.
@@ -29,6 +29,13 @@ public sealed class SiteProviderTests
         Assert.Equal(VersionStates.Pending, Assert.Single(await catalog.ListAsync(site)).Latest.State);
         Assert.Equal("1.0.0", (await catalog.ValidateAsync(site, "Essai.Fiche", "1.0.0", Channels.Stable)).FixedAddressVersion);
         await Assert.ThrowsAsync<ArgumentException>(() => catalog.WithdrawAsync(site, "Essai.Fiche", "1.0.0", " "));
+
+        // What an installed 0.9.0 is offered, and a download that does not match what the site announced.
+        using var updates = new UpdateClient("Essai.Fiche", new UpdateClientOptions { BaseAddress = running.BaseAddress });
+        var check = await updates.CheckForUpdateAsync(new Version(0, 9, 0));
+        Assert.True(check.Available);
+        var tampered = await Assert.ThrowsAsync<UpdateVerificationException>(() => updates.DownloadAsync(check.Version! with { Sha256 = new string('0', 64) }));
+        Assert.Contains("SHA-256", tampered.Message);
 
         // Sheets and statistics come with the server's database.
         var content = new SiteContent(tokens);
