@@ -7,7 +7,7 @@ namespace GalbeRa.Deploy.App.Legacy;
 
 /// <summary>
 /// L'ex-sélecteur classique reste accessible depuis le rail. Page minimale
-/// (<see cref="RailPlacement.Pinned"/>) qui ouvre <see cref="ClassicWindow"/> en fenêtre non modale.
+/// (<see cref="RailPlacement.Bottom"/>) qui ouvre <see cref="ClassicWindow"/> en fenêtre non modale.
 /// </summary>
 internal sealed class ClassicModule : IModule
 {
@@ -24,7 +24,7 @@ internal sealed class ClassicModule : IModule
     public int Order => 50;
 
     /// <inheritdoc />
-    public RailPlacement Placement => RailPlacement.Pinned;
+    public RailPlacement Placement => RailPlacement.Bottom;
 
     /// <inheritdoc />
     public Uri? Views => null;

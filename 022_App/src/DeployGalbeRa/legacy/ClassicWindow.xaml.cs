@@ -434,7 +434,7 @@ public partial class ClassicWindow : Window
             return;
         var options = new SigningOptions
         {
-            Method = SigningBox.SelectedIndex == 1 ? SigningMethod.Local : SigningMethod.Azure,
+            Method = SigningBox.SelectedIndex == 1 ? SigningMethod.YubiKey : SigningMethod.Azure,
             Description = string.IsNullOrWhiteSpace(SignDescriptionBox.Text) ? null : SignDescriptionBox.Text.Trim(),
         };
         var signer = new CodeSigner(options);
