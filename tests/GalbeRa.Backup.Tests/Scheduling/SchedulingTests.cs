@@ -74,7 +74,8 @@ public sealed class SchedulingTests
         Assert.Equal((IpcStatus.Invalid, "scheduling.job.not-running"), (idle.Status, idle.Error));
     }
 
-    // A finished run is recorded, the older snapshots beyond the retention are forgotten, and the channels are told.
+    // A finished run is recorded, the older snapshots beyond the retention are forgotten, and the channels are told;
+    // a job asking for VSS where no provider is registered (off Windows) reads the live files and ends with a warning.
     [Fact]
     public async Task A_run_is_recorded_pruned_and_notified()
     {
@@ -96,6 +97,15 @@ public sealed class SchedulingTests
         Assert.Equal([-3, -1, 0], _repository.Days(_clock.Now));
         var told = Assert.Single(_inbox.Received);
         Assert.Equal(("Succeeded", job.Name, run.Id), (told.TitleKey, told.JobName, told.RunId));
+
+        await host.OkAsync<JobDto>(SchedulingCommands.SaveJob, new JobSaveRequest(job with { Options = job.Options with { Snapshot = "Vss" } }));
+        _clock.Now = _clock.Now.AddHours(1);
+        await host.OkAsync<RunDto>(SchedulingCommands.RunJob, new JobIdRequest(job.Id));
+        await host.Services.GetRequiredService<JobRunner>().WhenIdleAsync();
+
+        var warned = (await host.OkAsync<List<RunDto>>(SchedulingCommands.ListRuns, new RunListRequest(job.Id, 1)))[0];
+        Assert.Equal(("Warning", "scheduling.vss-unavailable"), (warned.State, warned.Message));
+        Assert.Equal(["Succeeded", "Warning"], _inbox.Received.Select(n => n.TitleKey));
     }
 
     // B13 and B15: a due job starts inside its window and not outside it; a job without a success past the threshold is flagged once.
