@@ -13,6 +13,10 @@ public static class WindowsStandIns
     {
         ArgumentNullException.ThrowIfNull(services);
         Directory.CreateDirectory(root);
+        services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.Services.IServiceControlManager>(new FileServiceControlManager(Path.Combine(root, "services")));
+        services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.Tunnels.ITunnelBackend>(sp => new FileTunnelBackend(sp.GetRequiredService<GalbeRa.Backup.Modules.Vpn.WireGuard.Services.TunnelServiceManager>(), Path.Combine(root, "tunnels")));
+        services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.IKeyPairGenerator, ManagedKeyPairGenerator>();
+        services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.Storage.IProtectedFileSystem, PlainProtectedFileSystem>();
         return services;
     }
 }

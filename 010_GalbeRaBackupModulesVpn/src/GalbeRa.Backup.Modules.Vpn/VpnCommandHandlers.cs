@@ -1,7 +1,6 @@
 using System.Linq;
 using GalbeRa.Backup.Application.Abstractions;
 using GalbeRa.Backup.Application.Ipc;
-using GalbeRa.Backup.Domain.Enums;
 using GalbeRa.Backup.Domain.Security;
 using GalbeRa.Backup.Modules.Vpn.Contracts;
 using GalbeRa.Backup.Modules.Vpn.WireGuard;

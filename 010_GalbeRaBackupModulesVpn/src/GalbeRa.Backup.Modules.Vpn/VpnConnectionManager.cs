@@ -1,6 +1,7 @@
 using GalbeRa.Backup.Application.Abstractions;
 using GalbeRa.Backup.Domain;
 using GalbeRa.Backup.Modules.Vpn.Contracts;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -22,7 +23,7 @@ public sealed partial class VpnConnectionManager : ITargetNetworkAccess, IHosted
 
     private readonly Dictionary<string, IVpnProvider> _providers;
     private readonly IServiceSettingsStore _settings;
-    private readonly ISecretStore _secrets;
+    private readonly IServiceScopeFactory _scopes;
     private readonly TimeProvider _time;
     private readonly ILogger<VpnConnectionManager> _logger;
 
@@ -36,20 +37,20 @@ public sealed partial class VpnConnectionManager : ITargetNetworkAccess, IHosted
     /// <summary>Builds the manager with the providers it has to answer to.</summary>
     /// <param name="providers">One provider for each type of VPN.</param>
     /// <param name="settings">The stored settings.</param>
-    /// <param name="secrets">The secret store which carries the configurations.</param>
+    /// <param name="scopes">A scope for each read of the secret store which carries the configurations.</param>
     /// <param name="time">The clock.</param>
     /// <param name="logger">The logger.</param>
     public VpnConnectionManager(
         IEnumerable<IVpnProvider> providers,
         IServiceSettingsStore settings,
-        ISecretStore secrets,
+        IServiceScopeFactory scopes,
         TimeProvider time,
         ILogger<VpnConnectionManager> logger)
     {
         ArgumentNullException.ThrowIfNull(providers);
         _providers = providers.ToDictionary(provider => provider.Type, StringComparer.Ordinal);
         _settings = settings;
-        _secrets = secrets;
+        _scopes = scopes;
         _time = time;
         _logger = logger;
     }
@@ -185,7 +186,7 @@ public sealed partial class VpnConnectionManager : ITargetNetworkAccess, IHosted
                     Record(
                         profile?.Id ?? Guid.Empty,
                         profile?.Name ?? tunnelName,
-                        VpnJournalKind.Leftover,
+                        VpnJournalKind.LeftoverClosed,
                         purpose: null,
                         code: null);
                 }
@@ -272,7 +273,7 @@ public sealed partial class VpnConnectionManager : ITargetNetworkAccess, IHosted
             link.Settings = settings;
             if (link.Up)
             {
-                Record(profile.Id, profile.Name, VpnJournalKind.AlreadyConnected, purpose, null);
+                Record(profile.Id, profile.Name, VpnJournalKind.Reused, purpose, null);
             }
             else
             {
@@ -300,8 +301,9 @@ public sealed partial class VpnConnectionManager : ITargetNetworkAccess, IHosted
         CancellationToken cancellationToken)
     {
         Record(profile.Id, profile.Name, VpnJournalKind.Connecting, purpose, null);
+        await using var scope = _scopes.CreateAsyncScope();
         var configuration = profile.SecretId is { } secretId
-            ? await _secrets.ReadAsync(secretId, SecretPurpose(profile.Id), cancellationToken).ConfigureAwait(false)
+            ? await scope.ServiceProvider.GetRequiredService<ISecretStore>().ReadAsync(secretId, SecretPurpose(profile.Id), cancellationToken).ConfigureAwait(false)
             : null;
         if (string.IsNullOrEmpty(configuration))
         {

@@ -24,6 +24,18 @@ public static class TunnelServiceHost
             logDirectory) ? 0 : 1;
     }
 
+    /// <summary>
+    /// The start of the service executable when the SCM runs it as a tunnel (<c>/service "(pipe path)"</c>, see
+    /// <see cref="TunnelServiceSpec"/>): runs the tunnel and gives its exit code. False for any other start.
+    /// </summary>
+    public static bool TryRunService(string[] args, out int exitCode)
+    {
+        exitCode = 0;
+        if (args is not [TunnelServiceSpec.ServiceSwitch, var configurationPath]) return false;
+        exitCode = Run(configurationPath);
+        return true;
+    }
+
     public static bool IsAcceptedPath(string? configurationPath) =>
         NamedPipeTunnelConfigurationChannel.TryParsePath(
             configurationPath,

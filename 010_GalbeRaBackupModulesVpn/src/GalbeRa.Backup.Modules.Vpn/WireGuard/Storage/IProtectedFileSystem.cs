@@ -10,3 +10,16 @@ namespace GalbeRa.Backup.Modules.Vpn.WireGuard.Storage;
 /// </param>
 public sealed record ProtectedEntry(bool IsDirectory, bool IsReparsePoint, string? OwnerSid,
     bool HasExpectedAcl);
+
+/// <summary>The folders and files of the tunnels, kept out of reach of other accounts.</summary>
+public interface IProtectedFileSystem
+{
+    /// <summary>Creates <paramref name="path"/> if needed and protects it.</summary>
+    void EnsureDirectory(string path);
+
+    /// <summary>The names of the files of <paramref name="directory"/> ending with <paramref name="suffix"/>.</summary>
+    IReadOnlyList<string> ListFiles(string directory, string suffix);
+
+    /// <summary>Deletes a file; false when there was none.</summary>
+    bool Delete(string path);
+}

@@ -1,8 +1,6 @@
 using System.Globalization;
-using GalbeRa.Backup.Application.Vpn;
 using GalbeRa.Backup.Modules.Vpn.Contracts;
 using GalbeRa.Backup.Modules.Vpn.WireGuard.Configuration;
-using GalbeRa.Backup.Modules.Vpn.WireGuard.Cryptography;
 using GalbeRa.Backup.Modules.Vpn.WireGuard.Storage;
 using GalbeRa.Backup.Modules.Vpn.WireGuard.Tunnels;
 using Microsoft.Extensions.Logging;
@@ -108,7 +106,7 @@ public sealed partial class WireGuardProvider : IVpnProvider
     public async Task DisconnectAsync(VpnProfile profile, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(profile);
-        _ = await _backend.StopAsync(profile.TunnelName, cancellationToken).ConfigureAwait(false);
+        await _backend.StopAsync(profile.TunnelName, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<VpnLinkStatus> GetStatusAsync(VpnProfile profile, CancellationToken cancellationToken)
@@ -120,6 +118,7 @@ public sealed partial class WireGuardProvider : IVpnProvider
             TunnelState.Running => VpnLinkState.Up,
             TunnelState.Starting or TunnelState.Stopping => VpnLinkState.Changing,
             TunnelState.Faulted => VpnLinkState.Faulted,
+            TunnelState.Stopped => VpnLinkState.Absent,
             _ => VpnLinkState.Down,
         };
         return new VpnLinkStatus(state, status.LatestHandshake, status.ReceivedBytes, status.SentBytes);
@@ -155,7 +154,7 @@ public sealed partial class WireGuardProvider : IVpnProvider
 
             try
             {
-                _ = await _backend.StopAsync(tunnelName, cancellationToken).ConfigureAwait(false);
+                await _backend.StopAsync(tunnelName, cancellationToken).ConfigureAwait(false);
                 closed.Add(tunnelName);
             }
             catch (TunnelBackendException exception)
