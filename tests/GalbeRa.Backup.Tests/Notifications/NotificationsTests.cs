@@ -55,12 +55,13 @@ public sealed class NotificationsTests : IAsyncLifetime
         Assert.Contains("This is a test notification sent by " + Environment.MachineName, mail.TextBody);
     }
 
-    // A failure goes at once to whoever takes it immediately; a digest person gets it, with the rest held, at their digest time only.
+    // A failure goes at once to whoever takes it immediately; a digest person gets it, with the rest held, at their
+    // digest time only, and their daily summary of the runs then too.
     [Fact]
     public async Task Notices_go_at_once_or_in_a_digest_at_its_time()
     {
         await _host.OkAsync<NotificationSettingsDto>(NotificationsCommands.SaveSettings, new NotificationSettingsSaveRequest(
-            Settings(Person("Ops", "ops@example.org", "Immediate"), Person("Boss", "boss@example.org", "Digest")), null, false));
+            Settings(Person("Ops", "ops@example.org", "Immediate"), Person("Boss", "boss@example.org", "Digest", summary: true)), null, false));
         var email = _host.Services.GetServices<INotificationChannel>().Single(c => c.Name == "email");
         var worker = _host.Services.GetRequiredService<NotificationOutboxWorker>();
 
@@ -75,8 +76,9 @@ public sealed class NotificationsTests : IAsyncLifetime
         await worker.RunOnceAsync(default);
         await worker.RunOnceAsync(default);
 
-        Assert.Equal(["boss@example.org", "ops@example.org", "ops@example.org"], Recipients());
-        var digest = Mails().Single(m => m.To.Mailboxes.Single().Address == "boss@example.org");
+        Assert.Equal(["boss@example.org", "boss@example.org", "ops@example.org", "ops@example.org"], Recipients());
+        Assert.Contains(Mails(), m => m.Subject.StartsWith("[Backup] Summary 2026-12-07 — 0 run(s), 0 failed", StringComparison.Ordinal));
+        var digest = Mails().Single(m => m.Subject.Contains("notice(s)"));
         Assert.StartsWith("[Backup] Error — 2 notice(s)", digest.Subject);
         Assert.Contains("Job: Documents", digest.TextBody);
         Assert.Contains("Job: Mail", digest.TextBody);
@@ -89,8 +91,8 @@ public sealed class NotificationsTests : IAsyncLifetime
     NotificationSettingsDto Settings(params NotificationPersonDto[] people) =>
         new(EventLog: false, EmailEnabled: true, "127.0.0.1", _port, "None", "", false, "backup@example.org", "Text", "en", 36, people);
 
-    static NotificationPersonDto Person(string name, string address, string delivery) =>
-        new(Guid.Empty, name, address, true, NotificationSituations.Urgent, delivery, "07:30", false, "07:30",
+    static NotificationPersonDto Person(string name, string address, string delivery, bool summary = false) =>
+        new(Guid.Empty, name, address, true, NotificationSituations.Urgent, delivery, "07:30", summary, "07:30",
             [.. Enum.GetNames<DayOfWeek>()], false, "22:00", "07:00");
 
     sealed class Clock(DateTimeOffset now) : TimeProvider
