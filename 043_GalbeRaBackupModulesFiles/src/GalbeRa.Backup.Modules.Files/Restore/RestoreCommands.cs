@@ -44,10 +44,10 @@ internal static class RestoreCommands
     /// <summary>Where a restored item lands, as the console types it: fully qualified, drive
     /// rooted, free of characters no file system can hold.</summary>
     public static bool IsLocalFolder(string path) =>
-        path.Length >= 3
+        (path.Length >= 3
         && char.IsAsciiLetter(path[0])
         && path[1] is ':'
-        && path[2] is '\\'
+        && path[2] is '\\' || !OperatingSystem.IsWindows() && path.StartsWith('/'))
         && Path.IsPathFullyQualified(path)
         && path.IndexOfAny(Path.GetInvalidPathChars()) < 0;
 

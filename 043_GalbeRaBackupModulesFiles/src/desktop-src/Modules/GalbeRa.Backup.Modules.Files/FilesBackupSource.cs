@@ -43,6 +43,8 @@ public sealed partial class FilesBackupSource(ILogger<FilesBackupSource> logger,
   {
     if (NetworkPaths.IsNetworkPath(path))
       return NetworkRoot + "/" + path[2..].TrimEnd('\\').Replace('\\', '/');
+    if (!OperatingSystem.IsWindows() && Path.IsPathRooted(path))
+      return Path.GetFullPath(path).TrimEnd('/')[1..];
 
     var full = Path.GetFullPath(path).TrimEnd('\\');
     if (full.Length < 2 || full[1] != ':' || !char.IsAsciiLetter(full[0]))
@@ -59,6 +61,8 @@ public sealed partial class FilesBackupSource(ILogger<FilesBackupSource> logger,
   {
     ArgumentException.ThrowIfNullOrEmpty(archivePath);
     var segments = archivePath.Split('/', StringSplitOptions.RemoveEmptyEntries);
+    if (!OperatingSystem.IsWindows() && segments[0] != NetworkRoot)
+      return "/" + string.Join('/', segments);
     if (segments[0] == NetworkRoot)
       return @"\\" + string.Join('\\', segments[1..]);
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using Microsoft.Win32.SafeHandles;
 using GalbeRa.Backup.Application.Abstractions;
-using GalbeRa.Backup.Domain.Results;
 
 namespace GalbeRa.Backup.Modules.Files.Restore;
 

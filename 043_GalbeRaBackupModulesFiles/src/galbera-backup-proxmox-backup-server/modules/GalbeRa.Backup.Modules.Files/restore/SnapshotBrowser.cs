@@ -6,7 +6,6 @@ using GalbeRa.Backup.Application.Abstractions;
 using GalbeRa.Backup.Domain.Targets;
 using GalbeRa.Backup.Modules.Files.Contracts;
 using GalbeRa.Backup.Modules.Files.Pxar;
-using GalbeRa.Backup.Modules.Files.Windows;
 using Microsoft.Extensions.Logging;
 // Explorer-style navigation. Each open snapshot keeps its archive in memory for
 // minutes, so browsing does not reopen it from the chunk store every time; the
