@@ -1,6 +1,7 @@
 using GalbeRa.Backup.Application.Abstractions;
 using GalbeRa.Backup.Contracts.Ipc;
 using GalbeRa.Backup.Domain.Jobs;
+using GalbeRa.Backup.Domain.Targets;
 using GalbeRa.Backup.Modules.Files;
 using GalbeRa.Backup.Modules.Files.Contracts;
 using GalbeRa.Backup.Modules.Files.Restore;
@@ -25,14 +26,18 @@ public sealed class FilesModuleTests : IAsyncLifetime
     string _root = null!;
     string _source = null!;
     byte[] _big = null!;
+    TaskCompletionSource? _opening;
 
     public async Task InitializeAsync()
     {
         var options = new PbsStandInOptions();
         options.Tokens[TokenId] = TokenSecret;
         _pbs = await PbsStandIn.StartAsync(Directory.CreateTempSubdirectory("galbera-pbs-").FullName, options);
-        _host = await CoreHost.StartAsync([new PbsModule(), new FilesModule(), new SchedulingModule()], services => services.AddScoped(sp =>
-            new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } }));
+        _host = await CoreHost.StartAsync([new PbsModule(), new FilesModule(), new SchedulingModule()], services =>
+        {
+            services.AddScoped(sp => new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } });
+            services.AddScoped<IBackupRepository>(sp => new HeldRepository(ActivatorUtilities.CreateInstance<PbsRepository>(sp), this));
+        });
 
         // The folder backed up: files, a subfolder, a link and a file the job excludes.
         _root = Directory.CreateTempSubdirectory("galbera-files-").FullName;
@@ -180,6 +185,27 @@ public sealed class FilesModuleTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_restore_runs_alone_and_a_cancelled_one_stops_before_writing()
+    {
+        var job = await JobAsync();
+        var snapshot = (await RunAsync(job)).Snapshot!;
+        var destination = Path.Combine(_root, "restored");
+        var request = new RestoreStartRequest(job.Id, snapshot, [Item("b.bin")], destination, "KeepBoth", false);
+        _opening = new TaskCompletionSource();
+
+        Assert.Equal("Running", (await _host.OkAsync<RestoreStatusDto>("files.restore.start", request)).State);
+        var refused = await _host.SendAsync("files.restore.start", request);
+        Assert.Equal((IpcStatus.Invalid, "files.restore-running"), (refused.Status, refused.Error));
+        Assert.Equal(IpcStatus.Ok, (await _host.SendAsync("files.restore.cancel")).Status);
+        await _host.Services.GetRequiredService<RestoreRunner>().WhenIdleAsync();
+
+        var status = await _host.OkAsync<RestoreStatusDto>("files.restore.status");
+        Assert.Equal(("Cancelled", "files.restore-cancelled"), (status.State, status.Message));
+        Assert.False(File.Exists(Path.Combine(destination, "b.bin")));
+        Assert.Equal("files.restore-not-running", (await _host.SendAsync("files.restore.cancel")).Error);
+    }
+
+    [Fact]
     public async Task Network_test_refuses_a_path_that_is_not_a_share_and_tells_no_share_can_be_opened_off_Windows()
     {
         var refused = await _host.SendAsync(FilesCommands.TestNetwork, new NetworkTestRequest(null, _source, @"OFFICE\backup", "secret"));
@@ -189,5 +215,28 @@ public sealed class FilesModuleTests : IAsyncLifetime
 
         var result = await _host.OkAsync<NetworkTestResult>(FilesCommands.TestNetwork, new NetworkTestRequest(null, @"\\nas\share\docs", @"OFFICE\backup", "secret"));
         Assert.Equal((false, "files.network-unsupported"), (result.Success, result.ErrorCode));
+    }
+
+    /// <summary>The service's repository, whose snapshots open only once the test lets them, when it holds them.</summary>
+    sealed class HeldRepository(IBackupRepository inner, FilesModuleTests test) : IBackupRepository
+    {
+        public Task<IBackupWriter> BeginBackupAsync(BackupTarget target, SnapshotReference snapshot, JobOptions options, CancellationToken cancellationToken) =>
+            inner.BeginBackupAsync(target, snapshot, options, cancellationToken);
+
+        public async Task<IBackupReader> OpenSnapshotAsync(BackupTarget target, SnapshotReference snapshot, JobKeys keys, CancellationToken cancellationToken)
+        {
+            if (test._opening is { } opening)
+                await opening.Task.WaitAsync(cancellationToken);
+            return await inner.OpenSnapshotAsync(target, snapshot, keys, cancellationToken);
+        }
+
+        public Task<IReadOnlyList<SnapshotReference>> ListSnapshotsAsync(BackupTarget target, string backupType, string backupId, CancellationToken cancellationToken) =>
+            inner.ListSnapshotsAsync(target, backupType, backupId, cancellationToken);
+
+        public Task<IReadOnlyList<ListedSnapshot>> ListSnapshotDetailsAsync(BackupTarget target, string backupType, string backupId, CancellationToken cancellationToken) =>
+            inner.ListSnapshotDetailsAsync(target, backupType, backupId, cancellationToken);
+
+        public Task ForgetAsync(BackupTarget target, SnapshotReference snapshot, CancellationToken cancellationToken) =>
+            inner.ForgetAsync(target, snapshot, cancellationToken);
     }
 }
