@@ -67,16 +67,12 @@ public sealed class FilesModuleTests : IAsyncLifetime
         var target = await _host.OkAsync<PbsTargetDto>("pbs.targets.save", new PbsTargetSaveRequest(
             new PbsTargetDto(Guid.Empty, "pbs", "127.0.0.1", _pbs.Port, "store1", string.Empty, "ApiToken", "backup@pbs", "galbera", null, false),
             TokenSecret));
-        var job = new BackupJob
-        {
-            Name = "documents", BackupId = "pc1", SourceKind = BackupSourceKind.Files, TargetId = target.Id,
-            Sources = [_source], Exclusions = ["*.tmp"],
-            Retention = new RetentionPolicy { KeepLast = keepLast },
-            Options = new JobOptions { Snapshot = SnapshotMode.Direct, Encryption = EncryptionMode.None },
-        };
+        // Saved as the console saves it: a local source is an absolute path of this system.
+        var saved = await _host.OkAsync<JobDto>("scheduling.jobs.save", new JobSaveRequest(new JobDto(Guid.Empty, "documents", "pc1", "Files",
+            [_source], ["*.tmp"], target.Id, "", new RetentionDto(keepLast, null, null, null, null, null),
+            new JobOptionsDto("Auto", "Direct", "None", null, null, "", ""), true)));
         await using var scope = _host.Services.CreateAsyncScope();
-        await scope.ServiceProvider.GetRequiredService<IJobStore>().SaveAsync(job, None);
-        return job;
+        return (await scope.ServiceProvider.GetRequiredService<IJobStore>().GetAsync(saved.Id, None))!;
     }
 
     /// <summary>Runs the job now, as the console does, and gives back the run as the history records it.</summary>

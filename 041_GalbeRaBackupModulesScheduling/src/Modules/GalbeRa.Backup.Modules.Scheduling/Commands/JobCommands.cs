@@ -205,8 +205,9 @@ internal static class JobCommands
     }
 
     private static bool IsLocalPath(string path)
-        => path.Length >= 3 && char.IsAsciiLetter(path[0]) && path[1] == ':'
+        => (path.Length >= 3 && char.IsAsciiLetter(path[0]) && path[1] == ':'
            && path[2] == '\\' && (!OperatingSystem.IsWindows() || Path.IsPathFullyQualified(path))
+           || !OperatingSystem.IsWindows() && path.StartsWith('/'))
            && path.IndexOfAny(Path.GetInvalidPathChars()) < 0;
 
     private static int? NullIfZero(int? value) => value is > 0 ? value : null;
