@@ -17,6 +17,7 @@ public static class WindowsStandIns
         services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.Tunnels.ITunnelBackend>(sp => new FileTunnelBackend(sp.GetRequiredService<GalbeRa.Backup.Modules.Vpn.WireGuard.Services.TunnelServiceManager>(), Path.Combine(root, "tunnels")));
         services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.IKeyPairGenerator, ManagedKeyPairGenerator>();
         services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.Storage.IProtectedFileSystem, PlainProtectedFileSystem>();
+        SqlServerStandIn.Add(services, root);
         return services;
     }
 }

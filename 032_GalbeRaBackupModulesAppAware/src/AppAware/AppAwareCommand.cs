@@ -16,6 +16,15 @@ internal sealed class AppAwareCommand(
     public async Task<object?> HandleAsync(IpcCommandContext context, CancellationToken cancellationToken)
     {
         await using var scope = scopes.CreateAsyncScope();
-        return await run(scope.ServiceProvider, context, cancellationToken);
+        try
+        {
+            return await run(scope.ServiceProvider, context, cancellationToken);
+        }
+        catch (Exception ex) when (ex is InvalidOperationException or InvalidDataException
+            && (ex.Message.StartsWith("appaware.", StringComparison.Ordinal) || ex.Message.StartsWith("pbs.", StringComparison.Ordinal)))
+        {
+            // A refusal carries its code to the caller rather than a plain failure.
+            throw new IpcInvalidRequestException(ex.Message);
+        }
     }
 }

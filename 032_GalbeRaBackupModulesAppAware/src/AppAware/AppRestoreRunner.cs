@@ -14,7 +14,7 @@ namespace GalbeRa.Backup.Modules.AppAware;
 
 internal sealed class AppRestoreRunner(
     IServiceScopeFactory scopes,
-    SqlServerAgent sql,
+    ISqlRestore sql,
     TimeProvider time,
     ILogger<AppRestoreRunner> logger) : IAsyncDisposable
 {

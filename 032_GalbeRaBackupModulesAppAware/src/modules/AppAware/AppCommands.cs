@@ -1,5 +1,4 @@
 using System.Text.Json;
-using GalbeRa.Backup.Application.Continuity;
 using GalbeRa.Backup.Application.Security;
 using GalbeRa.Backup.Application.Ipc;
 using GalbeRa.Backup.Domain.Security;

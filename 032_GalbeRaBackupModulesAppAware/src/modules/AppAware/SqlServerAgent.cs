@@ -11,7 +11,7 @@ using GalbeRa.Backup.Application.Security;
 namespace GalbeRa.Backup.Modules.AppAware;
 
 /// <summary>SQL Server application. The dump is an ordinary copy-only full backup, written to a protected working folder under the instance's backup folder.</summary>
-internal sealed class SqlServerAgent(ILogger<SqlServerAgent> logger) : IApplicationAgent
+internal sealed class SqlServerAgent(ILogger<SqlServerAgent> logger) : IApplicationAgent, ISqlRestore
 {
     public string Kind => "SqlServer";
 
