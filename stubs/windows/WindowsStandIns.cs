@@ -13,6 +13,9 @@ public static class WindowsStandIns
     {
         ArgumentNullException.ThrowIfNull(services);
         Directory.CreateDirectory(root);
+        services.AddSingleton<GalbeRa.Backup.Modules.Images.IVolumeOpener>(new FileVolumeOpener(root));
+        services.AddSingleton<GalbeRa.Backup.Modules.BareMetal.Capture.ISystemDiskReader>(new FileSystemDiskReader(root));
+        services.AddSingleton<GalbeRa.Backup.Modules.BareMetal.Restore.IDiskInventory>(new FileDiskInventory(root));
         services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.Services.IServiceControlManager>(new FileServiceControlManager(Path.Combine(root, "services")));
         services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.Tunnels.ITunnelBackend>(sp => new FileTunnelBackend(sp.GetRequiredService<GalbeRa.Backup.Modules.Vpn.WireGuard.Services.TunnelServiceManager>(), Path.Combine(root, "tunnels")));
         services.AddSingleton<GalbeRa.Backup.Modules.Vpn.WireGuard.IKeyPairGenerator, ManagedKeyPairGenerator>();

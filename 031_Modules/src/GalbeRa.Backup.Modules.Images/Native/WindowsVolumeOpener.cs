@@ -47,10 +47,11 @@ internal sealed class WindowsVolumeOpener : IVolumeOpener
             VolumeNative.ClusterSize(root),
             TotalClusters: null,
             DiskNumber: number?.Disk,
-            Start: VolumeNative.Partition(handle));
+            Start: VolumeNative.Partition(handle),
+            UsedBytes: drive.TotalSize - drive.TotalFreeSpace);
     }
 
-    public DiskRecord Disk(int number) => VolumeNative.Disk(number);
+    public DiskRecord? Disk(int number) => VolumeNative.Disk(number);
 
     /// <summary>
     /// A volume read through its open handle.

@@ -288,7 +288,7 @@ internal sealed class ImageRestoreRunner : IAsyncDisposable
                              ?? throw new InvalidOperationException("images.repository-unavailable");
 
             await using var reader = await repository.OpenSnapshotAsync(target, snapshot, keys, cancellation);
-            var catalog = System.Text.Json.JsonSerializer.Deserialize(
+            var catalog = System.Text.Json.JsonSerializer.Deserialize<VolumeCatalog>(
                 (await reader.DownloadBlobAsync("volumes.json.blob", cancellation)).Span,
                 VolumeCatalog.Json) ?? throw new InvalidDataException("images.catalog-invalid");
             var volume = catalog.Volumes.FirstOrDefault(v => v.Letter == letter)
@@ -300,7 +300,7 @@ internal sealed class ImageRestoreRunner : IAsyncDisposable
             var sectorSize = catalog.Disks.FirstOrDefault(d => d.Number == volume.DiskNumber)?.SectorSize;
             var output = mode == ImageRestoreMode.VirtualDisk
                 ? await WriteVirtualDiskAsync(image, volume, sectorSize, destination,
-                    snapshot.Time, new SecurityIdentifier(restore.OwnerSid), restore.Report, cancellation)
+                    snapshot.Time, OperatingSystem.IsWindows() ? new SecurityIdentifier(restore.OwnerSid) : null!, restore.Report, cancellation)
                 : await OverwriteVolumeAsync(image, destination, ProtectedRoots(_folders.DataDirectory), restore.Report, cancellation);
 
             restore.Finish("Succeeded", output, null, _time.GetUtcNow());

@@ -52,12 +52,12 @@ internal sealed class BareMetalSource(ISystemDiskReader reader, ILogger<BareMeta
         // refused.
         if (context.Job.Options.Encryption is not EncryptionMode.ContentAndContext)
         {
-            return new BackupSourceResult(0, ReadErrors: 1, ["baremetal.encryption-required"], Failed: true);
+            return new BackupSourceResult(0, SkippedItems: 1, ["baremetal.encryption-required"], Incomplete: true);
         }
 
         if (reader.SystemDiskNumber is not { } diskNumber)
         {
-            return new BackupSourceResult(0, ReadErrors: 1, ["baremetal.system-disk-unknown"], Failed: true);
+            return new BackupSourceResult(0, SkippedItems: 1, ["baremetal.system-disk-unknown"], Incomplete: true);
         }
 
         var catalog = reader.ReadLayout(diskNumber);
@@ -65,9 +65,9 @@ internal sealed class BareMetalSource(ISystemDiskReader reader, ILogger<BareMeta
         {
             return new BackupSourceResult(
                 0,
-                ReadErrors: 1,
+                SkippedItems: 1,
                 [$"baremetal.disk-layout-unreadable: {diskNumber}"],
-                Failed: true);
+                Incomplete: true);
         }
 
         var notes = new List<string> { "baremetal.direct-read" };
@@ -126,7 +126,7 @@ internal sealed class BareMetalSource(ISystemDiskReader reader, ILogger<BareMeta
             read,
             catalog.Partitions.Count);
 
-        return new BackupSourceResult(read, unreadableBlocks, notes, Failed: unreadableBlocks > 0);
+        return new BackupSourceResult(read, unreadableBlocks, notes, Incomplete: unreadableBlocks > 0);
     }
 
     /// <summary>

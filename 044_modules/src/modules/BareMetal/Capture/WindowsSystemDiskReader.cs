@@ -70,7 +70,7 @@ internal sealed class WindowsSystemDiskReader : ISystemDiskReader
 
     /// <inheritdoc />
     public IDiskImage OpenDisk(int diskNumber) =>
-        new DiskImage(new WindowsVolumeOpener().Open($@"\\.\PhysicalDrive{diskNumber}", string.Empty, readOnly: false));
+        new DiskImage(new WindowsVolumeOpener().Open($@"\\.\PhysicalDrive{diskNumber}", string.Empty, useMap: false));
 
     /// <summary>
     /// The disk as the writer reads it — the same <see cref="IVolumeSource"/> the disk modules use, so a

@@ -146,7 +146,7 @@ internal sealed class BareMetalRestore(ILogger<BareMetalRestore> logger)
     {
         try
         {
-            return JsonSerializer.Deserialize(blob.Span, BareMetalCatalog.Json)
+            return JsonSerializer.Deserialize<BareMetalCatalog>(blob.Span, BareMetalCatalog.Json)
                 ?? throw new InvalidOperationException("baremetal.layout-missing");
         }
         catch (JsonException)

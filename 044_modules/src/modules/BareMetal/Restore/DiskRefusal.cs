@@ -10,4 +10,7 @@ internal enum DiskRefusal
 
     /// <summary>A disk named as protected — refused exactly like the system disk.</summary>
     ProtectedDisk,
+
+    // The names the disk choice uses.
+    System = SystemDisk, Protected = ProtectedDisk,
 }

@@ -34,8 +34,8 @@ internal sealed class WindowsDiskTarget : IDiskTarget
         {
             var identity = VolumeNative.StorageIdentity(_handle);
             return identity is null ? null : new DiskIdentity(
-                identity.Value.Product, identity.Value.Serial, identity.Value.Path, identity.Value.Bus,
-                identity.Value.HasSeekPenalty);
+                identity.Value.Vendor, identity.Value.Product, identity.Value.Serial, identity.Value.Bus,
+                identity.Value.Removable);
         }
     }
 
@@ -51,8 +51,8 @@ internal sealed class WindowsDiskTarget : IDiskTarget
             using var handle = VolumeNative.OpenDevice($@"\\.\PhysicalDrive{number}", nativeAccess: 0);
             var identity = VolumeNative.StorageIdentity(handle);
             return identity is null ? null : new DiskIdentity(
-                identity.Value.Product, identity.Value.Serial, identity.Value.Path, identity.Value.Bus,
-                identity.Value.HasSeekPenalty);
+                identity.Value.Vendor, identity.Value.Product, identity.Value.Serial, identity.Value.Bus,
+                identity.Value.Removable);
         }
         catch (System.IO.IOException)
         {

@@ -17,7 +17,7 @@ internal interface IVolumeOpener
 
     VolumeRecord Describe(char letter);
 
-    DiskRecord Disk(int number);
+    DiskRecord? Disk(int number);
 }
 
 // Every read an imaging step makes against its source goes through this, never through a path:
@@ -28,7 +28,7 @@ internal interface IVolumeOpener
 internal interface IVolumeSource : IDisposable
 {
     long Length { get; }
-    AllocationMap Map { get; }
+    AllocationMap? Map { get; }
 
     void Read(long offset, Span<byte> buffer);
 }
