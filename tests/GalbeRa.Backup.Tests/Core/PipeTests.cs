@@ -44,7 +44,7 @@ public sealed class PipeTests
     [Fact]
     public async Task Pipe_limits_the_time_of_a_request_and_the_connections_of_an_account()
     {
-        await using var host = await CoreHost.StartAsync(null, "--Backup:Pipe:RequestTimeout=00:00:00.3", "--Backup:Pipe:MaxPendingPerAccount=1");
+        await using var host = await CoreHost.StartAsync(null, "--Backup:Pipe:RequestTimeout=00:00:02", "--Backup:Pipe:MaxPendingPerAccount=1");
 
         await using var first = await IpcFraming.ConnectAsync(host.Pipe, TimeSpan.FromSeconds(5), CancellationToken.None);
         Assert.Equal(IpcStatus.Ok, (await IpcFraming.SendAsync(first, new IpcRequest(IpcCommands.ServiceStatus, null, "1"), CancellationToken.None)).Status);

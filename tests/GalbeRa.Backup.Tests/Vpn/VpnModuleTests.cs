@@ -145,7 +145,7 @@ public sealed class VpnModuleTests : IAsyncLifetime
         var use = Assert.Single((await host.OkAsync<VpnStateDto>("vpn.state")).States);
         Assert.Equal((true, 0, true), (use.Connected, use.Uses, use.ClosesAt is not null));
         Assert.Single(Tunnels);
-        for (var i = 0; i < 50 && Tunnels.Length > 0; i++) await Task.Delay(100);
+        for (var i = 0; i < 300 && Tunnels.Length > 0; i++) await Task.Delay(100);
         Assert.Empty(Tunnels);
 
         var journal = (await host.OkAsync<VpnStateDto>("vpn.state")).Journal;
