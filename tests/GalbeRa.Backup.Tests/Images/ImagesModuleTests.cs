@@ -1,3 +1,4 @@
+using System.Buffers.Binary;
 using GalbeRa.Backup.Application.Abstractions;
 using GalbeRa.Backup.Contracts.Ipc;
 using GalbeRa.Backup.Domain.Jobs;
@@ -130,6 +131,7 @@ public sealed class ImagesModuleTests : IAsyncLifetime
         Assert.Equal([0x55, 0xAA], vhd[510..512]);
         Assert.Equal(0x07, vhd[446 + 4]);
         Assert.Equal("conectix"u8.ToArray(), vhd[^512..^504]);
+        Assert.Equal(VirtualDisk.Checksum(vhd.AsSpan(vhd.Length - 512)), BinaryPrimitives.ReadUInt32BigEndian(vhd.AsSpan(vhd.Length - 448)));
     }
 
     [Fact]
