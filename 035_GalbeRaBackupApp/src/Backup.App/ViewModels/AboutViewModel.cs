@@ -82,7 +82,7 @@ public sealed partial class AboutViewModel : PageViewModel
     /// While the page is alive we keep looking for a new version every <see cref="CheckInterval"/>.
     /// `delay` is provided by the caller so that the loop stays testable without waiting an interval.
     /// </summary>
-    public async Task WatchAsync(Func<TimeSpan, CancellationToken, Task> delay, CancellationToken cancellationToken)
+    public async Task WatchAsync(Func<TimeSpan, CancellationToken, Task> delay, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(delay);
         while (!cancellationToken.IsCancellationRequested)

@@ -4,5 +4,5 @@ namespace GalbeRa.Backup.App.Services;
 public interface ICardSigner
 {
     IReadOnlyList<CardCertificate> List();
-    Task<byte[]> SignAsync(string thumbprint, byte[] data, CancellationToken cancellationToken);
+    Task<byte[]> SignAsync(string thumbprint, byte[] data, CancellationToken cancellationToken = default);
 }

@@ -1,3 +1,5 @@
+using System.IO;
+
 namespace GalbeRa.Backup.App.Services;
 
 public interface IDesktopServices

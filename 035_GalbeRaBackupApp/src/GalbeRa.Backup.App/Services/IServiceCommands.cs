@@ -2,6 +2,6 @@ namespace GalbeRa.Backup.App.Services;
 
 public interface IServiceCommands
 {
-    Task<CommandResult<T>> SendAsync<T>(string command, object payload, CancellationToken cancellationToken);
-    Task<string> ExecuteAsync(string command, object payload, CancellationToken cancellationToken);
+    Task<CommandResult<T>> SendAsync<T>(string command, object? payload = null, CancellationToken cancellationToken = default);
+    Task<string?> ExecuteAsync(string command, object? payload = null, CancellationToken cancellationToken = default);
 }

@@ -2,7 +2,7 @@ namespace GalbeRa.Backup.App.Services;
 
 public interface IServiceStatusSource
 {
-    Task<ServiceStatusResult> GetStatusAsync(CancellationToken cancellationToken);
+    Task<ServiceStatusResult> GetStatusAsync(CancellationToken cancellationToken = default);
 }
 
 public enum ServiceConnectionState

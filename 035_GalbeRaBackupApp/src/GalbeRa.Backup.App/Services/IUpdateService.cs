@@ -5,6 +5,6 @@ namespace GalbeRa.Backup.App.Services;
 public interface IUpdateService
 {
     bool IsInstalledBuild { get; }
-    Task<UpdateCheck> CheckAsync(CancellationToken cancellationToken);
+    Task<UpdateCheck?> CheckAsync(CancellationToken cancellationToken);
     Task InstallAsync(PublishedVersion version, CancellationToken cancellationToken);
 }

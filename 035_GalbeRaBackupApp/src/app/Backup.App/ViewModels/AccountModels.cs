@@ -20,7 +20,7 @@ public static ModuleRow From(ModuleInfoDto module)
         var description = Strings.ResourceManager.GetString($"ModuleDesc_{module.Name}", Strings.Culture) ?? module.Description;
         var state = module.Maturity switch
         {
-            "Stable" => Strings.Maturity_Stable,
+            "Stable" or "Foundation" => Strings.Maturity_Stable,
             "Preview" => Strings.Maturity_Preview,
             _ => string.Format(CultureInfo.CurrentCulture, Strings.Maturity_Planned, module.Lot),
         };

@@ -643,7 +643,7 @@ public sealed partial class VpnViewModel : ServicePageViewModel
             IsNew ? null : EditId,
             name,
             SelectedType.Type,
-            _imported ? VpnOrigin.Imported : VpnOrigin.Local,
+            _imported ? VpnOrigin.Imported : VpnOrigin.Manual,
             ShowConfiguration ? Fields() : null,
             SelectedDelay.Value,
             [.. Servers.Where(s => s.IsChecked).Select(s => s.Id)]);

@@ -107,7 +107,7 @@ public sealed class CalendarDay(DateTime date, bool inMonth, bool hasBackup, boo
 public sealed class ArchiveNode : CheckTreeNode
 {
     public ArchiveNode(ArchiveEntryDto entry, ArchiveNode? parent, Func<CheckTreeNode, Task> load, Action? changed = null)
-        : base(parent, entry?.Kind == "Directory", load, changed)
+        : base(parent, entry?.Kind == "Directory", load, changed, parent?.IsChecked == true)
     {
         Entry = entry;
     }

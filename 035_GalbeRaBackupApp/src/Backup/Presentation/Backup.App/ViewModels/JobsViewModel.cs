@@ -91,7 +91,7 @@ public sealed partial class JobsViewModel : ServicePageViewModel
     /// <summary>
     /// Opens the wizard, with the targets and keys of the PBS module.
     /// </summary>
-    public Task OpenWizardAsync(JobDto? job) => RunAsync(async () =>
+    public Task OpenWizardAsync(JobDto? job = null) => RunAsync(async () =>
     {
         var targets = await _commands.SendAsync<List<PbsTargetDto>>("pbs.targets.list");
         var keys = await _commands.SendAsync<List<EncryptionKeyDto>>("pbs.keys.list");

@@ -1,0 +1,301 @@
+using System.Globalization;
+using GalbeRa.Backup.App.Hosting;
+using GalbeRa.Backup.App.Services;
+using GalbeRa.Backup.App.Theming;
+using GalbeRa.Backup.App.ViewModels;
+using GalbeRa.Backup.Application.Abstractions;
+using GalbeRa.Backup.Contracts;
+using GalbeRa.Backup.Infrastructure.Logging;
+using GalbeRa.Backup.Modules.Pbs;
+using GalbeRa.Backup.Modules.Pbs.Api;
+using GalbeRa.Backup.Modules.Scheduling;
+using GalbeRa.Backup.Resources;
+using GalbeRa.Backup.Tests.Core;
+using GalbeRa.Deploy.Contracts;
+using GalbeRa.Stubs.Pbs;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace GalbeRa.Backup.Tests.App;
+
+// A1, A5, A6, A9–A12, A14: the console's view models, built as App.xaml.cs builds them, against the service
+// composed as Program does (Pbs and Scheduling modules) over the real pipe through the real ServiceCommands, the
+// targets against the PBS stand-in. The Windows-only desktop pieces (dialogs, account picker, keys, cards) are
+// replaced by recording doubles.
+public sealed class ConsoleTests : IAsyncLifetime
+{
+    const string TokenId = "backup@pbs!galbera", TokenSecret = "0b5e1f4e-token", Password = "correct horse battery";
+    PbsStandIn _pbs = null!;
+    CoreHost _host = null!;
+    ServiceCommands _commands = null!;
+    readonly Desktop _desktop = new();
+    readonly Theme _theme = new();
+    readonly string _settingsFile = Path.Combine(CoreHost.NewDataFolder(), "settings.json");
+    MainViewModel _main = null!;
+
+    public async Task InitializeAsync()
+    {
+        var options = new PbsStandInOptions();
+        options.Tokens[TokenId] = TokenSecret;
+        _pbs = await PbsStandIn.StartAsync(Directory.CreateTempSubdirectory("galbera-pbs-").FullName, options);
+        _host = await CoreHost.StartAsync([new PbsModule(), new SchedulingModule()], services => services.AddScoped(sp =>
+            new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } }));
+        _commands = new ServiceCommands(_host.Pipe);
+        _main = new MainViewModel(new ServiceStatusSource(_commands), _commands, _desktop, new AppSettingsStore(_settingsFile), _theme,
+            new NoUpdates(), () => { }, new LocalFileSystem(), new DialogHost(), new Accounts(), new NoWebAuthn(), new NoCards());
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _host.DisposeAsync();
+        await _pbs.DisposeAsync();
+    }
+
+    /// <summary>Answers the next confirmation the pages ask, as the dialog's button would.</summary>
+    async Task<T> ConfirmingAsync<T>(Func<Task<T>> action)
+    {
+        var running = action();
+        while (!running.IsCompleted)
+        {
+            if (_main.Dialogs.Pending is { } pending)
+            {
+                pending.ConfirmCommand.Execute(null);
+            }
+            await Task.Delay(20);
+        }
+        return await running;
+    }
+
+    Task ConfirmingAsync(Func<Task> action) => ConfirmingAsync(async () => { await action(); return true; });
+
+    [Fact]
+    public async Task Start_shows_the_connected_service_and_the_callers_role_and_opens_pages()
+    {
+        await _main.StartAsync();
+        Assert.Equal(ServiceConnectionState.Connected, _main.ConnectionState);
+        Assert.Equal(Strings.Service_Connected, _main.ConnectionText);
+        Assert.True(_main.History.IsAdministrator && _main.Settings.IsAdministrator);
+        Assert.Equal(Strings.Role_Administrator, _main.Dashboard.RoleText);
+        Assert.Contains(_main.Dashboard.Modules, m => m.Name == "pbs" && m.StateText != string.Format(CultureInfo.CurrentCulture, Strings.Maturity_Planned, 2));
+        Assert.Null(_main.LockScreen);
+
+        _main.OpenPageCommand.Execute(_main.Targets);
+        Assert.Same(_main.Targets, _main.CurrentPage);
+        await _main.GoAsync(HomeAction.Keys);
+        Assert.Same(_main.Keys, _main.CurrentPage);
+        _main.GoHomeCommand.Execute(null);
+        Assert.Same(_main.Dashboard, _main.CurrentPage);
+    }
+
+    [Fact]
+    public async Task A_target_is_saved_then_tested_against_the_server()
+    {
+        var targets = _main.Targets;
+        await targets.LoadAsync();
+        targets.NewCommand.Execute(null);
+        targets.Name = "pbs";
+        targets.Host = "127.0.0.1";
+        targets.Port = _pbs.Port;
+        targets.Datastore = "store1";
+        targets.AuthChoice = targets.AuthChoices.Single(c => c.Value == "ApiToken");
+        targets.UserId = "backup@pbs";
+        targets.TokenName = "galbera";
+        targets.Secret = TokenSecret;
+        await targets.SaveCommand.ExecuteAsync(null);
+        Assert.Null(targets.ErrorMessage);
+        Assert.Contains(targets.Targets, t => t.Name == "pbs" && t.HasSecret);
+
+        await targets.TestCommand.ExecuteAsync(null);
+        Assert.Null(targets.ErrorMessage);
+        Assert.Contains("store1", targets.TestDetails);
+
+        // A refused save shows the service's code in words.
+        targets.NewCommand.Execute(null);
+        targets.Name = "no host";
+        await targets.SaveCommand.ExecuteAsync(null);
+        Assert.NotNull(targets.ErrorMessage);
+        Assert.DoesNotMatch(@"^[a-z0-9.-]+\.[a-z0-9.-]+$", targets.ErrorMessage);
+    }
+
+    [Fact]
+    public async Task A_key_is_created_saved_and_confirmed()
+    {
+        var keys = _main.Keys;
+        await keys.ActivateAsync();
+        keys.NewKeyName = "office";
+        keys.Passphrase = keys.PassphraseConfirm = Password;
+        await keys.CreateCommand.ExecuteAsync(null);
+        Assert.Null(keys.ErrorMessage);
+        Assert.NotNull(keys.CurrentExport);
+
+        keys.SaveKeyFileCommand.Execute(null);
+        Assert.Contains(_desktop.Saved, s => s.Content == keys.CurrentExport!.KeyFile);
+        await keys.ConfirmSavedCommand.ExecuteAsync(null);
+        Assert.Null(keys.ErrorMessage);
+        Assert.Contains(keys.Keys, k => k.Key.Name == "office" && k.Key.IsUsable);
+    }
+
+    [Fact]
+    public async Task Access_roles_are_added_and_removed_after_confirmation()
+    {
+        await _main.RefreshAsync();
+        var service = _main.Settings.Service!;
+        await service.LoadAsync();
+        await ConfirmingAsync(() => service.AddOperatorCommand.ExecuteAsync(null));
+        Assert.Null(service.ErrorMessage);
+        var added = Assert.Single(service.Operators, g => g.Group.Sid == Accounts.Sid);
+
+        await ConfirmingAsync(() => service.RemoveGroupCommand.ExecuteAsync(added));
+        Assert.DoesNotContain(service.Operators, g => g.Group.Sid == Accounts.Sid);
+    }
+
+    [Fact]
+    public async Task The_service_key_code_is_saved_then_confirmed()
+    {
+        var key = _main.Settings.Service!.Key;
+        await key.LoadAsync();
+        var code = Assert.IsType<string>(key.Code);
+        key.SaveCommand.Execute(null);
+        Assert.Contains(_desktop.Saved, s => s.Content.Contains(code, StringComparison.Ordinal));
+        key.CodeSaved = true;
+        await key.FinishCommand.ExecuteAsync(null);
+        Assert.Null(key.ErrorMessage);
+        Assert.Null(key.Code);
+        Assert.False(key.Status!.RecoveryPending);
+    }
+
+    [Fact]
+    public async Task The_lock_set_with_a_password_refuses_a_wrong_one_and_opens_with_the_right_one()
+    {
+        await _main.RefreshAsync();
+        var settings = _main.Settings.Lock!;
+        await settings.LoadAsync();
+        settings.Enabled = true;
+        settings.Password = true;
+        settings.OnOpen = true;
+        settings.NewPassword = settings.ConfirmPassword = Password;
+        await settings.SaveCommand.ExecuteAsync(null);
+        Assert.Null(settings.ErrorMessage);
+
+        // A command of the locked console raises the lock screen.
+        await _commands.SendAsync<AccessInfoDto>("core.access");
+        var screen = await WaitForAsync(() => _main.LockScreen);
+        await WaitForAsync(() => screen.State);
+        screen.Password = "wrong horse";
+        await screen.UnlockCommand.ExecuteAsync(null);
+        Assert.Equal(ServiceText.Translate("app-lock.password-wrong", CultureInfo.CurrentUICulture), screen.ErrorMessage);
+        Assert.False(screen.Completion.IsCompleted);
+
+        screen.Password = Password;
+        await screen.UnlockCommand.ExecuteAsync(null);
+        if (screen.ShowNewCode)
+        {
+            screen.ConfirmNewCodeCommand.Execute(null);
+        }
+        Assert.True(await screen.Completion);
+        Assert.NotNull(_commands.Session);
+        Assert.Null((await _commands.SendAsync<AccessInfoDto>("core.access")).Error);
+    }
+
+    [Fact]
+    public async Task The_service_log_is_read_and_exported_by_an_administrator()
+    {
+        var sealedLog = _host.Services.GetRequiredService<EncryptedServiceLog>();
+        var now = DateTimeOffset.UtcNow;
+        File.WriteAllLines(Path.Combine(_host.Data, "logs", $"service-{now.ToLocalTime():yyyyMMdd}.log"),
+            [sealedLog.Encrypt(new LogEntryDto(now.AddMinutes(-1), "Warning", "Jobs", "Job Documents skipped 2 files", null))]);
+        await _main.RefreshAsync();
+        var log = _main.History.Log;
+        await log.LoadAsync();
+        Assert.Null(log.ErrorMessage);
+        Assert.Contains(log.Entries, e => e.MessageText.Contains("skipped 2 files", StringComparison.Ordinal));
+        await ConfirmingAsync(() => log.ExportCommand.ExecuteAsync(null));
+        Assert.Null(log.ErrorMessage);
+        Assert.NotEmpty(_desktop.Saved);
+    }
+
+    [Fact]
+    public void Theme_and_language_are_applied_and_kept()
+    {
+        var settings = _main.Settings;
+        settings.SelectedTheme = settings.ThemeChoices.Single(c => c.Value == ThemePreference.Dark);
+        settings.SelectedLanguage = settings.LanguageChoices.Single(c => c.Value == "fr");
+        Assert.Equal(ThemePreference.Dark, _theme.Applied);
+        Assert.Equal(new AppSettings { Theme = ThemePreference.Dark, Language = "fr" }, new AppSettingsStore(_settingsFile).Load());
+    }
+
+    [Fact]
+    public async Task Service_codes_are_shown_in_words_and_a_missing_service_as_unavailable()
+    {
+        Assert.Equal(Strings.Error_core_access_denied, ServiceCommands.Translate("core.access.denied"));
+        Assert.Equal(Strings.Error_core_access_denied + " (S-1-5-32-544)", ServiceCommands.Translate("core.access.denied: S-1-5-32-544"));
+        Assert.Equal("The command failed; see the service log.", ServiceCommands.Translate("The command failed; see the service log."));
+        Assert.Equal(Strings.Error_invalid_request, ServiceCommands.Translate(null));
+
+        var absent = new ServiceCommands("galbera-test-absent-" + Guid.NewGuid().ToString("N"), TimeSpan.FromMilliseconds(200));
+        Assert.Equal(ServiceConnectionState.Unavailable, (await new ServiceStatusSource(absent).GetStatusAsync()).State);
+        Assert.Equal(Strings.Service_Unavailable, (await absent.SendAsync<AccessInfoDto>("core.access")).Error);
+    }
+
+    static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
+    {
+        for (var i = 0; i < 250; i++)
+        {
+            if (probe() is { } value)
+            {
+                return value;
+            }
+            await Task.Delay(20);
+        }
+        throw new TimeoutException("Nothing came.");
+    }
+
+    sealed class Desktop : IDesktopServices
+    {
+        public List<(string Name, string Content)> Saved { get; } = [];
+        public string? SaveText(string suggestedName, string filter, string content) { Saved.Add((suggestedName, content)); return suggestedName; }
+        public string? OpenText(string filter) => null;
+        public void Copy(string text) { }
+        public bool Print(string title, string text) => true;
+        public string? PickFolder(string? initialFolder = null) => null;
+        public string? PickSaveFile(string suggestedName) => null;
+        public string TemporaryFilePath(string name) => Path.Combine(Path.GetTempPath(), name);
+        public Stream CreateFile(string path) => File.Create(path);
+        public void DeleteFile(string path) => File.Delete(path);
+        public bool CanOpen(string name) => false;
+        public void OpenFile(string path) { }
+    }
+
+    sealed class Theme : IThemeService
+    {
+        public ThemePreference? Applied { get; private set; }
+        public void Apply(ThemePreference preference) => Applied = preference;
+    }
+
+    sealed class NoUpdates : IUpdateService
+    {
+        public bool IsInstalledBuild => false;
+        public Task<UpdateCheck?> CheckAsync(CancellationToken cancellationToken) => Task.FromResult<UpdateCheck?>(null);
+        public Task InstallAsync(PublishedVersion version, CancellationToken cancellationToken) => Task.CompletedTask;
+    }
+
+    /// <summary>Picks the root group, which the service knows here as S-1-22-2-0.</summary>
+    sealed class Accounts : IAccountPicker
+    {
+        public const string Sid = "S-1-22-2-0";
+        public PickedAccount Pick() => new("root", Sid);
+    }
+
+    sealed class NoWebAuthn : IWebAuthn
+    {
+        public bool IsAvailable => false;
+        public bool IsHelloAvailable => false;
+        public Task<WebAuthnRegistration> RegisterAsync(string challenge, string? accountSid, string accountName, bool hello, CancellationToken cancellationToken = default) => throw new InvalidOperationException();
+        public Task<AppLockAssertionDto> AssertAsync(string challenge, IReadOnlyList<string> credentialIds, bool hello, CancellationToken cancellationToken = default) => throw new InvalidOperationException();
+    }
+
+    sealed class NoCards : ICardSigner
+    {
+        public IReadOnlyList<CardCertificate> List() => [];
+        public Task<byte[]> SignAsync(string thumbprint, byte[] data, CancellationToken cancellationToken = default) => throw new InvalidOperationException();
+    }
+}
