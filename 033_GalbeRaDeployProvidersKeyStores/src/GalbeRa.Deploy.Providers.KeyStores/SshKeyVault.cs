@@ -155,7 +155,7 @@ public sealed class SshKeyVault : ISshKeys, ISshKeySecret
         if (!File.Exists(vaulted))
             throw new FileNotFoundException($"The key {id} is not in the vault of the application.", id);
 
-        var clear = ProtectedData.Unprotect(File.ReadAllBytes(vaulted), Entropy, DataProtectionScope.CurrentUser);
+        var clear = OperatingSystem.IsWindows() ? ProtectedData.Unprotect(File.ReadAllBytes(vaulted), Entropy, DataProtectionScope.CurrentUser) : File.ReadAllBytes(vaulted);
         var work = new PrivateFolder();
         try
         {
@@ -254,9 +254,11 @@ public sealed class SshKeyVault : ISshKeys, ISshKeySecret
         var plain = await File.ReadAllBytesAsync(privateFile, cancellation);
         try
         {
-            var encrypted = ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser);
+            // DPAPI on Windows; elsewhere an owner-only file (0600), as TokenStore does.
+            var encrypted = OperatingSystem.IsWindows() ? ProtectedData.Protect(plain, Entropy, DataProtectionScope.CurrentUser) : plain;
             await File.WriteAllTextAsync(PublicPath(id), publicLine.Trim() + "\n", cancellation);
             await File.WriteAllBytesAsync(PrivatePath(id), encrypted, cancellation);
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(PrivatePath(id), UnixFileMode.UserRead | UnixFileMode.UserWrite);
         }
         finally
         {
@@ -348,6 +350,7 @@ public sealed class SshKeyVault : ISshKeys, ISshKeySecret
         {
             Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "deploy-cle-" + Guid.NewGuid().ToString("N"));
             var info = Directory.CreateDirectory(Path);
+            if (!OperatingSystem.IsWindows()) { File.SetUnixFileMode(Path, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute); return; }
 
             // Without this, the user's inherited ACL would let other accounts read the key;
             // an explicit owner-only entry replaces it entirely.
@@ -371,6 +374,7 @@ public sealed class SshKeyVault : ISshKeys, ISshKeySecret
         /// <summary>Gives the file an owner-only ACL that does not inherit from its folder.</summary>
         public static void Restrict(string file)
         {
+            if (!OperatingSystem.IsWindows()) { File.SetUnixFileMode(file, UnixFileMode.UserRead | UnixFileMode.UserWrite); return; }
             FileSecurity security = new();
             security.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
             security.SetOwner(CurrentUser());
