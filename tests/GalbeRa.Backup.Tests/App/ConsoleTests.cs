@@ -164,7 +164,7 @@ public sealed class ConsoleTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_lock_set_with_a_password_refuses_a_wrong_one_and_opens_with_the_right_one()
+    public async Task The_lock_set_with_a_password_refuses_a_wrong_one_opens_with_the_right_one_and_confirms_a_sensitive_command()
     {
         await _main.RefreshAsync();
         var settings = _main.Settings.Lock!;
@@ -172,6 +172,7 @@ public sealed class ConsoleTests : IAsyncLifetime
         settings.Enabled = true;
         settings.Password = true;
         settings.OnOpen = true;
+        settings.SensitiveActions = true;
         settings.NewPassword = settings.ConfirmPassword = Password;
         await settings.SaveCommand.ExecuteAsync(null);
         Assert.Null(settings.ErrorMessage);
@@ -194,6 +195,14 @@ public sealed class ConsoleTests : IAsyncLifetime
         Assert.True(await screen.Completion);
         Assert.NotNull(_commands.Session);
         Assert.Null((await _commands.SendAsync<AccessInfoDto>("core.access")).Error);
+
+        // A sensitive command asks for the password again, then goes through.
+        var export = _commands.SendAsync<LogPageDto>("core.logs.export", new LogQueryDto(DateTimeOffset.UtcNow.AddHours(-1), null, null, 10));
+        var stepUp = await WaitForAsync(() => _main.LockScreen is { IsStepUp: true } s ? s : null);
+        await WaitForAsync(() => stepUp.State);
+        stepUp.Password = Password;
+        await stepUp.UnlockCommand.ExecuteAsync(null);
+        Assert.Null((await export).Error);
     }
 
     [Fact]
