@@ -5,6 +5,7 @@ using GalbeRa.Backup.App.Theming;
 using GalbeRa.Backup.App.ViewModels;
 using GalbeRa.Backup.Application.Abstractions;
 using GalbeRa.Backup.Contracts;
+using GalbeRa.Backup.Domain.Jobs;
 using GalbeRa.Backup.Infrastructure.Logging;
 using GalbeRa.Backup.Modules.Pbs;
 using GalbeRa.Backup.Modules.Pbs.Api;
@@ -206,8 +207,25 @@ public sealed class ConsoleTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_service_log_is_read_and_exported_by_an_administrator()
+    public async Task History_lists_and_exports_the_runs_and_the_service_log_for_an_administrator()
     {
+        var job = new BackupJob { Name = "Documents", BackupId = "pc1" };
+        await using (var scope = _host.Services.CreateAsyncScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IJobStore>().SaveAsync(job, CancellationToken.None);
+            await scope.ServiceProvider.GetRequiredService<IRunStore>().SaveAsync(new JobRun
+            {
+                JobId = job.Id, StartedUtc = DateTimeOffset.UtcNow.AddMinutes(-5), EndedUtc = DateTimeOffset.UtcNow,
+                State = JobRunState.Succeeded, BytesRead = 3 << 20, BytesUploaded = 1 << 20,
+            }, CancellationToken.None);
+        }
+        var history = _main.History;
+        await history.LoadAsync();
+        var run = Assert.Single(history.Runs);
+        Assert.Equal(("Documents", Strings.RunState_Succeeded, Strings.Run_StartedByScheduler), (run.JobName, run.StateText, run.StartedByText));
+        history.ExportCommand.Execute(null);
+        Assert.Contains(_desktop.Saved, s => s.Content.Contains("Documents", StringComparison.Ordinal) && s.Content.Contains(run.ReadText, StringComparison.Ordinal));
+
         var sealedLog = _host.Services.GetRequiredService<EncryptedServiceLog>();
         var now = DateTimeOffset.UtcNow;
         File.WriteAllLines(Path.Combine(_host.Data, "logs", $"service-{now.ToLocalTime():yyyyMMdd}.log"),
