@@ -5,6 +5,7 @@ using GalbeRa.Backup.Infrastructure;
 using GalbeRa.Backup.Infrastructure.Ipc;
 using GalbeRa.Backup.Infrastructure.Logging;
 using GalbeRa.Backup.Infrastructure.Security;
+using GalbeRa.Stubs.Windows;
 using Microsoft.Extensions.Hosting;
 using Serilog;
 
@@ -16,9 +17,11 @@ internal sealed class Program
 
     private static async Task<int> MainAsync(string[] args)
     {
+        if (GalbeRa.Backup.Modules.Vpn.WireGuard.Services.TunnelServiceHost.TryRunService(args, out var tunnelExit)) return tunnelExit;
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
         {
-            Args = args,
+            // The switches take no value: left out of the configuration, they would take the next argument as theirs.
+            Args = args.Where(a => a is not ("--create-service-key" or "--reset-app-lock" or "--recover-service-key")).ToArray(),
             ContentRootPath = AppContext.BaseDirectory
         });
         builder.Services.AddWindowsService(options => options.ServiceName = ServiceIdentity.Name);
@@ -61,6 +64,8 @@ internal sealed class Program
         var reclaimed = DataFolderGuard.Secure(servicePaths);
 
         var catalog = builder.Services.AddBackupApplication(builder.Configuration, BackupModuleSet.Create());
+        // Off Windows, the file-backed stand-ins of stubs/windows replace the volumes, disks, SCM and tunnels.
+        if (!OperatingSystem.IsWindows()) WindowsStandIns.Add(builder.Services, builder.Configuration["Backup:StandIns:Root"] ?? Path.Combine(servicePaths.DataDirectory, "stand-ins"));
 
         builder.Services.AddSingleton(new ServiceHostInfo(ServiceIdentity.Version, Environment.MachineName, DateTimeOffset.UtcNow));
         builder.Services.AddSingleton<IServiceRestart, ServiceRestart>();

@@ -29,8 +29,11 @@ public sealed class PbsModule : IBackupModule
     {
         services.TryAddSingleton(TimeProvider.System);
 
-        // L'usine porte le mot de passe de la cible vers le client PBS.
-        services.AddScoped<PbsConnectionFactory>();
+        // L'usine porte le mot de passe de la cible vers le client PBS. Backup:Pbs:PlainHttp (désactivé par défaut) :
+        // les cibles en http simple, sans TLS, pour le remplaçant du serveur (stubs/pbs) sur cette machine.
+        var plainHttp = configuration.GetValue<bool>("Backup:Pbs:PlainHttp");
+        services.AddScoped(sp => new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>())
+            { AdjustForTests = plainHttp ? c => c with { PlainForTests = true } : null });
 
         // Le dépôt de sauvegarde générique : l'écran « Sauvegarder » l'injecte via IBackupRepository.
         services.AddScoped<IBackupRepository, PbsRepository>();

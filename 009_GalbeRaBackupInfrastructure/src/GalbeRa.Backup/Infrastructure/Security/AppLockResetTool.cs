@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 namespace GalbeRa.Backup.Infrastructure.Security;
 
 /// <summary>
-/// Outil de récupération du verrou : mode console `GalbeRa.Backup.exe --reset-app-lock`,
+/// Outil de récupération du verrou : mode console `GalbeRa.Backup.Service.exe --reset-app-lock`,
 /// exécuté hors service (service arrêté, ou pendant le repli console) par un compte
 /// administrateur. Il désactive le verrou de l'application et note qui l'a levé et quand ;
 /// les clés enregistrées sont conservées. Doit être lancé en administrateur.
