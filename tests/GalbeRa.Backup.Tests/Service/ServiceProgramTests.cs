@@ -77,6 +77,10 @@ public sealed class ServiceProgramTests
             Assert.True((await service.OkAsync<ServiceStatusDto>(IpcCommands.ServiceStatus)).ServiceKeyReadable);
             Assert.Equal([targetId], (await service.OkAsync<List<PbsTargetDto>>("pbs.targets.list")).Select(t => t.Id));
             Assert.Equal("Succeeded", Assert.Single(await service.OkAsync<List<RunDto>>("scheduling.runs.list", new RunListRequest(jobId, 5))).State);
+            // Each start wrote its line to the sealed log, read back over the pipe.
+            var started = await service.OkAsync<LogPageDto>(IpcCommands.ServiceLogRead, new LogQueryDto(DateTimeOffset.UtcNow.AddHours(-1), null, "starting", 10));
+            Assert.Equal(2, started.Entries.Count);
+            Assert.All(Directory.GetFiles(Path.Combine(data, "logs")).SelectMany(File.ReadLines), line => Assert.StartsWith("BKL1:", line, StringComparison.Ordinal));
         }
     }
 
