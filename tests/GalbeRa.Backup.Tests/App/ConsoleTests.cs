@@ -7,6 +7,7 @@ using GalbeRa.Backup.Application.Abstractions;
 using GalbeRa.Backup.Contracts;
 using GalbeRa.Backup.Domain.Jobs;
 using GalbeRa.Backup.Infrastructure.Logging;
+using GalbeRa.Backup.Modules.Files;
 using GalbeRa.Backup.Modules.Pbs;
 using GalbeRa.Backup.Modules.Pbs.Api;
 using GalbeRa.Backup.Modules.Scheduling;
@@ -19,10 +20,10 @@ using Microsoft.Extensions.DependencyInjection;
 namespace GalbeRa.Backup.Tests.App;
 
 // A1, A5, A6, A9–A12, A14: the console's view models, built as App.xaml.cs builds them, against the service
-// composed as Program does (Pbs and Scheduling modules) over the real pipe through the real ServiceCommands, the
+// composed as Program does (Pbs, Scheduling and Files modules) over the real pipe through the real ServiceCommands, the
 // targets against the PBS stand-in. The Windows-only desktop pieces (dialogs, account picker, keys, cards) are
 // replaced by recording doubles.
-public sealed class ConsoleTests : IAsyncLifetime
+public sealed partial class ConsoleTests : IAsyncLifetime
 {
     const string TokenId = "backup@pbs!galbera", TokenSecret = "0b5e1f4e-token", Password = "correct horse battery";
     PbsStandIn _pbs = null!;
@@ -38,7 +39,7 @@ public sealed class ConsoleTests : IAsyncLifetime
         var options = new PbsStandInOptions();
         options.Tokens[TokenId] = TokenSecret;
         _pbs = await PbsStandIn.StartAsync(Directory.CreateTempSubdirectory("galbera-pbs-").FullName, options);
-        _host = await CoreHost.StartAsync([new PbsModule(), new SchedulingModule()], services => services.AddScoped(sp =>
+        _host = await CoreHost.StartAsync([new PbsModule(), new SchedulingModule(), new FilesModule()], services => services.AddScoped(sp =>
             new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } }));
         _commands = new ServiceCommands(_host.Pipe);
         _main = new MainViewModel(new ServiceStatusSource(_commands), _commands, _desktop, new AppSettingsStore(_settingsFile), _theme,
