@@ -56,7 +56,8 @@ public sealed class AppJobTests
 
         home.ValidateCommand.Execute(row);
         var catalog = Assert.IsType<CatalogViewModel>(app.Shell.CurrentPage);
-        await catalog.RefreshAsync();
+        // The shell's navigation loads the catalogue on its own: wait for it rather than load it a second time at once.
+        await DesktopApp.Until(() => !catalog.IsLoading && catalog.Selected?.Key == row.Argument);
         Assert.Equal(row.Argument, catalog.Selected?.Key);
     }
 
@@ -69,7 +70,6 @@ public sealed class AppJobTests
         await DeployProgram.PublishAsync(app.Site.BaseAddress, app.Token, "Essai.Catalogue", "2.0.0", validate: false);
 
         var catalog = app.Page<CatalogViewModel>("catalog");
-        await catalog.RefreshAsync();
         await DesktopApp.Until(() => catalog.Versions.Count == 2 && !catalog.IsBusy);
         VersionRowViewModel Version2() => catalog.Versions.Single(v => v.Version == "2.0.0");
         Assert.Equal(VersionTone.Pending, Version2().Tone);
