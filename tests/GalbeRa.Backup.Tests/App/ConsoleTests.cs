@@ -13,9 +13,9 @@ using GalbeRa.Backup.Modules.Pbs.Api;
 using GalbeRa.Backup.Modules.Scheduling;
 using GalbeRa.Backup.Resources;
 using GalbeRa.Backup.Tests.Core;
-using GalbeRa.Deploy.Contracts;
 using GalbeRa.Stubs.Pbs;
 using Microsoft.Extensions.DependencyInjection;
+using static GalbeRa.Backup.Tests.App.TestConsole;
 
 namespace GalbeRa.Backup.Tests.App;
 
@@ -42,8 +42,7 @@ public sealed partial class ConsoleTests : IAsyncLifetime
         _host = await CoreHost.StartAsync([new PbsModule(), new SchedulingModule(), new FilesModule()], services => services.AddScoped(sp =>
             new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } }));
         _commands = new ServiceCommands(_host.Pipe);
-        _main = new MainViewModel(new ServiceStatusSource(_commands), _commands, _desktop, new AppSettingsStore(_settingsFile), _theme,
-            new NoUpdates(), () => { }, new LocalFileSystem(), new DialogHost(), new Accounts(), new NoWebAuthn(), new NoCards());
+        _main = TestConsole.Open(_commands, _desktop, _theme, _settingsFile);
     }
 
     public async Task DisposeAsync()
@@ -51,23 +50,6 @@ public sealed partial class ConsoleTests : IAsyncLifetime
         await _host.DisposeAsync();
         await _pbs.DisposeAsync();
     }
-
-    /// <summary>Answers the next confirmation the pages ask, as the dialog's button would.</summary>
-    async Task<T> ConfirmingAsync<T>(Func<Task<T>> action)
-    {
-        var running = action();
-        while (!running.IsCompleted)
-        {
-            if (_main.Dialogs.Pending is { } pending)
-            {
-                pending.ConfirmCommand.Execute(null);
-            }
-            await Task.Delay(20);
-        }
-        return await running;
-    }
-
-    Task ConfirmingAsync(Func<Task> action) => ConfirmingAsync(async () => { await action(); return true; });
 
     [Fact]
     public async Task Start_shows_the_connected_service_and_the_callers_role_and_opens_pages()
@@ -142,11 +124,11 @@ public sealed partial class ConsoleTests : IAsyncLifetime
         await _main.RefreshAsync();
         var service = _main.Settings.Service!;
         await service.LoadAsync();
-        await ConfirmingAsync(() => service.AddOperatorCommand.ExecuteAsync(null));
+        await _main.ConfirmingAsync(() => service.AddOperatorCommand.ExecuteAsync(null));
         Assert.Null(service.ErrorMessage);
         var added = Assert.Single(service.Operators, g => g.Group.Sid == Accounts.Sid);
 
-        await ConfirmingAsync(() => service.RemoveGroupCommand.ExecuteAsync(added));
+        await _main.ConfirmingAsync(() => service.RemoveGroupCommand.ExecuteAsync(added));
         Assert.DoesNotContain(service.Operators, g => g.Group.Sid == Accounts.Sid);
     }
 
@@ -236,7 +218,7 @@ public sealed partial class ConsoleTests : IAsyncLifetime
         await log.LoadAsync();
         Assert.Null(log.ErrorMessage);
         Assert.Contains(log.Entries, e => e.MessageText.Contains("skipped 2 files", StringComparison.Ordinal));
-        await ConfirmingAsync(() => log.ExportCommand.ExecuteAsync(null));
+        await _main.ConfirmingAsync(() => log.ExportCommand.ExecuteAsync(null));
         Assert.Null(log.ErrorMessage);
         Assert.NotEmpty(_desktop.Saved);
     }
@@ -262,68 +244,5 @@ public sealed partial class ConsoleTests : IAsyncLifetime
         var absent = new ServiceCommands("galbera-test-absent-" + Guid.NewGuid().ToString("N"), TimeSpan.FromMilliseconds(200));
         Assert.Equal(ServiceConnectionState.Unavailable, (await new ServiceStatusSource(absent).GetStatusAsync()).State);
         Assert.Equal(Strings.Service_Unavailable, (await absent.SendAsync<AccessInfoDto>("core.access")).Error);
-    }
-
-    static async Task<T> WaitForAsync<T>(Func<T?> probe) where T : class
-    {
-        for (var i = 0; i < 250; i++)
-        {
-            if (probe() is { } value)
-            {
-                return value;
-            }
-            await Task.Delay(20);
-        }
-        throw new TimeoutException("Nothing came.");
-    }
-
-    sealed class Desktop : IDesktopServices
-    {
-        public List<(string Name, string Content)> Saved { get; } = [];
-        public string? SaveText(string suggestedName, string filter, string content) { Saved.Add((suggestedName, content)); return suggestedName; }
-        public string? OpenText(string filter) => null;
-        public void Copy(string text) { }
-        public bool Print(string title, string text) => true;
-        public string? PickFolder(string? initialFolder = null) => null;
-        public string? PickSaveFile(string suggestedName) => null;
-        public string TemporaryFilePath(string name) => Path.Combine(Path.GetTempPath(), name);
-        public Stream CreateFile(string path) => File.Create(path);
-        public void DeleteFile(string path) => File.Delete(path);
-        public bool CanOpen(string name) => false;
-        public void OpenFile(string path) { }
-    }
-
-    sealed class Theme : IThemeService
-    {
-        public ThemePreference? Applied { get; private set; }
-        public void Apply(ThemePreference preference) => Applied = preference;
-    }
-
-    sealed class NoUpdates : IUpdateService
-    {
-        public bool IsInstalledBuild => false;
-        public Task<UpdateCheck?> CheckAsync(CancellationToken cancellationToken) => Task.FromResult<UpdateCheck?>(null);
-        public Task InstallAsync(PublishedVersion version, CancellationToken cancellationToken) => Task.CompletedTask;
-    }
-
-    /// <summary>Picks the root group, which the service knows here as S-1-22-2-0.</summary>
-    sealed class Accounts : IAccountPicker
-    {
-        public const string Sid = "S-1-22-2-0";
-        public PickedAccount Pick() => new("root", Sid);
-    }
-
-    sealed class NoWebAuthn : IWebAuthn
-    {
-        public bool IsAvailable => false;
-        public bool IsHelloAvailable => false;
-        public Task<WebAuthnRegistration> RegisterAsync(string challenge, string? accountSid, string accountName, bool hello, CancellationToken cancellationToken = default) => throw new InvalidOperationException();
-        public Task<AppLockAssertionDto> AssertAsync(string challenge, IReadOnlyList<string> credentialIds, bool hello, CancellationToken cancellationToken = default) => throw new InvalidOperationException();
-    }
-
-    sealed class NoCards : ICardSigner
-    {
-        public IReadOnlyList<CardCertificate> List() => [];
-        public Task<byte[]> SignAsync(string thumbprint, byte[] data, CancellationToken cancellationToken = default) => throw new InvalidOperationException();
     }
 }
