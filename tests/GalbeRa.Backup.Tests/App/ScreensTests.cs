@@ -28,7 +28,7 @@ public sealed partial class ConsoleTests
             TokenSecret));
 
         // A3: the wizard refuses to go on without a source and with a schedule the service cannot read.
-        await _main.GoAsync(HomeAction.NewJob);
+        await _main.Jobs.OpenWizardAsync();
         var wizard = Assert.IsType<JobWizardViewModel>(_main.Jobs.Wizard);
         wizard.Name = "documents";
         await wizard.NextCommand.ExecuteAsync(null);
@@ -52,7 +52,8 @@ public sealed partial class ConsoleTests
         Assert.Equal(WizardStepState.Current, wizard.Steps[^1].State);
         await wizard.SaveCommand.ExecuteAsync(null);
         Assert.Null(_main.Jobs.Wizard);
-        await _main.Jobs.LoadAsync();
+        for (var i = 0; i < 250 && _main.Jobs.IsBusy; i++)
+            await Task.Delay(20); // the page reloads its list once the wizard is closed
         var row = Assert.Single(_main.Jobs.Jobs);
         Assert.Equal([source], row.Summary.Job.Sources);
         Assert.Equal("mon,tue,wed,thu,fri 21:00", row.Summary.Job.Schedule);
@@ -61,7 +62,6 @@ public sealed partial class ConsoleTests
         await _host.Services.GetRequiredService<JobRunner>().WhenIdleAsync();
 
         // A4: the restore page opens the job's latest snapshot, browses down to a file, previews it and restores it.
-        await _main.GoAsync(HomeAction.Restore);
         var restore = _main.Restore;
         await restore.LoadAsync();
         restore.SelectedJob = Assert.Single(restore.Jobs);
@@ -105,6 +105,41 @@ public sealed partial class ConsoleTests
         Assert.Equal([source], saved.Sources);
         Assert.Equal(("mon,tue,wed,thu,fri 06:30", 3), (saved.Schedule, saved.Retention.KeepLast));
         Directory.Delete(root, recursive: true);
+    }
+
+    [Fact]
+    public async Task The_restore_page_asks_for_the_passphrase_of_a_locked_key_before_showing_the_snapshots()
+    {
+        var source = Directory.CreateTempSubdirectory("galbera-screens-").FullName;
+        await File.WriteAllTextAsync(Path.Combine(source, "a.txt"), "secret");
+        var target = await _host.OkAsync<PbsTargetDto>("pbs.targets.save", new PbsTargetSaveRequest(
+            new PbsTargetDto(Guid.Empty, "pbs", "127.0.0.1", _pbs.Port, "store1", string.Empty, "ApiToken", "backup@pbs", "galbera", null, false),
+            TokenSecret));
+        var key = await _host.OkAsync<KeyExportResult>("pbs.keys.create", new KeyCreateRequest("office", Password, null, "Normal"));
+        await _host.OkAsync<EncryptionKeyDto>("pbs.keys.confirm-export", new IdRequest(key.Key.Id));
+        var job = await _host.OkAsync<JobDto>("scheduling.jobs.save", new JobSaveRequest(new JobDto(Guid.Empty, "sealed", "", "Files", [source], [],
+            target.Id, "", new RetentionDto(null, null, null, null, null, null), new JobOptionsDto("Auto", "Auto", "Client", key.Key.Id, null, "", ""), true)));
+        await _host.OkAsync<RunDto>("scheduling.jobs.run", new JobIdRequest(job.Id));
+        await _host.Services.GetRequiredService<JobRunner>().WhenIdleAsync();
+
+        var restore = _main.Restore;
+        await restore.LoadAsync();
+        restore.SelectedJob = Assert.Single(restore.Jobs);
+        await restore.Opening;
+        Assert.True(restore.NeedsUnlock);
+        Assert.Contains("office", restore.KeyText);
+        Assert.Empty(restore.DaySnapshots);
+
+        restore.Passphrase = "wrong horse";
+        await restore.UnlockCommand.ExecuteAsync(null);
+        Assert.Equal((true, ServiceCommands.Translate("pbs.key.wrong-passphrase")), (restore.NeedsUnlock, restore.ErrorMessage));
+        restore.Passphrase = Password;
+        await restore.UnlockCommand.ExecuteAsync(null);
+        Assert.False(restore.NeedsUnlock);
+        Assert.Null(restore.ErrorMessage);
+        Assert.Single(restore.DaySnapshots);
+        Assert.NotEmpty(restore.Tree);
+        Directory.Delete(source, recursive: true);
     }
 
     /// <summary>Opens the local tree down to <paramref name="path"/>, as the user expands it folder by folder.</summary>
