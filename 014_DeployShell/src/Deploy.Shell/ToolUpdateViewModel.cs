@@ -41,6 +41,9 @@ public sealed partial class ToolUpdateViewModel : ObservableObject
 
     public static Version? CurrentVersion => Assembly.GetEntryAssembly()?.GetName().Version;
 
+    /// <summary>Le site des mises à jour : DEPLOY_MISES_A_JOUR, sinon le site de production.</summary>
+    private static string UpdateSite => Environment.GetEnvironmentVariable("DEPLOY_MISES_A_JOUR") is { Length: > 0 } site ? site : "https://updates.example";
+
     /// <summary>Les exécutables hors MSI ne s'auto-mettent pas à jour : ils font foi de développement.</summary>
     public async Task CheckAsync(Version? current, bool installedByMsi)
     {
@@ -55,7 +58,7 @@ public sealed partial class ToolUpdateViewModel : ObservableObject
         {
             using var updates = new UpdateClient(ToolProduct, new UpdateClientOptions
             {
-                BaseAddress = "https://updates.example",
+                BaseAddress = UpdateSite,
             });
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
             UpdateCheck check = await updates.CheckForUpdateAsync(current, timeout.Token);
@@ -97,7 +100,7 @@ public sealed partial class ToolUpdateViewModel : ObservableObject
         if (update is null) return;
         try
         {
-            using var updates = new UpdateClient(ToolProduct);
+            using var updates = new UpdateClient(ToolProduct, new UpdateClientOptions { BaseAddress = UpdateSite });
             var progress = new Progress<double>(value => Message = string.Format(CultureInfo.CurrentCulture,
                 DownloadingFormat, update.Version, value));
             var package = await updates.DownloadAsync(update, progress);
