@@ -2,6 +2,7 @@ extern alias site;
 using System.Reflection;
 using GalbeRa.Deploy.Api;
 using GalbeRa.Deploy.Contracts;
+using GalbeRa.Deploy.Server;
 using RunningSite = site::GalbeRa.Stubs.Deploy.DeploySite.RunningSite;
 using Stand = site::GalbeRa.Stubs.Deploy.DeploySite;
 
@@ -66,6 +67,26 @@ internal static class DeployProgram
         };
         using var api = new DeployApiClient(address);
         return await api.PublishAsync(path, sheet, null, replace: false, validate, token);
+    }
+
+    /// <summary>
+    /// A repository whose server publishes in seconds (a plain MSBuild Publish target; the real one's publish is the
+    /// CLI's SSH test): its program says which code it is (<paramref name="mark"/>) and with what it was started.
+    /// </summary>
+    public static async Task<string> SmallRepositoryAsync(string mark)
+    {
+        var repository = Directory.CreateTempSubdirectory("depot-").FullName;
+        await File.WriteAllTextAsync(Path.Combine(repository, SiteDeployer.Solution), "<Solution />");
+        Directory.CreateDirectory(Path.Combine(repository, "Server"));
+        await File.WriteAllTextAsync(Path.Combine(repository, "Server", "GalbeRa.Deploy.Server.csproj"), $"""
+            <Project>
+              <Target Name="Restore" />
+              <Target Name="Publish">
+                <WriteLinesToFile File="$([MSBuild]::EnsureTrailingSlash('$(PublishDir)'))GalbeRa.Deploy.Server" Lines="#!/bin/sh;echo {mark} $@" />
+              </Target>
+            </Project>
+            """);
+        return repository;
     }
 
     private sealed class Answers(StringWriter output, Func<string, string?> answer) : TextReader

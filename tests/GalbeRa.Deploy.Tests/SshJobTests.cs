@@ -89,6 +89,46 @@ public sealed class SshJobTests
         }
     }
 
+    [Fact]
+    public async Task The_site_is_put_online_end_to_end_its_code_then_its_server_and_without_msi_nothing_published()
+    {
+        using var sshd = await LocalSshd.StartAsync();
+        // The account and the site's folder exist, the script is not installed yet: deploy has no sudo.
+        var served = $"http://127.0.0.1:{LocalSshd.FreePort()}";
+        await LocalSshd.RunAsync("bash", "-c", $"rm -f {Installed}; install -d -o deploy -g deploy -m 755 {Root}; echo URLS={served} > /etc/default/galbera-deploy");
+        DeployProgram.ForgetToken();
+        await DeployProgram.RunAsync("jeton", "nouveau");
+        await using var site = await DeployProgram.StartSiteAsync(TokenStore.Hash(TokenStore.Read()));
+        var mark = Guid.NewGuid().ToString("N");
+        string[] online = ["mettre-en-ligne", "--adresse", site.BaseAddress, "--depot", await DeployProgram.SmallRepositoryAsync(mark), "--detenteur", "poste essai"];
+        try
+        {
+            var (code, output) = await DeployProgram.RunAsync(online, shown =>
+            {
+                LocalSshd.RunAsync("bash", "-c", shown.Split('\n').Last(line => line.Contains("sha256sum -c --quiet && bash", StringComparison.Ordinal))).GetAwaiter().GetResult();
+                return "";
+            });
+            Assert.True(code == 0, output);
+
+            // The code went in first, unrestarted for want of sudo; the root command then installed the script and started that code.
+            Assert.Contains("Le service n'a pas pu être redémarré par sudo", output);
+            Assert.Contains(mark, await File.ReadAllTextAsync(Path.Combine(Root, "app", "GalbeRa.Deploy.Server")));
+            Assert.Equal(ServerInstaller.Script(), await File.ReadAllBytesAsync(Installed));
+            await App.DesktopApp.Until(() => File.ReadAllText("/var/log/galbera-deploy.log").Contains($"{mark} --urls {served}", StringComparison.Ordinal));
+            Assert.Contains("Jeton accepté par le site.", output);
+
+            // No MSI: done once the site answers, nothing published.
+            Assert.EndsWith($"Terminé : {site.BaseAddress}/", output.TrimEnd());
+            using var api = new DeployApiClient(site.BaseAddress);
+            Assert.Empty((await api.GetProductsAsync(includePending: true)).Products);
+        }
+        finally
+        {
+            await LocalSshd.RunAsync("bash", "-c", "if [ -f /run/galbera-deploy.pid ]; then kill $(cat /run/galbera-deploy.pid) || true; rm -f /run/galbera-deploy.pid; fi");
+            File.Delete(Path.Combine(Root, "app", "GalbeRa.Deploy.Server"));
+        }
+    }
+
     private static string Repository([System.Runtime.CompilerServices.CallerFilePath] string source = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(source)!, "..", ".."));
 }

@@ -65,20 +65,9 @@ public sealed class AppSiteServerTests
         await File.WriteAllBytesAsync(script, ServerInstaller.Script());
         await LocalSshd.RunAsync("bash", "-c", $"echo URLS={served} > /etc/default/galbera-deploy && bash {script} --empreinte {TokenStore.Hash(app.Token)} --detenteur essai");
 
-        // A repository whose server publishes in seconds (the real one's publish is the CLI's SSH test): its
-        // program says which code it is and with what it was started.
-        var repository = Directory.CreateTempSubdirectory("depot-").FullName;
+        // A repository whose server publishes in seconds, its program saying which code it is and how it was started.
         var mark = Guid.NewGuid().ToString("N");
-        await File.WriteAllTextAsync(Path.Combine(repository, SiteDeployer.Solution), "<Solution />");
-        Directory.CreateDirectory(Path.Combine(repository, "Server"));
-        await File.WriteAllTextAsync(Path.Combine(repository, "Server", "GalbeRa.Deploy.Server.csproj"), $"""
-            <Project>
-              <Target Name="Restore" />
-              <Target Name="Publish">
-                <WriteLinesToFile File="$([MSBuild]::EnsureTrailingSlash('$(PublishDir)'))GalbeRa.Deploy.Server" Lines="#!/bin/sh;echo {mark} $@" />
-              </Target>
-            </Project>
-            """);
+        var repository = await DeployProgram.SmallRepositoryAsync(mark);
         try
         {
             var updating = sites.UpdateSiteAsync(sites.Rows.Single(r => r.Name == "Essai SSH"));
