@@ -47,7 +47,9 @@ restart() {
         # Sans systemd (conteneur) : un processus détaché, suivi par son pid.
         local pidfile=/run/$SERVICE.pid
         if [ -f "$pidfile" ] && kill "$(cat "$pidfile")" 2>/dev/null; then
-            for _ in $(seq 50); do kill -0 "$(cat "$pidfile")" 2>/dev/null || break; sleep 0.1; done
+            # The old server must have let go of its port before the new one binds it.
+            for _ in $(seq 300); do kill -0 "$(cat "$pidfile")" 2>/dev/null || break; sleep 0.1; done
+            kill -9 "$(cat "$pidfile")" 2>/dev/null || true
         fi
         HOME="$(getent passwd "$ACCOUNT" | cut -d: -f6)" setsid setpriv --reuid="$ACCOUNT" --regid="$ACCOUNT" --init-groups \
             "$ROOT/app/GalbeRa.Deploy.Server" --urls "$URLS" >> "/var/log/$SERVICE.log" 2>&1 < /dev/null &
