@@ -39,8 +39,7 @@ public sealed partial class ConsoleTests : IAsyncLifetime
         var options = new PbsStandInOptions();
         options.Tokens[TokenId] = TokenSecret;
         _pbs = await PbsStandIn.StartAsync(Directory.CreateTempSubdirectory("galbera-pbs-").FullName, options);
-        _host = await CoreHost.StartAsync([new PbsModule(), new SchedulingModule(), new FilesModule()], services => services.AddScoped(sp =>
-            new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } }));
+        _host = await CoreHost.StartAsync([new PbsModule(), new SchedulingModule(), new FilesModule()], null);
         _commands = new ServiceCommands(_host.Pipe);
         _main = TestConsole.Open(_commands, _desktop, _theme, _settingsFile);
     }

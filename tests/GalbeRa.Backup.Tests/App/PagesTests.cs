@@ -64,14 +64,11 @@ public sealed class PagesTests : IAsyncLifetime
         return pbs;
     }
 
-    static void PlainPbs(IServiceCollection services) => services.AddScoped(sp =>
-        new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } });
-
     [Fact]
     public async Task Home_shows_the_last_run_its_copy_and_the_recent_runs_and_a_shortcut_opens_its_page()
     {
         var pbs = await PbsAsync();
-        var main = await OpenAsync([new PbsModule(), new FilesModule(), new SchedulingModule()], PlainPbs);
+        var main = await OpenAsync([new PbsModule(), new FilesModule(), new SchedulingModule()], null);
         var source = Directory.CreateTempSubdirectory("galbera-files-").FullName;
         await File.WriteAllTextAsync(Path.Combine(source, "a.txt"), "to keep");
         var target = await _host.OkAsync<PbsTargetDto>("pbs.targets.save", new PbsTargetSaveRequest(
@@ -101,7 +98,7 @@ public sealed class PagesTests : IAsyncLifetime
     public async Task A_vpn_profile_is_imported_checked_given_a_new_key_pair_saved_set_and_removed()
     {
         var root = Directory.CreateTempSubdirectory("galbera-windows-").FullName;
-        var main = await OpenAsync([new PbsModule(), new VpnModule()], services => { PlainPbs(services); WindowsStandIns.Add(services, root); });
+        var main = await OpenAsync([new PbsModule(), new VpnModule()], services => WindowsStandIns.Add(services, root));
         var vpn = main.Vpn;
         await vpn.LoadAsync();
         vpn.AddVpnCommand.Execute(null);

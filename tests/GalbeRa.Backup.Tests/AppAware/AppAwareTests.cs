@@ -41,7 +41,6 @@ public sealed class AppAwareTests : IAsyncLifetime
         File.WriteAllText(Path.Combine(_instance, "Sales", "log", "sales_log.ldf"), "log of Sales");
         _host = await CoreHost.StartAsync([new PbsModule(), new SchedulingModule(), new AppAwareModule()], services =>
         {
-            services.AddScoped(sp => new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } });
             SqlServerStandIn.Add(services, machine);
             // The stand-in's restore, held until cancelled when a test asks for it.
             var restore = services.Last(d => d.ServiceType == typeof(ISqlRestore)).ImplementationFactory!;

@@ -51,9 +51,10 @@ internal sealed class CoreHost : IAsyncDisposable
     {
         data ??= NewDataFolder();
         var pipe = "galbera-test-" + Guid.NewGuid().ToString("N");
+        // The PBS stand-in speaks plain http: the service's own switch for it, as a user starts the service against it.
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings
         {
-            Args = [$"--Backup:DataDirectory={data}", $"--Backup:Pipe:Name={pipe}", $"--Backup:Access:AdministratorGroupSids:0={MySid}", .. settings],
+            Args = [$"--Backup:DataDirectory={data}", $"--Backup:Pipe:Name={pipe}", $"--Backup:Access:AdministratorGroupSids:0={MySid}", "--Backup:Pbs:PlainHttp=true", .. settings],
             ContentRootPath = AppContext.BaseDirectory,
         });
         var paths = builder.Services.AddBackupInfrastructure(builder.Configuration);

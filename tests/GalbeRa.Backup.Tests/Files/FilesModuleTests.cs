@@ -35,7 +35,6 @@ public sealed class FilesModuleTests : IAsyncLifetime
         _pbs = await PbsStandIn.StartAsync(Directory.CreateTempSubdirectory("galbera-pbs-").FullName, options);
         _host = await CoreHost.StartAsync([new PbsModule(), new FilesModule(), new SchedulingModule()], services =>
         {
-            services.AddScoped(sp => new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } });
             services.AddScoped<IBackupRepository>(sp => new HeldRepository(ActivatorUtilities.CreateInstance<PbsRepository>(sp), this));
         });
 

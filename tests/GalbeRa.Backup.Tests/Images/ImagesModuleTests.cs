@@ -39,7 +39,6 @@ public sealed class ImagesModuleTests : IAsyncLifetime
         _pbs = await PbsStandIn.StartAsync(Directory.CreateTempSubdirectory("galbera-pbs-").FullName, options);
         _host = await CoreHost.StartAsync([new PbsModule(), new SchedulingModule(), new ImagesModule(), new BareMetalModule()], services =>
         {
-            services.AddScoped(sp => new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } });
             WindowsStandIns.Add(services, _root);
         });
     }

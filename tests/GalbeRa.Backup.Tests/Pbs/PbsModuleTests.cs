@@ -31,9 +31,7 @@ public sealed class PbsModuleTests : IAsyncLifetime
         options.Tokens[TokenId] = TokenSecret;
         options.Passwords["admin@pbs"] = "pbs-password";
         _pbs = await PbsStandIn.StartAsync(Directory.CreateTempSubdirectory("galbera-pbs-").FullName, options);
-        // The stand-in speaks plain http: the connections are made as PbsConnection.PlainForTests.
-        _host = await CoreHost.StartAsync([new PbsModule()], services => services.AddScoped(sp =>
-            new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } }));
+        _host = await CoreHost.StartAsync([new PbsModule()], null);
     }
 
     public async Task DisposeAsync()

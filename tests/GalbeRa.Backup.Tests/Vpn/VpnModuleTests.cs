@@ -44,7 +44,6 @@ public sealed class VpnModuleTests : IAsyncLifetime
 
     async Task<CoreHost> StartAsync() => _host = await CoreHost.StartAsync([new PbsModule(), new VpnModule()], services =>
     {
-        services.AddScoped(sp => new PbsConnectionFactory(sp.GetRequiredService<ISecretStore>()) { AdjustForTests = c => c with { PlainForTests = true } });
         WindowsStandIns.Add(services, _root);
     });
 
