@@ -9,7 +9,7 @@ using GalbeRa.Deploy.Signing;
 
 namespace GalbeRa.Deploy.Tests;
 
-// `serveur installer` (C11), `site deployer` (C10) and publishing over SSH (C2) against a real sshd, as the `deploy` account with its limited sudo.
+// `serveur installer` (C11, run again over the deployed code), `site deployer` (C10) and publishing over SSH (C2) against a real sshd, as the `deploy` account with its limited sudo.
 [Collection("deploy")]
 public sealed class SshJobTests
 {
@@ -59,19 +59,14 @@ public sealed class SshJobTests
             (code, output) = await DeployProgram.RunAsync("site", "deployer", "--depot", Path.Combine(Repository(), "stubs", "deploy-site", "depot"));
             Assert.True(code == 0, output);
             Assert.True(File.Exists(Path.Combine(Root, "app", "GalbeRa.Deploy.Server")));
+
+            // Installed again over that code: the script restarts it and returns once it listens, so the command's own
+            // single check of the site, and of the token it holds, meets the restarted server.
+            (code, output) = await DeployProgram.RunAsync(["serveur", "installer", "--adresse", served, "--detenteur", "poste essai"]);
+            Assert.True(code == 0, output);
+            Assert.Contains("Jeton accepté par le site.", output);
+            Assert.Contains("Serveur installé.", output);
             using var api = new DeployApiClient(served);
-            for (var attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    Assert.Equal(HttpStatusCode.BadRequest, await api.ProbeTokenAsync(token));
-                    break;
-                }
-                catch (HttpRequestException) when (attempt < 100)
-                {
-                    await Task.Delay(200);
-                }
-            }
 
             // Publishing over SSH: the package, its sheet and the server's own `ajouter`, then the online version read back.
             var msi = Path.Combine(Directory.CreateTempSubdirectory("msi-").FullName, "Outil.Ssh-2.0.0.msi");

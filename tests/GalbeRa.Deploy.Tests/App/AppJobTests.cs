@@ -66,26 +66,26 @@ public sealed class AppJobTests
     {
         await using var app = await DesktopApp.StartAsync();
         await app.AddSiteAsync();
-        await DeployProgram.PublishAsync(app.Site.BaseAddress, app.Token, "Essai.Catalogue", "1.0.0", validate: true);
+        // The version acted on is not the latest: the product's row reads the same after each action, its detail must not.
         await DeployProgram.PublishAsync(app.Site.BaseAddress, app.Token, "Essai.Catalogue", "2.0.0", validate: false);
+        await DeployProgram.PublishAsync(app.Site.BaseAddress, app.Token, "Essai.Catalogue", "3.0.0", validate: true);
 
         var catalog = app.Page<CatalogViewModel>("catalog");
         await DesktopApp.Until(() => catalog.Versions.Count == 2 && !catalog.IsBusy);
-        VersionRowViewModel Version2() => catalog.Versions.Single(v => v.Version == "2.0.0");
-        Assert.Equal(VersionTone.Pending, Version2().Tone);
+        VersionRowViewModel? Version2() => catalog.Versions.SingleOrDefault(v => v.Version == "2.0.0");
+        Assert.Equal(VersionTone.Pending, Version2()!.Tone);
 
         // Declined: nothing done.
         var validating = catalog.ValidateAsync(Version2());
         await app.AnswerAsync(confirm: false);
         await validating;
-        Assert.Equal(VersionTone.Pending, Version2().Tone);
+        Assert.Equal(VersionTone.Pending, Version2()!.Tone);
 
         validating = catalog.ValidateAsync(Version2());
         Assert.Contains("Essai", await app.AnswerAsync(confirm: true));
         await validating;
-        await DesktopApp.Until(() => catalog.Versions.Count == 2 && !catalog.IsBusy);
         Assert.Null(catalog.Error);
-        Assert.Equal(VersionTone.Validated, Version2().Tone);
+        await DesktopApp.Until(() => Version2()?.Tone == VersionTone.Validated);
 
         // A withdrawal without a reason cannot be confirmed; with one it goes through and is logged.
         var withdrawing = catalog.WithdrawAsync(Version2());
@@ -96,8 +96,7 @@ public sealed class AppJobTests
         dialog.ConfirmCommand.Execute(null);
         await withdrawing;
         Assert.Null(catalog.Error);
-        await DesktopApp.Until(() => !catalog.IsBusy && catalog.Versions.Count > 0);
-        Assert.DoesNotContain(catalog.Versions, v => v.Version == "2.0.0" && v.Tone != VersionTone.Withdrawn);
+        await DesktopApp.Until(() => Version2() is null or { Tone: VersionTone.Withdrawn });
         var logs = app.Page<LogsViewModel>("logs");
         await logs.RefreshAsync();
         Assert.Contains(logs.Rows, r => r.Kind == ActivityKind.Withdrawal && r.Detail.Contains("Plante au démarrage"));

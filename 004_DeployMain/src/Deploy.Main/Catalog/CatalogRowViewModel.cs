@@ -4,9 +4,16 @@ using GalbeRa.Deploy.Desktop;
 
 namespace GalbeRa.Deploy.Modules.Catalog;
 
-/// <summary>One product as one site publishes it.</summary>
-public sealed record CatalogRowViewModel(Site Site, ProductInfo Product)
+/// <summary>
+/// One product as one site publishes it. A class, not a record: each reading of the list is a new row, which the
+/// catalogue's selection tells from the one it holds by reference.
+/// </summary>
+public sealed class CatalogRowViewModel(Site site, ProductInfo product)
 {
+    public Site Site { get; } = site;
+
+    public ProductInfo Product { get; } = product;
+
     public string Name => Product.Name;
 
     public string SiteName => Site.Name;

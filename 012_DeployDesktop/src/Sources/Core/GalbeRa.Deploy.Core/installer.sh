@@ -55,7 +55,24 @@ restart() {
             "$ROOT/app/GalbeRa.Deploy.Server" --urls "$URLS" >> "/var/log/$SERVICE.log" 2>&1 < /dev/null &
         echo $! > "$pidfile"
     fi
-    echo "Service $SERVICE (re)démarré : $URLS"
+    # Rendre la main une fois le serveur à l'écoute sur $URLS (la première adresse), 30 s au plus.
+    local address="${URLS%%;*}"
+    address="${address#*://}"
+    address="${address%%/*}"
+    local host="${address%:*}" port="${address##*:}"
+    case "$host" in '*'|+|0.0.0.0|'[::]') host=127.0.0.1 ;; esac
+    host="${host#[}"
+    host="${host%]}"
+    for _ in $(seq 300); do
+        if (exec 3<>"/dev/tcp/$host/$port") 2>/dev/null; then
+            echo "Service $SERVICE (re)démarré : $URLS"
+            return 0
+        fi
+        # Sans systemd, un processus déjà sorti ne répondra plus.
+        [ -d /run/systemd/system ] || kill -0 "$(cat "/run/$SERVICE.pid")" 2>/dev/null || break
+        sleep 0.1
+    done
+    echo "Service $SERVICE relancé, mais sans réponse sur $URLS (voir /var/log/$SERVICE.log ou journalctl -u $SERVICE)."
 }
 
 if [ "$restart_only" = yes ]; then
