@@ -25,6 +25,37 @@ public sealed class ContractRulesTests
             ServiceText.Message("Disk full: try later\ncore.access.denied: x", English));
     }
 
+    // A10: Français chosen in the console (fr, resolved to fr-CA) reads the fr satellite, English the neutral texts; each French
+    // entry has the neutral entry's placeholders in the same order, so no format of a translated text throws or swaps its values.
+    [Fact]
+    public void Strings_answer_in_French_under_fr_CA_and_in_English_under_en()
+    {
+        CultureInfo french = InterfaceLanguages.Resolve("fr", English);
+        Assert.Equal("fr-CA", french.Name);
+        CultureInfo previous = CultureInfo.CurrentUICulture;
+        try
+        {
+            CultureInfo.CurrentUICulture = french;
+            Assert.Equal("Paramètres", Strings.Page_Settings);
+            CultureInfo.CurrentUICulture = English;
+            Assert.Equal("Settings", Strings.Page_Settings);
+        }
+        finally
+        {
+            CultureInfo.CurrentUICulture = previous;
+        }
+        Assert.Equal("Accès refusé. Votre compte n'est pas autorisé à effectuer cette action.", ServiceText.Translate("core.access.denied", french));
+        Assert.Equal("Access denied. Your account is not allowed to do this.", ServiceText.Translate("core.access.denied", English));
+
+        var neutral = Strings.ResourceManager.GetResourceSet(CultureInfo.InvariantCulture, true, false)!.Cast<System.Collections.DictionaryEntry>()
+            .ToDictionary(e => (string)e.Key, e => (string)e.Value!);
+        var translated = Strings.ResourceManager.GetResourceSet(CultureInfo.GetCultureInfo("fr"), true, false)!.Cast<System.Collections.DictionaryEntry>()
+            .ToDictionary(e => (string)e.Key, e => (string)e.Value!);
+        Assert.Equal(neutral.Keys.Order(), translated.Keys.Order());
+        static string Placeholders(string text) => string.Join(' ', System.Text.RegularExpressions.Regex.Matches(text, @"\{[^}]*\}").Select(m => m.Value));
+        Assert.Empty(neutral.Where(e => Placeholders(e.Value) != Placeholders(translated[e.Key])).Select(e => e.Key));
+    }
+
     // B3: the printed recovery code reads back to the same key, typed loosely; a wrong check character is refused.
     [Fact]
     public void RecoveryCode_round_trips_and_refuses_a_wrong_check()
