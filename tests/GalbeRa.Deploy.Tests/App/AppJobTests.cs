@@ -98,7 +98,8 @@ public sealed class AppJobTests
         Assert.Null(catalog.Error);
         await DesktopApp.Until(() => Version2() is null or { Tone: VersionTone.Withdrawn });
         var logs = app.Page<LogsViewModel>("logs");
-        await logs.RefreshAsync();
+        // The shell's navigation loads the log on its own (its summary written last): wait for it rather than load it a second time at once.
+        await DesktopApp.Until(() => logs.Summary.Length > 0);
         Assert.Contains(logs.Rows, r => r.Kind == ActivityKind.Withdrawal && r.Detail.Contains("Plante au démarrage"));
     }
 }

@@ -54,7 +54,8 @@ public sealed class AppLocalJobTests
         app.Page<SettingsViewModel>("settings").IsDarkTheme = true;
 
         var logs = app.Page<LogsViewModel>("logs");
-        await logs.RefreshAsync();
+        // The shell's navigation loads the log on its own (its summary written last): wait for it rather than load it a second time at once.
+        await DesktopApp.Until(() => logs.Summary.Length > 0);
         logs.Receive("");
         var all = logs.Rows.Count;
         Assert.Equal(logs.TotalCount, all);
