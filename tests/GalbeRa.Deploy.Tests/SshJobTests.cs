@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Net;
 using GalbeRa.Deploy.Api;
 using GalbeRa.Deploy.Msi;
 using GalbeRa.Deploy.Providers.KeyStores;
