@@ -84,6 +84,32 @@ public sealed class NotificationsTests : IAsyncLifetime
         Assert.Contains("Job: Mail", digest.TextBody);
     }
 
+    // A digest that the mail server refuses at its time is sent at the next pass that reaches it, not the next day.
+    [Fact]
+    public async Task A_digest_not_sent_at_its_time_goes_at_the_next_pass()
+    {
+        await _host.OkAsync<NotificationSettingsDto>(NotificationsCommands.SaveSettings, new NotificationSettingsSaveRequest(
+            Settings(Person("Boss", "boss@example.org", "Digest")), null, false));
+        var email = _host.Services.GetServices<INotificationChannel>().Single(c => c.Name == "email");
+        var worker = _host.Services.GetRequiredService<NotificationOutboxWorker>();
+        var store = _host.Services.GetRequiredService<IServiceSettingsStore>();
+        await email.SendAsync(new Notification(NotificationSeverity.Error, "Documents: Failed", "disk full", "Documents", Guid.NewGuid(), _clock.Now, "Failed", ["Documents"]), default);
+
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var unreachable = ((System.Net.IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        await store.UpdateAsync<NotificationSettings>(NotificationSettings.Section, s => Task.FromResult(s! with { Port = unreachable }), default);
+        _clock.Now = _clock.Now.AddHours(1.5);
+        await worker.RunOnceAsync(default);
+        Assert.Empty(Mails());
+
+        await store.UpdateAsync<NotificationSettings>(NotificationSettings.Section, s => Task.FromResult(s! with { Port = _port }), default);
+        _clock.Now = _clock.Now.AddMinutes(1);
+        await worker.RunOnceAsync(default);
+        Assert.Equal(["boss@example.org"], Recipients());
+    }
+
     List<MimeKit.MimeMessage> Mails() => [.. Directory.GetFiles(_mails, "*.eml").Select(f => MimeKit.MimeMessage.Load(f))];
 
     List<string> Recipients() => [.. Mails().Select(m => m.To.Mailboxes.Single().Address).Order()];

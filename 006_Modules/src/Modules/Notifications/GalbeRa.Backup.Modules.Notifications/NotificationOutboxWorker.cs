@@ -69,7 +69,7 @@ internal sealed class NotificationOutboxWorker(
             var mine = outbox.Held.Where(h => h.PersonId == person.Id).ToList();
             var digest = person.Delivery == "Digest";
             var due = !digest || Due(person.DigestTime, outbox.LastDigest, person.Id);
-            if (due && digest)
+            if (due && digest && mine.Count == 0)
             {
                 // Passed even with nothing held: a notice arriving later waits for tomorrow's digest.
                 digests[person.Id] = today;
@@ -78,6 +78,10 @@ internal sealed class NotificationOutboxWorker(
             if (due && mine.Count > 0 && await TrySendAsync(settings, person, MailComposer.Digest([.. mine.Select(h => h.Notification)], culture, html), cancellationToken))
             {
                 sent[person.Id] = mine.Count;
+                if (digest)
+                {
+                    digests[person.Id] = today;
+                }
             }
 
             if (person.DailySummary && Due(person.SummaryTime, outbox.LastSummary, person.Id))
