@@ -92,7 +92,7 @@ public sealed class ColumnEncryptionInterceptor : SaveChangesInterceptor, IMater
     /// </summary>
     public override void SaveChangesFailed(DbContextErrorEventData eventData)
     {
-        Restore(eventData.Context);
+        Restore(eventData.Context, saved: false);
     }
 
     /// <summary>
@@ -102,7 +102,7 @@ public sealed class ColumnEncryptionInterceptor : SaveChangesInterceptor, IMater
     public override Task SaveChangesFailedAsync(DbContextErrorEventData eventData,
         CancellationToken cancellationToken = default)
     {
-        Restore(eventData.Context);
+        Restore(eventData.Context, saved: false);
         return Task.CompletedTask;
     }
 
@@ -194,10 +194,11 @@ public sealed class ColumnEncryptionInterceptor : SaveChangesInterceptor, IMater
     }
 
     /// <summary>
-    /// Restores the clear values and their original comparison baseline, so the snapshot
-    /// of the instances does not see the ciphering.
+    /// Restores the clear values and, once saved, their original comparison baseline, so the snapshot
+    /// of the instances does not see the ciphering. After a failed save the baseline and the
+    /// modified flags stay, so a later save still persists the changes.
     /// </summary>
-    private void Restore(DbContext? context)
+    private void Restore(DbContext? context, bool saved = true)
     {
         if (context is null || !_pending.TryGetValue(context, out var pending))
         {
@@ -207,8 +208,11 @@ public sealed class ColumnEncryptionInterceptor : SaveChangesInterceptor, IMater
         foreach (var (property, clear) in pending)
         {
             property.CurrentValue = clear;
-            property.OriginalValue = clear;
-            property.IsModified = false;
+            if (saved)
+            {
+                property.OriginalValue = clear;
+                property.IsModified = false;
+            }
         }
 
         _pending.Remove(context);
