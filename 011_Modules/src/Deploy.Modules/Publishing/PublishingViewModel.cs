@@ -177,7 +177,8 @@ public sealed partial class PublishingViewModel : ObservableObject, INavigationA
             Selected = Items.FirstOrDefault();
         }
         catch (Exception ex) when (ex is InvalidOperationException or IOException or HttpRequestException
-            or UnauthorizedAccessException or Win32Exception or CryptographicException or DeployApiException)
+            or UnauthorizedAccessException or Win32Exception or CryptographicException or DeployApiException
+            or TaskCanceledException)
         {
             var line = string.Format(CultureInfo.CurrentCulture, FailedFormat, item.FileName, ex.Message);
             AddLog(line);
