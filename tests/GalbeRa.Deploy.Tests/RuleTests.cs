@@ -112,6 +112,14 @@ public sealed class RuleTests
 
         log.RemoveRange([recent.Id]);
         Assert.Equal([other.Id], log.Read().Select(e => e.Id));
+
+        // A shorter retention, then a deletion before anything is read: what leaves the journal is archived first.
+        var fresh = new ActivityEntry { Message = "récente", At = now };
+        log.Write(fresh);
+        log.Policy = new LogRetention { KeepDays = 1 };
+        log.Remove(fresh.Id);
+        summary = log.Summary();
+        Assert.Equal((0, 2), (summary.Entries, summary.ArchiveFiles));
     }
 
     private const string Code = "{6A1F1C07-3E52-4A55-9C1E-2B7C30E1D5A1}";

@@ -173,6 +173,7 @@ public sealed partial class JsonlActivityLog : IActivityLog, IActivityArchive
     {
         lock (_gate)
         {
+            PruneOnce();
             var cutoff = Cutoff;
             Rewrite(ReadAll().Where(e => e.Id != id && e.At >= cutoff).ToList());
         }
@@ -184,6 +185,7 @@ public sealed partial class JsonlActivityLog : IActivityLog, IActivityArchive
         ArgumentNullException.ThrowIfNull(ids);
         lock (_gate)
         {
+            PruneOnce();
             var cutoff = Cutoff;
             Rewrite(ReadAll().Where(e => !ids.Contains(e.Id) && e.At >= cutoff).ToList());
         }
