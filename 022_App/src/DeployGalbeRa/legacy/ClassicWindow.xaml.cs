@@ -308,7 +308,7 @@ public partial class ClassicWindow : Window
             MinimumBox.Text = detail?.MinimumVersion?.Version ?? string.Empty;
             MinimumReasonBox.Text = detail?.MinimumVersion?.Reason ?? string.Empty;
         }
-        catch (Exception ex) when (ex is HttpRequestException or DeployApiException)
+        catch (Exception ex) when (ex is HttpRequestException or DeployApiException or TaskCanceledException)
         {
             CatalogueDetail.Text = ex.Message;
         }
