@@ -25,6 +25,7 @@ public sealed partial class HomeViewModel : ObservableObject, INavigationAware
     private bool _loadingSettings;
     private readonly HomeServices _services;
     private Task _refreshing = Task.CompletedTask;
+    private int _statsGeneration;
 
     [ObservableProperty]
     public partial StatPeriod SelectedPeriod { get; set; }
@@ -293,6 +294,7 @@ public sealed partial class HomeViewModel : ObservableObject, INavigationAware
     }
     private async Task LoadStatsAsync(IReadOnlyList<Site> sites)
     {
+        int generation = ++_statsGeneration;
         ISiteStatistics? statistics = _services.Statistics;
         if (statistics is null) {
             _lastReport = null;
@@ -314,6 +316,10 @@ public sealed partial class HomeViewModel : ObservableObject, INavigationAware
                 return (site, null);
             }
         }));
+
+        if (generation != _statsGeneration) {
+            return;
+        }
 
         var reports = all.Select(r => r.Report).Where(r => r is not null).Select(r => r!).ToList();
         var missing = all.Where(r => r.Report is null).Select(r => r.Site.Name).ToList();
