@@ -77,7 +77,7 @@ public sealed partial class HomeSiteRowViewModel : ObservableObject
 
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(StatusText), nameof(StatusTone),
-        nameof(TokenText), nameof(TokenTone), nameof(HostText))]
+        nameof(TokenText), nameof(TokenTone), nameof(HostText), nameof(DetailText))]
     private SiteProbeResult _probe = SiteProbeResult.NotTried;
 }
 
