@@ -47,7 +47,8 @@ internal sealed class WorkFolders : IStartupCleanup
         {
             cancellationToken.ThrowIfCancellationRequested();
             if (!Prefixes.Any(p => old.Name.StartsWith(p, StringComparison.OrdinalIgnoreCase))
-                || old.CreationTimeUtc >= _started.UtcDateTime)
+                || old.CreationTimeUtc >= _started.UtcDateTime
+                || old.Attributes.HasFlag(FileAttributes.ReparsePoint))
                 continue;
             _logger.LogWarning(
                 "Working folder {Folder} left by an interrupted backup is deleted", old.FullName);
