@@ -146,10 +146,15 @@ internal sealed class TarHeaderGuard : Stream
     private static long? PaxSize(ReadOnlySpan<byte> records)
     {
         long? size = null;
-        foreach (var line in Encoding.UTF8.GetString(records).Split('\n', StringSplitOptions.RemoveEmptyEntries))
+        while (records.Length > 0)
         {
-            var space = line.IndexOf(' ', StringComparison.Ordinal);
-            var keyValue = space < 0 ? line : line[(space + 1)..];
+            var space = records.IndexOf((byte)' ');
+            if (space <= 0 ||
+                !int.TryParse(Encoding.ASCII.GetString(records[..space]), NumberStyles.None, CultureInfo.InvariantCulture, out var length) ||
+                length <= space + 1 || length > records.Length || records[length - 1] != (byte)'\n')
+                break;
+            var keyValue = Encoding.UTF8.GetString(records[(space + 1)..(length - 1)]);
+            records = records[length..];
             if (keyValue.StartsWith("size=", StringComparison.Ordinal))
             {
                 if (!long.TryParse(keyValue[5..], NumberStyles.None, CultureInfo.InvariantCulture, out var parsed) || parsed < 0)
