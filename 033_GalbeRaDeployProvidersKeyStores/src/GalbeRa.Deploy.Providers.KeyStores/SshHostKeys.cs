@@ -47,7 +47,7 @@ public sealed class SshHostKeys : ISshHostKeys
     {
         ArgumentException.ThrowIfNullOrWhiteSpace(line);
         var parts = line.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var type = Array.FindIndex(parts, part => part.StartsWith("ssh-", StringComparison.Ordinal)
+        var type = Array.FindLastIndex(parts, Math.Min(1, parts.Length - 1), part => part.StartsWith("ssh-", StringComparison.Ordinal)
             || part.StartsWith("ecdsa-", StringComparison.Ordinal) || part.StartsWith("sk-", StringComparison.Ordinal));
         if (type < 0 || type + 1 >= parts.Length) throw new FormatException("Not a host key line.");
         return SshKeyVault.Fingerprint(Convert.FromBase64String(parts[type + 1]));
