@@ -150,7 +150,7 @@ public sealed partial class PveViewModel : ServicePageViewModel
         await RunAsync(async () =>
         {
             var jobs = await _commands.SendAsync<List<PveJobDto>>("pve.jobs.list", request);
-            if (jobs.Value is null)
+            if (jobs.Value is null || row != SelectedServer)
             {
                 return jobs.Error;
             }
@@ -159,6 +159,10 @@ public sealed partial class PveViewModel : ServicePageViewModel
                 Jobs.Add(new PveJobRow(job));
             }
             var storages = await _commands.SendAsync<List<PveStorageDto>>("pve.storages.list", request);
+            if (row != SelectedServer)
+            {
+                return storages.Error;
+            }
             var datastores = (storages.Value ?? new List<PveStorageDto>())
                 .Where(s => !s.Disabled && s.Content.Contains("backup", StringComparison.Ordinal))
                 .Select(s => s.Storage + " (" + StorageType(s.Type) + ")")
