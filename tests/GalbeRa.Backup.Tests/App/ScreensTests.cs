@@ -104,6 +104,13 @@ public sealed partial class ConsoleTests
         var saved = Assert.Single(await _host.OkAsync<List<JobSummaryDto>>("scheduling.jobs.list")).Job;
         Assert.Equal([source], saved.Sources);
         Assert.Equal(("mon,tue,wed,thu,fri 06:30", 3), (saved.Schedule, saved.Retention.KeepLast));
+
+        // A4 again: a job not run yet, chosen after the first, shows none of the first job's snapshots.
+        var fresh = await _host.OkAsync<JobDto>("scheduling.jobs.save", new JobSaveRequest(saved with { Id = Guid.Empty, Name = "fresh" }));
+        await restore.LoadAsync();
+        restore.SelectedJob = restore.Jobs.Single(j => j.Id == fresh.Id);
+        await restore.Opening;
+        Assert.Equal((null, 0), (restore.SelectedSnapshot, restore.DaySnapshots.Count));
         Directory.Delete(root, recursive: true);
     }
 

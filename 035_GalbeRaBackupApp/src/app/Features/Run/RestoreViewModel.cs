@@ -197,6 +197,10 @@ public sealed partial class RestoreViewModel : ServicePageViewModel
     {
         ClearSnapshot();
         _snapshots = [];
+        _openingJob = true;
+        SelectedSnapshot = null;
+        _openingJob = false;
+        SelectedDate = null;
         NeedsUnlock = false;
         KeyText = null;
         if (SelectedJob is not { } job)
@@ -209,6 +213,7 @@ public sealed partial class RestoreViewModel : ServicePageViewModel
         {
             NeedsUnlock = true;
             KeyText = string.Format(CultureInfo.CurrentCulture, Strings.Restore_KeyLocked, locked.KeyName, locked.Fingerprint);
+            FillCalendar();
             return null;
         }
         var result = await _commands.SendAsync<List<SnapshotDto>>(FilesCommands.ListSnapshots, new SnapshotListRequest(job.Id));
