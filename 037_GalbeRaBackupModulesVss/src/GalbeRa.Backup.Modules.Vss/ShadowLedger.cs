@@ -13,6 +13,7 @@ public sealed class ShadowLedger
 
     private readonly string _path;
     private readonly Lock _lock = new();
+    private bool _readFailed;
 
     public ShadowLedger(string dataDirectory)
     {
@@ -26,7 +27,7 @@ public sealed class ShadowLedger
         using (_lock.EnterScope())
         {
             var ids = Read();
-            if (ids.Add(id))
+            if (ids.Add(id) && !_readFailed)
             {
                 Write(ids);
             }
@@ -42,7 +43,7 @@ public sealed class ShadowLedger
             var recorded = Read();
             var before = recorded.Count;
             recorded.ExceptWith(ids);
-            if (recorded.Count != before)
+            if (recorded.Count != before && !_readFailed)
             {
                 Write(recorded);
             }
@@ -59,6 +60,7 @@ public sealed class ShadowLedger
 
     private HashSet<string> Read()
     {
+        _readFailed = false;
         try
         {
             if (!File.Exists(_path))
@@ -71,6 +73,7 @@ public sealed class ShadowLedger
         }
         catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
         {
+            _readFailed = exception is not JsonException;
             return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         }
     }
