@@ -101,7 +101,7 @@ public sealed partial class WmiSnapshotProvider : ISnapshotProvider
         }
     }
 
-    private void SweepOrphans() => Sweep(_ledger.List());
+    private void SweepOrphans() => Sweep(_ledger.List().Intersect(_inherited, StringComparer.OrdinalIgnoreCase).ToList());
 
     private void Sweep(IReadOnlyList<string> recorded)
     {
