@@ -100,6 +100,9 @@ public sealed class AppLockTests
 
         Assert.Equal((IpcStatus.Invalid, "app-lock.factor-missing"),
             await StatusAsync(host, AppLockCommands.Unlock, new AppLockUnlockRequest(null, Password, null, null, null, false)));
+        // A confirmation sent once the session is gone (a restarted service) is an unlock: it too needs both factors.
+        Assert.Equal((IpcStatus.Invalid, "app-lock.factor-missing"),
+            await StatusAsync(host, AppLockCommands.Unlock, new AppLockUnlockRequest(null, Password, null, null, null, true)));
         challenge = await host.OkAsync<AppLockChallengeDto>(AppLockCommands.Challenge);
         var both = await host.OkAsync<AppLockSessionDto>(AppLockCommands.Unlock,
             new AppLockUnlockRequest(challenge.Id, Password, Assertion(key, credential.CredentialId!, challenge.Challenge, 1), null, null, false));

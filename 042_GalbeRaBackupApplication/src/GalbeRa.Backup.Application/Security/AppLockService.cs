@@ -108,7 +108,7 @@ public sealed class AppLockService(IServiceSettingsStore store, TimeProvider tim
             {
                 throw Refused(caller, "app-lock.factor-missing");
             }
-            if (TwoFactors(settings) && !request.StepUp && !(password && key))
+            if (TwoFactors(settings) && !(request.StepUp && Find(caller, session) is { Enrolling: false }) && !(password && key))
             {
                 // Password alone and no key yet: enrolment of a key only.
                 enrolling = password && !hasKey ? true : throw Refused(caller, "app-lock.factor-missing");
