@@ -314,7 +314,7 @@ internal static unsafe partial class NativeFiles
         public nint Information;
     }
 
-    [StructLayout(LayoutKind.Sequential)]
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     private struct ByHandleFileInformation
     {
         public uint Attributes;
