@@ -55,6 +55,12 @@ public sealed class SnapshotBrowser : IAsyncDisposable
         {
             var dir = await archive.Pxar.FindAsync(path, cancellationToken);
             if (dir?.IsDirectory != true || !Visible(dir, canRead)) throw new InvalidOperationException("files.path-not-found");
+            // Every ancestor folder must be readable too, as search and read require.
+            if (canRead is not null && dir.Path.Length != 0)
+            {
+                var chain = await archive.ChainAsync(dir.Path, cancellationToken);
+                if (chain.Count == 0 || chain.Any(e => !Visible(e, canRead))) throw new InvalidOperationException("files.path-not-found");
+            }
             var children = (await archive.Pxar.ListAsync(dir, cancellationToken)).Where(c => Visible(c, canRead));
             var at = dir.Path;
             var items = new List<ArchiveEntryDto>();
