@@ -109,7 +109,7 @@ public sealed partial class ToolUpdateViewModel : ObservableObject
         }
         catch (Exception exception) when (exception is HttpRequestException or IOException
             or UpdateVerificationException or InvalidOperationException
-            or System.ComponentModel.Win32Exception)
+            or System.ComponentModel.Win32Exception or TaskCanceledException)
         {
             Message = string.Format(CultureInfo.CurrentCulture, FailedFormat, exception.Message);
         }

@@ -77,7 +77,7 @@ public partial class ClassicWindow : Window
             Application.Current.Shutdown();
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or UpdateVerificationException
-            or InvalidOperationException or System.ComponentModel.Win32Exception)
+            or InvalidOperationException or System.ComponentModel.Win32Exception or TaskCanceledException)
         {
             UpdateText.Text = "Mise à jour impossible : " + ex.Message;
             UpdateButton.IsEnabled = true;
@@ -144,7 +144,7 @@ public partial class ClassicWindow : Window
                 _msi.Add(new MsiItem(path, inspection, null));
             }
             catch (Exception ex) when (ex is IOException or InvalidDataException or HttpRequestException
-                                           or GalbeRa.Deploy.Api.DeployApiException)
+                                           or GalbeRa.Deploy.Api.DeployApiException or TaskCanceledException)
             {
                 _msi.Add(new MsiItem(path, null, ex.Message));
             }
@@ -378,7 +378,7 @@ public partial class ClassicWindow : Window
             await RefreshCatalogueAsync();
             CatalogueGrid.SelectedItem = (CatalogueGrid.ItemsSource as IEnumerable<ProductInfo>)?.FirstOrDefault(item => item.Product == selected);
         }
-        catch (Exception ex) when (ex is DeployApiException or HttpRequestException)
+        catch (Exception ex) when (ex is DeployApiException or HttpRequestException or TaskCanceledException)
         {
             INormalMessageBox.Show(this, ex.Message, "Catalogue", MessageBoxButton.OK, MessageBoxImage.Error);
         }
@@ -464,7 +464,7 @@ public partial class ClassicWindow : Window
             var status = await api.ProbeTokenAsync(TokenStore.Read());
             ShowTokenStatus(status == HttpStatusCode.BadRequest);
         }
-        catch (Exception ex) when (ex is HttpRequestException or InvalidDataException)
+        catch (Exception ex) when (ex is HttpRequestException or InvalidDataException or TaskCanceledException)
         {
             TokenStatus.Text = ex.Message;
         }
@@ -554,7 +554,7 @@ public partial class ClassicWindow : Window
         {
             await operation(log);
         }
-        catch (Exception ex) when (ex is InvalidOperationException or IOException or HttpRequestException or DeployApiException or ArgumentException or UnauthorizedAccessException)
+        catch (Exception ex) when (ex is InvalidOperationException or IOException or HttpRequestException or DeployApiException or ArgumentException or UnauthorizedAccessException or TaskCanceledException)
         {
             log("ÉCHEC : " + ex.Message);
         }

@@ -140,5 +140,6 @@ public sealed partial class SiteServerViewModel : HostedDialog
             or UnauthorizedAccessException
             or ArgumentException
             or Win32Exception
-            or CryptographicException;
+            or CryptographicException
+            or TaskCanceledException;
 }
