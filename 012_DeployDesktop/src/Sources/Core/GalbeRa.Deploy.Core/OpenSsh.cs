@@ -53,7 +53,7 @@ public sealed class OpenSsh : IDisposable
             {
                 throw new ArgumentException("Clé d'hôte épinglée illisible.", nameof(knownHosts));
             }
-            var pinned = fields[0].Contains("ssh-", StringComparison.Ordinal) || fields[0].StartsWith("ecdsa-", StringComparison.Ordinal)
+            var pinned = !(fields[1].Contains("ssh-", StringComparison.Ordinal) || fields[1].StartsWith("ecdsa-", StringComparison.Ordinal))
                 ? $"{fields[0]} {fields[1]}"
                 : $"{fields[1]} {fields[2]}";
             knownHostsFile = temporary = WriteKnownHosts(pinned);
