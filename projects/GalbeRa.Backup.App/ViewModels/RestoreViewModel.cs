@@ -209,6 +209,8 @@ public sealed partial class RestoreViewModel : ServicePageViewModel
             return null;
         }
         var state = await _commands.SendAsync<KeyLockStateDto>("pbs.keys.lock-state", new KeyLockRequest(job.Id));
+        if (job != SelectedJob)
+            return null;
         if (state.Value is { Encrypted: true, Unlocked: false } locked)
         {
             NeedsUnlock = true;
@@ -217,6 +219,8 @@ public sealed partial class RestoreViewModel : ServicePageViewModel
             return null;
         }
         var result = await _commands.SendAsync<List<SnapshotDto>>(FilesCommands.ListSnapshots, new SnapshotListRequest(job.Id));
+        if (job != SelectedJob)
+            return null;
         _snapshots = [.. (result.Value ?? []).OrderByDescending(s => s.TimeUtc).Select(s => new SnapshotRow(s))];
         if (_snapshots.FirstOrDefault() is not { } latest)
         {
