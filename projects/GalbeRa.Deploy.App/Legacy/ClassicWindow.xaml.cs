@@ -21,7 +21,7 @@ using System.Windows.Media;
 using DataFormats = System.Windows.DataFormats;
 using DragDropEffects = System.Windows.DragDropEffects;
 using DragEventArgs = System.Windows.DragEventArgs;
-using INormalMessageBox = System.Windows.MessageBox;
+using MessageBox = System.Windows.MessageBox;
 using SaveFileDialog = Microsoft.Win32.SaveFileDialog;
 
 namespace GalbeRa.Deploy.App.Legacy;
@@ -241,10 +241,10 @@ public partial class ClassicWindow : Window
         var list = string.Join("\n", _msi.Select(item => "• " + Path.GetFileName(item.Path)));
         if (method == PublishMethod.Api && !TokenStore.Exists())
         {
-            INormalMessageBox.Show(this, "Aucun jeton de l'API sur ce poste : onglet Jeton.", "Publication", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(this, "Aucun jeton de l'API sur ce poste : onglet Jeton.", "Publication", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
-        if (INormalMessageBox.Show(this, $"Publier sur {Address}{(ReplaceBox.IsChecked == true ? " en REMPLAÇANT les versions existantes" : string.Empty)} ?\n\n{list}", "Publication",
+        if (MessageBox.Show(this, $"Publier sur {Address}{(ReplaceBox.IsChecked == true ? " en REMPLAÇANT les versions existantes" : string.Empty)} ?\n\n{list}", "Publication",
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
 
@@ -340,7 +340,7 @@ public partial class ClassicWindow : Window
         if (CatalogueGrid.SelectedItem is not ProductInfo product || VersionsGrid.SelectedItem is not PublishedVersion version)
             return;
         var suffix = (channel ?? version.Channel) == "test" ? " du canal test" : string.Empty;
-        if (INormalMessageBox.Show(this, $"{action} {product.Product} {version.Version} ? Elle sera proposée aux applications{suffix}.",
+        if (MessageBox.Show(this, $"{action} {product.Product} {version.Version} ? Elle sera proposée aux applications{suffix}.",
                 action, MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         await ManageAsync(async (api, token) =>
         {
@@ -366,7 +366,7 @@ public partial class ClassicWindow : Window
     {
         if (!TokenStore.Exists())
         {
-            INormalMessageBox.Show(this, "Aucun jeton de l'API sur ce poste : onglet Jeton.", "Catalogue", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(this, "Aucun jeton de l'API sur ce poste : onglet Jeton.", "Catalogue", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         try
@@ -380,7 +380,7 @@ public partial class ClassicWindow : Window
         }
         catch (Exception ex) when (ex is DeployApiException or HttpRequestException or TaskCanceledException)
         {
-            INormalMessageBox.Show(this, ex.Message, "Catalogue", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(this, ex.Message, "Catalogue", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -481,12 +481,12 @@ public partial class ClassicWindow : Window
 
     private void OnNewToken(object sender, RoutedEventArgs e)
     {
-        if (TokenStore.Exists() && INormalMessageBox.Show(this, "Remplacer le jeton enregistré sur ce poste ?", "Jeton", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+        if (TokenStore.Exists() && MessageBox.Show(this, "Remplacer le jeton enregistré sur ce poste ?", "Jeton", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
         TokenStore.Save(TokenStore.Generate());
         ShowTokenStatus(null);
         NewTokenBox.IsChecked = false;
-        INormalMessageBox.Show(this,
+        MessageBox.Show(this,
             "Nouveau jeton enregistré.\n\nEmpreinte à autoriser sur le serveur (onglet Serveur, « Installer le serveur ») :\n" + TokenStore.Hash(TokenStore.Read()),
             "Jeton", MessageBoxButton.OK, MessageBoxImage.Information);
     }
@@ -508,7 +508,7 @@ public partial class ClassicWindow : Window
     {
         if (!Directory.Exists(RepositoryBox.Text))
         {
-            INormalMessageBox.Show(this, "Indiquez le dossier du dépôt DeployGalbeRa.", "Serveur", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(this, "Indiquez le dossier du dépôt DeployGalbeRa.", "Serveur", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
         var deployer = new SiteDeployer(RepositoryBox.Text, "deploy@deploy.example", null, null, 22);
