@@ -10,7 +10,7 @@ public sealed class ContractRulesTests
 {
     static readonly CultureInfo English = CultureInfo.GetCultureInfo("en");
 
-    // A1: a refused command shows the code's user text, with the detail after ": " kept in parentheses; unknown codes and
+    // A refused command shows the code's user text, with the detail after ": " kept in parentheses; unknown codes and
     // sentences are shown as they are.
     [Fact]
     public void ServiceText_translates_codes_through_the_resource()
@@ -25,7 +25,7 @@ public sealed class ContractRulesTests
             ServiceText.Message("Disk full: try later\ncore.access.denied: x", English));
     }
 
-    // A10: Français chosen in the console (fr, resolved to fr-CA) reads the fr satellite, English the neutral texts; each French
+    // Français chosen in the console (fr, resolved to fr-CA) reads the fr satellite, English the neutral texts; each French
     // entry has the neutral entry's placeholders in the same order, so no format of a translated text throws or swaps its values.
     [Fact]
     public void Strings_answer_in_French_under_fr_CA_and_in_English_under_en()
@@ -56,7 +56,7 @@ public sealed class ContractRulesTests
         Assert.Empty(neutral.Where(e => Placeholders(e.Value) != Placeholders(translated[e.Key])).Select(e => e.Key));
     }
 
-    // B3: the printed recovery code reads back to the same key, typed loosely; a wrong check character is refused.
+    // The printed recovery code reads back to the same key, typed loosely; a wrong check character is refused.
     [Fact]
     public void RecoveryCode_round_trips_and_refuses_a_wrong_check()
     {

@@ -2,7 +2,7 @@ using GalbeRa.Deploy.Api;
 
 namespace GalbeRa.Deploy.Tests;
 
-// The `deploy` program's own root command against the site stand-in (C4 to C9, C13).
+// The `deploy` program's own root command against the site stand-in.
 [Collection("deploy")]
 public sealed class DeployCommandTests
 {

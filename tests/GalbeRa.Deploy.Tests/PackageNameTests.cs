@@ -2,7 +2,7 @@ using GalbeRa.Deploy.Contracts;
 
 namespace GalbeRa.Deploy.Tests;
 
-// The package naming rules that checking and publishing MSIs rest on (C1, C2).
+// The package naming rules that checking and publishing MSIs rest on.
 public sealed class PackageNameTests
 {
     [Fact]

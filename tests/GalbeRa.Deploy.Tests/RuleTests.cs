@@ -9,8 +9,8 @@ using GalbeRa.Deploy.Signing;
 
 namespace GalbeRa.Deploy.Tests;
 
-// The rules the jobs rest on: tokens and installer arguments (C9, C11), sites and channels, the MSI inspection
-// on a property set already read (C1, C2), and the activity log's redaction and retention.
+// The rules the jobs rest on: tokens and installer arguments, sites and channels, the MSI inspection
+// on a property set already read, and the activity log's redaction and retention.
 public sealed class RuleTests
 {
     [Fact]

@@ -8,7 +8,7 @@ using GalbeRa.Deploy.Signing;
 
 namespace GalbeRa.Deploy.Tests;
 
-// `serveur installer` (C11, run again over the deployed code), `site deployer` (C10) and publishing over SSH (C2) against a real sshd, as the `deploy` account with its limited sudo.
+// `serveur installer` (run again over the deployed code), `site deployer` and publishing over SSH against a real sshd, as the `deploy` account with its limited sudo.
 [Collection("deploy")]
 public sealed class SshJobTests
 {

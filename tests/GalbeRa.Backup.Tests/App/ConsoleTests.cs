@@ -19,7 +19,7 @@ using static GalbeRa.Backup.Tests.App.TestConsole;
 
 namespace GalbeRa.Backup.Tests.App;
 
-// A1, A5, A6, A9–A12, A14: the console's view models, built as App.xaml.cs builds them, against the service
+// The console's view models, built as App.xaml.cs builds them, against the service
 // composed as Program does (Pbs, Scheduling and Files modules) over the real pipe through the real ServiceCommands, the
 // targets against the PBS stand-in. The Windows-only desktop pieces (dialogs, account picker, keys, cards) are
 // replaced by recording doubles.

@@ -23,7 +23,7 @@ using static GalbeRa.Backup.Tests.App.TestConsole;
 
 namespace GalbeRa.Backup.Tests.App;
 
-// A2, A7, A8, A13: the home page, the VPN pages, Proxmox VE and the notifications, built as App.xaml.cs builds them
+// The home page, the VPN pages, Proxmox VE and the notifications, built as App.xaml.cs builds them
 // (TestConsole), against the service composed as Program does with the modules each page drives, over the real pipe,
 // and the stand-ins of stubs/pbs, stubs/windows, stubs/pve and stubs/smtp.
 public sealed class PagesTests : IAsyncLifetime

@@ -9,7 +9,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.App;
 
-// A3 and A4 through the console's own view models, on the same composed service as the other console tests: a Files job
+// The job wizard and the restore page through the console's own view models, on the same composed service as the other console tests: a Files job
 // created with the wizard (its refusals shown, nothing saved until they are mended), run, restored file by file from the
 // restore page, then edited.
 public sealed partial class ConsoleTests
@@ -27,7 +27,7 @@ public sealed partial class ConsoleTests
             new PbsTargetDto(Guid.Empty, "pbs", "127.0.0.1", _pbs.Port, "store1", string.Empty, "ApiToken", "backup@pbs", "galbera", null, false),
             TokenSecret));
 
-        // A3: the wizard refuses to go on without a source and with a schedule the service cannot read.
+        // The wizard refuses to go on without a source and with a schedule the service cannot read.
         await _main.Jobs.OpenWizardAsync();
         var wizard = Assert.IsType<JobWizardViewModel>(_main.Jobs.Wizard);
         wizard.Name = "documents";
@@ -61,7 +61,7 @@ public sealed partial class ConsoleTests
         await _main.Jobs.RunJobCommand.ExecuteAsync(row);
         await _host.Services.GetRequiredService<JobRunner>().WhenIdleAsync();
 
-        // A4: the restore page opens the job's latest snapshot, browses down to a file, previews it and restores it.
+        // The restore page opens the job's latest snapshot, browses down to a file, previews it and restores it.
         var restore = _main.Restore;
         await restore.LoadAsync();
         restore.SelectedJob = Assert.Single(restore.Jobs);
@@ -93,7 +93,7 @@ public sealed partial class ConsoleTests
         Assert.Equal("first version", await File.ReadAllTextAsync(Path.Combine(root, "restored", "a.txt")));
         Assert.False(File.Exists(Path.Combine(root, "restored", "c.txt")));
 
-        // A3 again: the job edited keeps its source and takes the new time and retention.
+        // The wizard again: the job edited keeps its source and takes the new time and retention.
         await _main.Jobs.EditJobCommand.ExecuteAsync(_main.Jobs.Jobs.Single());
         wizard = Assert.IsType<JobWizardViewModel>(_main.Jobs.Wizard);
         Assert.Equal((ScheduleKind.OnceADay, "21:00"), (wizard.ScheduleKind.Value, wizard.Time));
@@ -105,7 +105,7 @@ public sealed partial class ConsoleTests
         Assert.Equal([source], saved.Sources);
         Assert.Equal(("mon,tue,wed,thu,fri 06:30", 3), (saved.Schedule, saved.Retention.KeepLast));
 
-        // A4 again: a job not run yet, chosen after the first, shows none of the first job's snapshots.
+        // The restore page again: a job not run yet, chosen after the first, shows none of the first job's snapshots.
         var fresh = await _host.OkAsync<JobDto>("scheduling.jobs.save", new JobSaveRequest(saved with { Id = Guid.Empty, Name = "fresh" }));
         await restore.LoadAsync();
         restore.SelectedJob = restore.Jobs.Single(j => j.Id == fresh.Id);

@@ -9,12 +9,12 @@ using DeploySite = site::GalbeRa.Stubs.Deploy.DeploySite;
 
 namespace GalbeRa.Backup.Tests.App;
 
-// A15: the console's update check through the UpdateService its start builds on --update-site, against the Deploy
+// The console's update check through the UpdateService its start builds on --update-site, against the Deploy
 // site stand-in holding a newer validated version of the console. The install is msiexec's, Windows only.
 public sealed class UpdateTests
 {
     [Fact]
-    public async Task A15_a_newer_validated_version_of_the_console_is_proposed()
+    public async Task A_newer_validated_version_of_the_console_is_proposed()
     {
         var token = TokenStore.Generate();
         await using var site = await DeploySite.StartAsync(Directory.CreateTempSubdirectory("deploy-site-").FullName, TokenStore.Hash(token));

@@ -17,7 +17,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace GalbeRa.Backup.Tests.AppAware;
 
-// B26–B27: the AppAware module as the service composes it with Pbs and Scheduling, the SQL Server stand-in of
+// The AppAware module as the service composes it with Pbs and Scheduling, the SQL Server stand-in of
 // stubs/windows in place of SqlServerAgent, against the PBS stand-in; driven over the pipe.
 public sealed class AppAwareTests : IAsyncLifetime
 {

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.Core;
 
-// B5: administrators list, add and remove the groups that may use the service; the service keeps them from locking
+// Administrators list, add and remove the groups that may use the service; the service keeps them from locking
 // everyone, or themselves, out.
 public sealed class AccessTests
 {

@@ -11,7 +11,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.Core;
 
-// B4: the lock of the application, set, opened and enforced by the service.
+// The lock of the application, set, opened and enforced by the service.
 public sealed class AppLockTests
 {
     private const string Password = "correct horse battery";

@@ -5,7 +5,7 @@ using GalbeRa.Backup.Ipc;
 
 namespace GalbeRa.Backup.Tests.Core;
 
-// B2: the service answers the console over the pipe.
+// The service answers the console over the pipe.
 public sealed class PipeTests
 {
     [Fact]

@@ -6,7 +6,7 @@ using GalbeRa.Backup.Infrastructure.Security;
 
 namespace GalbeRa.Backup.Tests.Core;
 
-// B3: the key of the service: its recovery code shown until confirmed, then a lost key recovered over the pipe in
+// The key of the service: its recovery code shown until confirmed, then a lost key recovered over the pipe in
 // degraded mode, or offline with --recover-service-key.
 public sealed class ServiceKeyTests
 {

@@ -5,7 +5,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.Core;
 
-// B6: the sealed service log, read and exported by an administrator over the pipe.
+// The sealed service log, read and exported by an administrator over the pipe.
 public sealed class ServiceLogTests
 {
     [Fact]

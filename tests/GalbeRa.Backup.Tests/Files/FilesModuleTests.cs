@@ -15,7 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.Files;
 
-// B21, B22 and B12 end to end: the Files module as the service composes it with Pbs and Scheduling, driven over the
+// End to end, the Files module as the service composes it with Pbs and Scheduling, driven over the
 // pipe: a job on a folder is run now, its snapshot browsed, searched, read and restored, against the PBS stand-in.
 public sealed class FilesModuleTests : IAsyncLifetime
 {

@@ -21,7 +21,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace GalbeRa.Backup.Tests.Images;
 
-// B23–B25 and L2: the Images and BareMetal modules as the service composes them with the Windows stand-ins
+// The Images and BareMetal modules as the service composes them with the Windows stand-ins
 // (volumes and disks are files), jobs run by the Scheduling module's runner into the PBS stand-in, driven over the pipe.
 public sealed class ImagesModuleTests : IAsyncLifetime
 {
@@ -174,7 +174,7 @@ public sealed class ImagesModuleTests : IAsyncLifetime
             .OpenSnapshotAsync(target, snapshot!, new JobKeys(key.Key.Id, []), None);
         Assert.True(reader.Contains(BareMetalModuleInfo.LayoutBlobName));
 
-        // L2: the image laid back down onto another disk of the same size gives the same bytes.
+        // Bare-metal recovery: the image laid back down onto another disk of the same size gives the same bytes.
         var blank = StandIn("disks", "disk1.img", new byte[disk.Length]);
         using (var other = new FileDiskTarget(_root, 1))
         {

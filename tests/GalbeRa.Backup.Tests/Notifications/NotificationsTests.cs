@@ -8,7 +8,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.Notifications;
 
-// B16–B17: the notification settings and the mails, through the Notifications module as the service composes
+// The notification settings and the mails, through the Notifications module as the service composes
 // it, to the SMTP stand-in.
 public sealed class NotificationsTests : IAsyncLifetime
 {

@@ -7,7 +7,7 @@ using Org.BouncyCastle.Crypto.Generators;
 
 namespace GalbeRa.Backup.Tests.Pbs;
 
-// The PBS data formats the backup session (B10) writes and the reader opens: blobs, indexes, chunker, manifest.
+// The PBS data formats the backup session writes and the reader opens: blobs, indexes, chunker, manifest.
 public sealed class PbsFormatTests
 {
     static readonly CryptConfig Crypt = new(Enumerable.Range(1, 32).Select(i => (byte)i).ToArray());

@@ -16,7 +16,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.Pbs;
 
-// B7–B10: the Pbs module as the service composes it, driven over the pipe (targets, keys, master key) and through
+// The Pbs module as the service composes it, driven over the pipe (targets, keys, master key) and through
 // IBackupRepository as the job runner uses it (backup and reader sessions), against the PBS stand-in on a free port.
 public sealed class PbsModuleTests : IAsyncLifetime
 {

@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Builder;
 
 namespace GalbeRa.Backup.Tests.Pve;
 
-// B20: Proxmox VE servers, their backup jobs, tasks and storages, and a job run now, through the Pve module as the
+// Proxmox VE servers, their backup jobs, tasks and storages, and a job run now, through the Pve module as the
 // service composes it, against the PVE stand-in over HTTPS with its certificate pinned.
 public sealed class PveTests : IAsyncLifetime
 {

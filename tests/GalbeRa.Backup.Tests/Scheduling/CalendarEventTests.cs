@@ -2,7 +2,7 @@ using GalbeRa.Backup.Modules.Scheduling;
 
 namespace GalbeRa.Backup.Tests.Scheduling;
 
-// The schedule syntax that job saving (B11), the preview and the scheduler (B13) rest on.
+// The schedule syntax that job saving, the preview and the scheduler rest on.
 public sealed class CalendarEventTests
 {
     static readonly TimeZoneInfo Paris = TimeZoneInfo.FindSystemTimeZoneById("Europe/Paris");

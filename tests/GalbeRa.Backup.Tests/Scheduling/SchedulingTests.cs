@@ -12,7 +12,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace GalbeRa.Backup.Tests.Scheduling;
 
-// B11–B15: jobs, the run engine's own rules, the scheduler and its start-up and stale checks, through the
+// Jobs, the run engine's own rules, the scheduler and its start-up and stale checks, through the
 // Scheduling module as the service composes it, over the pipe. The source and the repository are the
 // Application abstractions composed in memory (the end-to-end run through PBS is the Files module's test).
 public sealed class SchedulingTests
@@ -108,7 +108,7 @@ public sealed class SchedulingTests
         Assert.Equal(["Succeeded", "Warning"], _inbox.Received.Select(n => n.TitleKey));
     }
 
-    // B13 and B15: a due job starts inside its window and not outside it; a job without a success past the threshold is flagged once.
+    // A due job starts inside its window and not outside it; a job without a success past the threshold is flagged once.
     [Fact]
     public async Task The_scheduler_starts_due_jobs_in_their_window_and_flags_stale_ones()
     {
@@ -135,7 +135,7 @@ public sealed class SchedulingTests
         Assert.Equal([outside.Name, "2"], stale.TitleArgs);
     }
 
-    // B14: runs left queued or running by a stopped service are marked interrupted at the next start, and told.
+    // Runs left queued or running by a stopped service are marked interrupted at the next start, and told.
     [Fact]
     public async Task Interrupted_runs_are_marked_at_start()
     {

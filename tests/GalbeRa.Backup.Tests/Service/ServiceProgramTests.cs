@@ -16,7 +16,7 @@ using Microsoft.Data.Sqlite;
 
 namespace GalbeRa.Backup.Tests.Service;
 
-// B1 and the B jobs from the real start: the service's Main run as a process on a temporary data folder (the stand-ins
+// The service from its real start: its Main run as a process on a temporary data folder (the stand-ins
 // of stubs/windows registered off Windows, the PBS stand-in reached over plain http by Backup:Pbs:PlainHttp), driven
 // over its pipe with the console's framing; degraded mode and its recovery; the command-line switches.
 public sealed class ServiceProgramTests

@@ -3,7 +3,7 @@ using GalbeRa.Backup.Modules.Vpn.WireGuard;
 
 namespace GalbeRa.Backup.Tests.Vpn;
 
-// The .conf reading that importing, checking and saving a VPN profile (B18) and opening its tunnel (B19) rest on.
+// The .conf reading that importing, checking and saving a VPN profile and opening its tunnel rest on.
 public sealed class ConfParserTests
 {
     static string Key() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(TunnelKey.Length));

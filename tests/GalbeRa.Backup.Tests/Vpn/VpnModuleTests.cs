@@ -18,7 +18,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace GalbeRa.Backup.Tests.Vpn;
 
-// B18–B19: the Vpn module as the service composes it beside the Pbs module, its Windows side replaced by stubs/windows
+// The Vpn module as the service composes it beside the Pbs module, its Windows side replaced by stubs/windows
 // (a tunnel is a stand-in service under the stand-in root), driven over the pipe and through IBackupRepository
 // against stubs/pbs.
 public sealed class VpnModuleTests : IAsyncLifetime

@@ -5,7 +5,7 @@ using GalbeRa.Backup.Modules.Vpn.WireGuard.Configuration;
 
 namespace GalbeRa.Backup.Tests.Vpn;
 
-// The rules B18 rests on: tunnel names, the console's form and the product policy on a configuration.
+// The rules a VPN profile's import, check and save rest on: tunnel names, the console's form and the product policy on a configuration.
 public sealed class VpnRulesTests
 {
     static string Key() => Convert.ToBase64String(RandomNumberGenerator.GetBytes(TunnelKey.Length));

@@ -8,12 +8,12 @@ using GalbeRa.Deploy.Modules.Sites;
 
 namespace GalbeRa.Deploy.Tests.App;
 
-// The desktop app's jobs (D1, D3, D5, D6, D9, D11, D12) through its view models, composed as its start composes them,
+// The desktop app's jobs through its view models, composed as its start composes them,
 // against the site stand-in.
 public sealed class AppJobTests
 {
     [Fact]
-    public async Task D1_the_shell_starts_on_home_and_the_rail_reaches_every_module()
+    public async Task The_shell_starts_on_home_and_the_rail_reaches_every_module()
     {
         await using var app = await DesktopApp.StartAsync();
         Assert.Equal(["home", "publish", "catalog", "sites", "keys", "logs"], app.Shell.TopEntries.Select(e => e.Id));
@@ -40,7 +40,7 @@ public sealed class AppJobTests
     }
 
     [Fact]
-    public async Task D3_home_counts_the_pending_versions_and_opens_the_catalogue_on_one()
+    public async Task Home_counts_the_pending_versions_and_opens_the_catalogue_on_one()
     {
         await using var app = await DesktopApp.StartAsync();
         await app.AddSiteAsync();
@@ -62,7 +62,7 @@ public sealed class AppJobTests
     }
 
     [Fact]
-    public async Task D5_the_catalogue_validates_and_withdraws_only_with_a_reason()
+    public async Task The_catalogue_validates_and_withdraws_only_with_a_reason()
     {
         await using var app = await DesktopApp.StartAsync();
         await app.AddSiteAsync();

@@ -7,12 +7,12 @@ using GalbeRa.Deploy.Modules.Sites;
 
 namespace GalbeRa.Deploy.Tests.App;
 
-// The desktop app's jobs on the machine itself (D10 keys, D11 activity log, D12 settings) and the site's database
-// (D9), through their view models as the app composes them.
+// The desktop app's jobs on the machine itself (keys, activity log, settings) and the site's database, through their
+// view models as the app composes them.
 public sealed class AppLocalJobTests
 {
     [Fact]
-    public async Task D10_an_ssh_key_is_created_listed_and_removed_once_no_site_uses_it()
+    public async Task An_ssh_key_is_created_listed_and_removed_once_no_site_uses_it()
     {
         await using var app = await DesktopApp.StartAsync();
         var keys = app.Page<KeysViewModel>("keys");
@@ -47,7 +47,7 @@ public sealed class AppLocalJobTests
     }
 
     [Fact]
-    public async Task D11_the_activity_log_is_filtered_exported_and_its_entries_deleted()
+    public async Task The_activity_log_is_filtered_exported_and_its_entries_deleted()
     {
         await using var app = await DesktopApp.StartAsync();
         await app.AddSiteAsync();
@@ -88,7 +88,7 @@ public sealed class AppLocalJobTests
     }
 
     [Fact]
-    public async Task D12_settings_are_applied_saved_and_read_back_and_the_journal_exported()
+    public async Task Settings_are_applied_saved_and_read_back_and_the_journal_exported()
     {
         await using var app = await DesktopApp.StartAsync();
         var settings = app.Page<SettingsViewModel>("settings");
@@ -113,7 +113,7 @@ public sealed class AppLocalJobTests
     }
 
     [Fact]
-    public async Task D9_the_site_database_is_set_then_removed()
+    public async Task The_site_database_is_set_then_removed()
     {
         await using var app = await DesktopApp.StartAsync();
         var sites = await app.AddSiteAsync();

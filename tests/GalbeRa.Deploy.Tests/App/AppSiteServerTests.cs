@@ -5,7 +5,7 @@ using GalbeRa.Deploy.Server;
 
 namespace GalbeRa.Deploy.Tests.App;
 
-// D8 (the site's server installed, checked, refreshed) and D7 (the site's code updated from a local repository)
+// The site's server installed, checked and refreshed, and the site's code updated from a local repository,
 // through the sites page's windows, against Debian's sshd as the `deploy` account; they share the system paths
 // of the CLI's SSH tests, hence their collection.
 [Collection("deploy")]
@@ -15,7 +15,7 @@ public sealed class AppSiteServerTests
     private const string Installed = "/usr/local/sbin/deploy-package-app-installer";
 
     [Fact]
-    public async Task D8_the_server_is_installed_by_the_root_command_checked_then_refreshed_through_sudo()
+    public async Task The_server_is_installed_by_the_root_command_checked_then_refreshed_through_sudo()
     {
         using var sshd = await LocalSshd.StartAsync();
         await using var app = await DesktopApp.StartAsync();
@@ -53,13 +53,13 @@ public sealed class AppSiteServerTests
     }
 
     [Fact]
-    public async Task D7_the_code_is_published_from_the_chosen_repository_put_in_place_and_restarted()
+    public async Task The_code_is_published_from_the_chosen_repository_put_in_place_and_restarted()
     {
         using var sshd = await LocalSshd.StartAsync();
         await using var app = await DesktopApp.StartAsync();
         var sites = await AddSshSiteAsync(app, sshd);
 
-        // The server installed as D8 leaves it (its script and sudo rule), serving on a free port.
+        // The server installed as the test above leaves it (its script and sudo rule), serving on a free port.
         var served = $"http://127.0.0.1:{LocalSshd.FreePort()}";
         var script = Path.Combine(Directory.CreateTempSubdirectory("installer-").FullName, "installer.sh");
         await File.WriteAllBytesAsync(script, ServerInstaller.Script());

@@ -3,17 +3,17 @@ using GalbeRa.Deploy.Modules.Sites;
 
 namespace GalbeRa.Deploy.Tests.App;
 
-// D6 over SSH: a site added with its host key scanned and pinned, and its SSH access tested, against Debian's sshd.
+// A site added over SSH with its host key scanned and pinned, and its SSH access tested, against Debian's sshd.
 [Collection("deploy")]
 public sealed class AppSshJobTests
 {
     [Fact]
-    public async Task D6_a_site_is_added_with_its_host_key_pinned_and_its_ssh_access_tested()
+    public async Task A_site_is_added_with_its_host_key_pinned_and_its_ssh_access_tested()
     {
         using var sshd = await LocalSshd.StartAsync();
         await using var app = await DesktopApp.StartAsync();
 
-        // The key the sshd accepts, imported into the app's vault (D10's import).
+        // The key the sshd accepts, imported into the app's vault, as the keys page imports one.
         var keys = app.Page<KeysViewModel>("keys");
         var importing = keys.ImportAsync();
         var import = await app.DialogAsync<KeyEditorViewModel>();

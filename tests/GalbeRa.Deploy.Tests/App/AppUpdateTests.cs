@@ -2,11 +2,11 @@ using GalbeRa.Deploy.Shell;
 
 namespace GalbeRa.Deploy.Tests.App;
 
-// D2: the app's own update, checked on the site DEPLOY_MISES_A_JOUR names (the stand-in). Its install is msiexec's, Windows only.
+// The app's own update, checked on the site DEPLOY_MISES_A_JOUR names (the stand-in). Its install is msiexec's, Windows only.
 public sealed class AppUpdateTests
 {
     [Fact]
-    public async Task D2_a_newer_validated_version_of_the_tool_is_proposed()
+    public async Task A_newer_validated_version_of_the_tool_is_proposed()
     {
         await using var app = await DesktopApp.StartAsync();
         await DeployProgram.PublishAsync(app.Site.BaseAddress, app.Token, ToolUpdateViewModel.ToolProduct, "3.1.0", validate: true);
