@@ -145,12 +145,10 @@ public sealed partial class PublishingViewModel : ObservableObject, INavigationA
             Detail = $"{inspection.Product} {inspection.Version} · {Channel} · {MethodText} · SHA-256 {inspection.Sha256}",
             Site = site.Name
         });
-        string? published = null;
-
         try
         {
             var result = await _services.Publisher.PublishAsync(inspection, site, new PublishChoice(Channel, Validate, Replace));
-            published = string.Format(CultureInfo.CurrentCulture, PublishedFormat, item.FileName, result.Outcome, result.PageUrl);
+            var published = string.Format(CultureInfo.CurrentCulture, PublishedFormat, item.FileName, result.Outcome, result.PageUrl);
             AddLog(published);
             _services.Log.Write(new ActivityEntry
             {

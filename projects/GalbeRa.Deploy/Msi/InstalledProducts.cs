@@ -33,7 +33,7 @@ public static partial class InstalledProducts
                 }
             }
 
-            if (result != (uint)Success)
+            if (result != Success)
             {
                 return highest; // plus d'autre produit de la famille (NO_MORE_ITEMS)
             }
@@ -73,7 +73,7 @@ public static partial class InstalledProducts
             }
         }
 
-        return result == (uint)Success ? new string(buffer, 0, (int)length) : null;
+        return result == Success ? new string(buffer, 0, (int)length) : null;
     }
 
     [LibraryImport("msi.dll", EntryPoint = "MsiEnumRelatedProductsW", StringMarshalling = StringMarshalling.Utf16)]

@@ -24,7 +24,7 @@ public static partial class MsiProperties
     /// </summary>
     public static MsiIdentity? Read(string path)
     {
-        if (MsiOpenDatabase(path, nint.Zero, out uint database) != (uint)Success)
+        if (MsiOpenDatabase(path, nint.Zero, out uint database) != Success)
         {
             return null;
         }
@@ -47,7 +47,7 @@ public static partial class MsiProperties
         if (MsiDatabaseOpenView(
                 database,
                 "SELECT `Value` FROM `Property` WHERE `Property` = ?",
-                out uint view) != (uint)Success)
+                out uint view) != Success)
         {
             return null;
         }
@@ -58,7 +58,7 @@ public static partial class MsiProperties
             try
             {
                 if (MsiRecordSetString(parameters, 1, name) != Success ||
-                    MsiViewExecute(view, parameters) != (uint)Success)
+                    MsiViewExecute(view, parameters) != Success)
                 {
                     return null;
                 }
@@ -68,7 +68,7 @@ public static partial class MsiProperties
                 MsiCloseHandle(parameters);
             }
 
-            if (MsiViewFetch(view, out uint record) != (uint)Success)
+            if (MsiViewFetch(view, out uint record) != Success)
             {
                 return null; // propriété absente : SELECT sans ligne → ERROR_NO_MORE_ITEMS
             }
@@ -108,7 +108,7 @@ public static partial class MsiProperties
             }
         }
 
-        return result == (uint)Success ? new string(buffer, 0, (int)length) : null;
+        return result == Success ? new string(buffer, 0, (int)length) : null;
     }
 
     [LibraryImport("msi.dll", EntryPoint = "MsiOpenDatabaseW", StringMarshalling = StringMarshalling.Utf16)]
