@@ -427,7 +427,7 @@ public sealed partial class KeysViewModel : ServicePageViewModel
     /// </para>
     /// </summary>
     public static PendingMasterKey MakeMasterKey(
-        string passphrase, int keySize = 4096, int iterations = MasterKeyIterations)
+        string passphrase, int keySize = MasterKeySize, int iterations = MasterKeyIterations)
     {
         using var rsa = RSA.Create(keySize);
         var privatePem = rsa.ExportEncryptedPkcs8PrivateKeyPem(
