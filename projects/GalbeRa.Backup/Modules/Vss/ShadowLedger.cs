@@ -13,7 +13,6 @@ public sealed class ShadowLedger
 
     private readonly string _path;
     private readonly Lock _lock = new();
-    private bool _readFailed;
 
     public ShadowLedger(string dataDirectory)
     {
@@ -27,7 +26,7 @@ public sealed class ShadowLedger
         using (_lock.EnterScope())
         {
             var ids = Read();
-            if (ids.Add(id) && !_readFailed)
+            if (ids?.Add(id) == true)
             {
                 Write(ids);
             }
@@ -41,9 +40,14 @@ public sealed class ShadowLedger
         using (_lock.EnterScope())
         {
             var recorded = Read();
+            if (recorded is null)
+            {
+                return;
+            }
+
             var before = recorded.Count;
             recorded.ExceptWith(ids);
-            if (recorded.Count != before && !_readFailed)
+            if (recorded.Count != before)
             {
                 Write(recorded);
             }
@@ -54,13 +58,13 @@ public sealed class ShadowLedger
     {
         using (_lock.EnterScope())
         {
-            return [.. Read()];
+            return [.. Read() ?? []];
         }
     }
 
-    private HashSet<string> Read()
+    /// <summary>The recorded ids; null while the ledger cannot be read, so that nothing overwrites it.</summary>
+    private HashSet<string>? Read()
     {
-        _readFailed = false;
         try
         {
             if (!File.Exists(_path))
@@ -73,8 +77,7 @@ public sealed class ShadowLedger
         }
         catch (Exception exception) when (exception is IOException or JsonException or UnauthorizedAccessException)
         {
-            _readFailed = exception is not JsonException;
-            return new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            return exception is JsonException ? new HashSet<string>(StringComparer.OrdinalIgnoreCase) : null;
         }
     }
 
