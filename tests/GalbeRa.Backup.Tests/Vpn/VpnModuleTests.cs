@@ -144,10 +144,15 @@ public sealed class VpnModuleTests : IAsyncLifetime
         var use = Assert.Single((await host.OkAsync<VpnStateDto>("vpn.state")).States);
         Assert.Equal((true, 0, true), (use.Connected, use.Uses, use.ClosesAt is not null));
         Assert.Single(Tunnels);
-        for (var i = 0; i < 300 && Tunnels.Length > 0; i++) await Task.Delay(100);
+        // The tunnel stops before its closing is journaled: wait for the journal.
+        var journal = (await host.OkAsync<VpnStateDto>("vpn.state")).Journal;
+        for (var i = 0; i < 300 && journal[0].Kind != VpnJournalKind.Disconnected; i++)
+        {
+            await Task.Delay(100);
+            journal = (await host.OkAsync<VpnStateDto>("vpn.state")).Journal;
+        }
         Assert.Empty(Tunnels);
 
-        var journal = (await host.OkAsync<VpnStateDto>("vpn.state")).Journal;
         Assert.Equal([VpnJournalKind.Disconnected, VpnJournalKind.Connected, VpnJournalKind.Connecting], journal.Select(j => j.Kind));
         Assert.Equal("snapshots: pc1", journal[^1].Purpose);
     }
