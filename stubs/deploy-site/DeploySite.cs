@@ -1,6 +1,6 @@
 // STAND-IN for the Deploy site server, GalbeRa.Deploy.Server (an ASP.NET Core app built from a separate repository
-// that is not here). It answers the routes of ApiRoutes (026) that the Deploy library and the `deploy` program call,
-// with the 026 contract types themselves, and keeps what it is sent in a data folder (SiteStore.cs): products and
+// that is not here). It answers the routes of ApiRoutes (GalbeRa.Deploy.Contracts) that the Deploy library and the `deploy` program call,
+// with the contract types themselves, and keeps what it is sent in a data folder (SiteStore.cs): products and
 // versions (publish, validate, withdraw, minimum version, update check, fixed and versioned .msi addresses),
 // catalogue sheets and media, statistics, database settings and the GeoLite2 file. The API token is checked
 // against the SHA-256 hash given with --empreinte and those listed in <data>/jetons (`Authorization: Bearer`);
