@@ -38,9 +38,10 @@ public enum SignatureStatus
 /// Vérification Authenticode d'un fichier via WinTrust/Crypt32 (Windows uniquement).
 /// </summary>
 /// <remarks>
-/// WinVerifyTrust sans contrôle de révocation (le CRL/OCSP derrière un proxy
-/// d'entreprise varie selon les postes — un faux rejet casserait la chaîne de
-/// mise à jour). On lit en plus le certificat signataire dans le SignedCms et son
+/// WinVerifyTrust avec contrôle de révocation de toute la chaîne hors racine : un
+/// certificat révoqué rend <see cref="SignatureStatus.Revoked"/>, une révocation
+/// invérifiable (CRL/OCSP injoignable) un refus <see cref="SignatureStatus.Error"/>.
+/// On lit en plus le certificat signataire dans le SignedCms et son
 /// horodatage, pour que la console TECH puisse les afficher.
 /// </remarks>
 [SupportedOSPlatform("windows")]
@@ -135,10 +136,11 @@ public sealed record AuthenticodeSignature
             {
                 StructSize = (uint)sizeof(AuthenticodeNative.WintrustData),
                 UiChoice = 2,          // WTD_UI_NONE
-                RevocationChecks = 0,  // WTD_REVOKE_NONE
+                RevocationChecks = 1,  // WTD_REVOKE_WHOLECHAIN
                 UnionChoice = 1,       // WTD_CHOICE_FILE
                 File = &fileInfo,
-                StateAction = 1        // WTD_STATEACTION_VERIFY
+                StateAction = 1,       // WTD_STATEACTION_VERIFY
+                ProviderFlags = 0x80   // WTD_REVOCATION_CHECK_CHAIN_EXCLUDE_ROOT
             };
 
             // -1 : INVALID_HANDLE_VALUE, aucune fenêtre parente.
