@@ -27,7 +27,13 @@ public static class ApplicationServiceCollectionExtensions
             module.AddServices(services, configuration);
         }
 
-        services.AddOptions<AccessOptions>().Bind(configuration.GetSection(AccessOptions.SectionName));
+        // A list given by configuration replaces the default group, where Bind would add to it.
+        var access = configuration.GetSection(AccessOptions.SectionName);
+        services.AddOptions<AccessOptions>().Configure(options =>
+        {
+            options.AdministratorGroupSids = access.GetSection(nameof(options.AdministratorGroupSids)).Get<List<string>>() ?? options.AdministratorGroupSids;
+            options.OperatorGroupSids = access.GetSection(nameof(options.OperatorGroupSids)).Get<List<string>>() ?? options.OperatorGroupSids;
+        });
         services.AddSingleton<AccessRules>();
         services.AddSingleton<IRoleResolver, AccessRoleResolver>();
         services.AddSingleton<AppLockService>();

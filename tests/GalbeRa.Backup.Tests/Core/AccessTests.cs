@@ -15,9 +15,10 @@ public sealed class AccessTests
     {
         await using var host = await CoreHost.StartAsync();
 
+        // The administrators given by configuration replace the default group; the operators keep theirs.
         var access = await host.OkAsync<AccessInfoDto>(IpcCommands.Access);
-        Assert.Contains(access.Administrators, g => g.Sid == CoreHost.MySid);
-        Assert.Contains(access.Operators, g => g.Sid == "S-1-5-32-551");
+        Assert.Equal([CoreHost.MySid], access.Administrators.Select(g => g.Sid));
+        Assert.Equal(["S-1-5-32-551"], access.Operators.Select(g => g.Sid));
 
         // A group is given by SID, as the console sends it, or by name.
         access = await host.OkAsync<AccessInfoDto>(IpcCommands.AddAccessGroup, new AccessChangeRequest("Operator", "root"));
@@ -89,7 +90,7 @@ public sealed class AccessTests
         await host.Services.GetRequiredService<DeploymentAccess>().ApplyAsync(default);
 
         var access = await host.OkAsync<AccessInfoDto>(IpcCommands.Access);
-        Assert.Equal(new[] { "S-1-22-2-5000", "S-1-5-32-544", CoreHost.MySid }.Order(StringComparer.Ordinal), access.Administrators.Select(g => g.Sid).Order(StringComparer.Ordinal));
+        Assert.Equal(new[] { "S-1-22-2-5000", CoreHost.MySid }.Order(StringComparer.Ordinal), access.Administrators.Select(g => g.Sid).Order(StringComparer.Ordinal));
         Assert.Equal(["S-1-22-2-5001", "S-1-5-32-551"], access.Operators.Select(g => g.Sid).Order(StringComparer.Ordinal));
     }
 
